@@ -1,0 +1,8 @@
+namespace Torlavio.Stratus.WindowsClient
+{
+    public enum MigrateType
+    {
+        Application,
+        System
+    }
+}

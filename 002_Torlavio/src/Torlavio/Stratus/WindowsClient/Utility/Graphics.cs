@@ -1,0 +1,23 @@
+namespace Torlavio.Stratus.WindowsClient.Utility
+{
+    using System;
+    using System.Drawing;
+    using System.Drawing.Imaging;
+    using System.IO;
+
+    internal static class Graphics
+    {
+        public static string ConvertToBitmap(string jpeg)
+        {
+            Bitmap bitmap;
+            using (var ms = new MemoryStream(Convert.FromBase64String(jpeg)))
+            {
+                bitmap = new Bitmap(Image.FromStream(ms));
+            }
+
+            var bmpStream = new MemoryStream();
+            bitmap.Save(bmpStream, ImageFormat.Bmp);
+            return Convert.ToBase64String(bmpStream.ToArray());
+        }
+    }
+}

@@ -1,0 +1,10 @@
+using Windows.Shared.UserSessionInfo;
+
+namespace Windows.Shared.Interfaces
+{
+    public interface ISessionChangeConsumer
+    {
+        void NewSessionUser(WindowsUser user);
+        void RemovedSessionUser(WindowsUser user);
+    }
+}

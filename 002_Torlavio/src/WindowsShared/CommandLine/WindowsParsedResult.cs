@@ -1,0 +1,10 @@
+namespace WindowsShared.CommandLine
+{
+    public enum WindowsParsedResult
+    {
+        Success,
+        NoVerb,
+        VersionRequested,
+        Error
+    }
+}

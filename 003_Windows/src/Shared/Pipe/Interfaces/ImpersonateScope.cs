@@ -1,0 +1,7 @@
+namespace Windows.Shared.Pipe.Interfaces
+{
+    /// <summary>
+    /// Callback run during impersonation.
+    /// </summary>
+    public delegate void ImpersonateScope();
+}

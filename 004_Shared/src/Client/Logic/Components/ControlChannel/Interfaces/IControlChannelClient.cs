@@ -1,0 +1,53 @@
+using System;
+using Shared.Client.Logic.Components.ControlChannel.Types;
+
+namespace Shared.Client.Logic.Components.ControlChannel.Interfaces
+{
+    public delegate void ControlChannelClosedDelegate(DisconnectReason reason);
+    /// <summary>
+    /// Gateway tunnel status values, including the reasons the tunnel could not be established.
+    /// </summary>
+    public enum GatewayStatus
+    {
+        TunnelUp,
+        NoEntitlementToken,
+        TokenInvalid,
+        NoSession,
+        NoVpndSubsciption,
+        ServerError
+    }
+    public enum Connection { Disconnected,Connected}
+
+    /// <summary>
+    /// Reason given to ControlChannelClosedDelegate.
+    /// </summary>
+    public enum DisconnectReason
+    {
+        General,
+        ApiIncompatible,
+        InternalServerError
+    }
+
+    public delegate void DisplayMessageDelegate(RemedyDisplayMessage remedyDisplayMessage);
+
+    /// <summary>
+    /// Message kinds on the control channel; Unknown is used for unrecognized messages.
+    /// </summary>
+    public enum ControlChannelType
+    {
+        DisplayMessage,
+        Otp,
+        OtpWithError,
+        OtpWithSeed,
+        Reason,
+        RenewPassword,
+        Renewal,
+        Revocation,
+        SessionRemoved,
+        Unknown
+    }
+
+    public interface IControlChannelAction {
+        ControlChannelType Type { get; }
+    }
+}

@@ -1,0 +1,54 @@
+using System;
+using System.Diagnostics;
+
+namespace Shared.Utility
+{
+    public static class ConsoleExecutor
+    {
+        /// <summary>
+        /// Runs the program directly without a shell and returns its standard output with trailing
+        /// newline characters removed. Only standard output is read, so the call blocks until the
+        /// process closes that stream.
+        /// </summary>
+        public static string Execute(string shellExecutor, string arguments)
+        {
+            var processInfo = new ProcessStartInfo(shellExecutor, arguments)
+            {
+                RedirectStandardOutput = true,
+                UseShellExecute = false,
+                CreateNoWindow = true,
+            };
+            var process = new Process {StartInfo = processInfo};
+     
+            process.Start();
+
+            var result = process.StandardOutput.ReadToEnd();
+
+            return result.TrimEnd(Environment.NewLine.ToCharArray());
+        }
+
+        /// <summary>
+        /// Wraps the arguments in single quotes for the platform shell, so a single quote inside
+        /// the arguments ends the quoting early.
+        /// </summary>
+        public static string ExecuteShell(string arguments)
+        {
+            var shellExecutor = "/bin/sh";
+            var shellExecutorArgument = "-c";
+            // Any system that is not Windows keeps the /bin/sh -c defaults set above.
+            var os = Debug.PlatformInformation.DetectOs();
+            if (os == Debug.OperatingSystem.Windows)
+            {
+                shellExecutor = "cmd.exe";
+                shellExecutorArgument = "/C";
+            } 
+            else if (os == Debug.OperatingSystem.Osx)
+            {
+                shellExecutor = "/bin/sh";
+                shellExecutorArgument = "-c";
+            }
+
+            return Execute(shellExecutor, shellExecutorArgument + " '" + arguments + "'");
+        }
+    }
+}
