@@ -33,7 +33,7 @@ namespace WindowsServiceConfigurator
             // parsing fails.
             Log.Logger = new FileLog(ProgramPaths.GetLogsPath("EvsaTix"), "configurator");
             Log.Level = options.GetParsedLogLevel();
-            Log.Info("Application Version: " + Version.ApplicationVersion.Current().Version);
+            Log.Info("Application Version: " + Shared.Utility.Version.ApplicationVersion.Current().Version);
         }
 
         [STAThread]

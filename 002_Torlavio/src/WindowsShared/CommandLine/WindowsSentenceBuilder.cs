@@ -27,5 +27,7 @@ namespace WindowsShared.CommandLine
         public override Func<Error, string> FormatError => _defaultBuilder.FormatError;
 
         public override Func<IEnumerable<MutuallyExclusiveSetError>, string> FormatMutuallyExclusiveSetErrors => _defaultBuilder.FormatMutuallyExclusiveSetErrors;
+
+        public override Func<string> OptionGroupWord => _defaultBuilder.OptionGroupWord;
     }
 }

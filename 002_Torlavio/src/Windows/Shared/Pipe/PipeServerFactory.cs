@@ -66,7 +66,7 @@ namespace Windows.Shared.Pipe
                 PipeTransmissionMode.Byte, pipeOptions, 
                 16384,
                 16384,
-                pipeSecurity), _debugName, _allowedUser);
+                System.Environment.OSVersion.Platform == System.PlatformID.Win32NT ? pipeSecurity : null), _debugName, _allowedUser);
 
 
             Log.Debug($"Creating PipeServer with name '{_pipeName}'");

@@ -1,0 +1,60 @@
+using System;
+using System.ServiceProcess;
+using System.Threading;
+using Shared.Debug;
+using Shared.Service.Interfaces;
+
+namespace Windows.Shared.Service
+{
+    /// <summary>
+    /// Hosts an ISystemService: under the service control manager on Windows, otherwise in the
+    /// foreground until Ctrl+C or SIGTERM. Either way it ends with Stopping and Dispose.
+    /// </summary>
+    public static class WindowsService
+    {
+        public static void Start(ISystemService service)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT && !Environment.UserInteractive)
+            {
+                ServiceBase.Run(new SystemServiceHost(service));
+                return;
+            }
+
+            var stopped = new ManualResetEvent(false);
+            Console.CancelKeyPress += (sender, args) =>
+            {
+                args.Cancel = true;
+                stopped.Set();
+            };
+            AppDomain.CurrentDomain.ProcessExit += (sender, args) => stopped.Set();
+
+            Log.Info("Starting service in the foreground");
+            service.StartService();
+            stopped.WaitOne();
+            Log.Info("Stopping service");
+            service.Stopping();
+            service.Dispose();
+        }
+
+        private class SystemServiceHost : ServiceBase
+        {
+            private readonly ISystemService _service;
+
+            public SystemServiceHost(ISystemService service)
+            {
+                _service = service;
+            }
+
+            protected override void OnStart(string[] args)
+            {
+                _service.StartService();
+            }
+
+            protected override void OnStop()
+            {
+                _service.Stopping();
+                _service.Dispose();
+            }
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Shared.Debug
+{
+    public enum OperatingSystem
+    {
+        Unknown,
+        Windows,
+        Osx,
+        Linux
+    }
+}
