@@ -26,13 +26,14 @@ namespace Shared.Service
 
         /// <summary>
         /// Call this once, because a second call replaces the server without disposing the previous
-        /// one.
+        /// one. The handler is attached before the server accepts its first connection.
         /// </summary>
         public void Start()
         {
-            _communicationServer = _communicationServerFactory.Create(true);
+            _communicationServer = _communicationServerFactory.Create(false);
 
             _communicationServer.OnConnectionOpen += OnConnectionOpen;
+            _communicationServer.Start();
         }
 
         /// <summary>

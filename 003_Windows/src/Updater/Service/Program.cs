@@ -19,7 +19,7 @@ namespace Windows.Updater.Service
 		{
 			System.Environment.ExitCode = ExitCodeFailure;
 
-			WindowsParser<object> result = WindowsCommandLineParser.Parse<ServiceOptions, SelfUpdateOptions, SelfUpdateBackwardOptions>(args);
+			WindowsParser<object> result = WindowsCommandLineParser.Parse<ServiceOptions, SelfUpdateOptions, SelfUpdateBackwardOptions>(args, System.Console.Out);
 			var versionString = "ApplicationVersion: " + global::Shared.Utility.Version.ApplicationVersion.Current().Version;
 			result.InnerParsed
 				.WithParsed<WindowsOptions>(options =>

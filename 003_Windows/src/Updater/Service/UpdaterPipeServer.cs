@@ -23,7 +23,7 @@ namespace Windows.Updater.Service
             _installer = installer;
 
             _pipeServer =
-                new PipeServerFactory(pipeName, PipeServerFactory.UserAccessRule, debugName).Create();
+                new PipeServerFactory(pipeName, PipeServerFactory.UserAccessRule, debugName).Create(false);
             _pipeServer.OnConnectionOpen += PipeServerOnConnectionOpen;
         }
 

@@ -26,7 +26,15 @@ namespace Windows.Shared.Service
                 args.Cancel = true;
                 stopped.Set();
             };
-            AppDomain.CurrentDomain.ProcessExit += (sender, args) => stopped.Set();
+            var sigterm = CreateUnixSignal("SIGTERM");
+            if (sigterm != null)
+            {
+                new Thread(() =>
+                {
+                    sigterm.WaitOne();
+                    stopped.Set();
+                }) {IsBackground = true}.Start();
+            }
 
             Log.Info("Starting service in the foreground");
             service.StartService();
@@ -34,6 +42,20 @@ namespace Windows.Shared.Service
             Log.Info("Stopping service");
             service.Stopping();
             service.Dispose();
+        }
+
+        /// <summary>
+        /// Mono's handle for a Unix signal, when the program runs under Mono; SIGTERM ends it at once
+        /// otherwise.
+        /// </summary>
+        private static WaitHandle CreateUnixSignal(string name)
+        {
+            const string monoPosix = ", Mono.Posix, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756";
+            var signalType = Type.GetType("Mono.Unix.UnixSignal" + monoPosix);
+            var signumType = Type.GetType("Mono.Unix.Native.Signum" + monoPosix);
+            return signalType == null || signumType == null
+                ? null
+                : (WaitHandle) Activator.CreateInstance(signalType, Enum.Parse(signumType, name));
         }
 
         private class SystemServiceHost : ServiceBase

@@ -1,0 +1,62 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using System.Threading;
+using CommandLine;
+using Torlavio.Stratus.WindowsClient.Proxy;
+using WindowsShared.CommandLine;
+
+namespace Torlavio.Stratus.WindowsClient
+{
+    internal static class Program
+    {
+        private const int ExitCodeSuccess = 0;
+        private const int ExitCodeFailure = -1;
+        private const int TrayPollInterval = 1000;
+
+        /// <summary>
+        /// Runs the verb given, or the client when none is given.
+        /// </summary>
+        [STAThread]
+        private static int Main(string[] args)
+        {
+            var options = WindowsCommandLineParser.Parse<ClientOptions, HeadlessOptions, PlapOptions, PlapBackwardCompatibilityOptions, UtilityOptions>(args, Console.Out);
+            return options.MapResultWithFirstIfNoVerb<ClientOptions, HeadlessOptions, PlapOptions, PlapBackwardCompatibilityOptions, UtilityOptions, int>(
+                (ClientOptions opts) => RunApplication(opts),
+                (HeadlessOptions opts) => RunApplication(opts),
+                (PlapOptions opts) => RunApplication(opts),
+                (PlapBackwardCompatibilityOptions opts) => RunApplication(opts),
+                (UtilityOptions opts) => RunUtility(opts),
+                (IEnumerable<Error> _) => ExitCodeFailure);
+        }
+
+        /// <summary>
+        /// TEMPORARY: each application is joined here as it compiles (headless, client, plap).
+        /// </summary>
+        private static int RunApplication(WindowsOptions options)
+        {
+            Console.Error.WriteLine($"The mode '{options.GetType().Name}' is not part of this build yet.");
+            return ExitCodeFailure;
+        }
+
+        /// <summary>
+        /// With -w, returns once the Windows tray has loaded; where there is no tray there is
+        /// nothing to wait for.
+        /// </summary>
+        private static int RunUtility(UtilityOptions options)
+        {
+            if (options.WaitForWindows && Environment.OSVersion.Platform == PlatformID.Win32NT)
+            {
+                while (FindWindow("Shell_TrayWnd", null) == IntPtr.Zero)
+                {
+                    Thread.Sleep(TrayPollInterval);
+                }
+            }
+
+            return ExitCodeSuccess;
+        }
+
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+        private static extern IntPtr FindWindow(string className, string windowName);
+    }
+}
