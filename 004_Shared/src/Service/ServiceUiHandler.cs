@@ -72,7 +72,7 @@ namespace Shared.Service
         {
             switch (status)
             {
-                case ConnectionStatus.NoneConnected:
+                case ConnectionStatus.Disconnected:
                     return "Connected to 0 gateways.";
                 case ConnectionStatus.PartiallyConnected:
                     return "Connected to some gateways but not all.";

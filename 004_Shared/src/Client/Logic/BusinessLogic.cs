@@ -79,7 +79,7 @@ namespace Shared.Client.Logic
                     (acc, status) =>
                         new List<LogicStatus> { acc, status }.All(s => s == LogicStatus.Idle)
                             ? LogicStatus.Idle
-                            : LogicStatus.Busy);
+                            : LogicStatus.Working);
             }
         }
 

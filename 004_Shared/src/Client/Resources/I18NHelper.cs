@@ -32,7 +32,7 @@ namespace Shared.Client.Resources
       using (var reader = new StreamReader(stream))
       {
         var json = reader.ReadToEnd();
-        _bundle = Json.Serializer.ToObject<Dictionary<string, Dictionary<string, string>>>(json);
+        _bundle = Utility.Json.Serializer.ToObject<Dictionary<string, Dictionary<string, string>>>(json);
       }
       // Logs only; a null bundle makes later lookups throw.
       if (_bundle == null) {

@@ -277,7 +277,7 @@ namespace Torlavio.Stratus.WindowsClient.Plap.RpcService
             {
                 case ConnectionStatus.PartiallyConnected:
                     return "Connected to some gateways but not all.";
-                case ConnectionStatus.Disonnecting:
+                case ConnectionStatus.Disconnecting:
                     return "Connected to 0 gateways.";
                 default:
                     return status.ToString();
@@ -330,7 +330,7 @@ namespace Torlavio.Stratus.WindowsClient.Plap.RpcService
             string message = "";
             // A full connection wins over any stored error; a partial connection falls through to
             // the error, waiting and stopped checks.
-            if (_actionCenter.ConnectionStatus == ConnectionStatus.FullyConnected)
+            if (_actionCenter.ConnectionStatus == ConnectionStatus.Connected)
             {
                 Log.Debug("Service is connected");
                 state = LoginState.Success;
