@@ -18,10 +18,8 @@ namespace WindowsServiceConfigurator.Print
                 {
                     new ConsoleOutputSection()
                     {
-                        // The section is named "Success" in both outcomes, so ProcessCommand
-                        // returns 0 whatever contract.Success holds.
                         PrintMode = ConsoleOutputSection.SectionPrintMode.Bullets,
-                        Name = "Success",
+                        Name = contract.Success ? "Success" : "Failure",
                         Items = new List<string>
                         {
                             contract.Success ? "Operation completed successfully." : "Operation failed."

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -39,10 +40,13 @@ namespace Shared.Cryptography
         public byte[] GetP12(string alias, string encryptPassword)
         {
             var certificate = FetchCertificate(alias);
+            var path = AliasFile(_certificateStoreName, alias);
 
             try
             {
-                return certificate?.Export(X509ContentType.Pfx, encryptPassword);
+                // The PKCS#12 as stored when the password matches: Mono exports some private keys in
+                // a form it cannot read back.
+                return certificate != null && File.ReadAllText(path + ".password") == encryptPassword ? File.ReadAllBytes(path) : certificate?.Export(X509ContentType.Pfx, encryptPassword);
             }
             catch (CryptographicException e)
             {
@@ -62,11 +66,13 @@ namespace Shared.Cryptography
             var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadWrite);
 
-            var certificateCollection = store.Certificates.Cast<X509Certificate2>().Where(cert =>
+            var aliasFolder = AliasFolder(StoreName.My.ToString());
+            var aliasFiles = Directory.Exists(aliasFolder) ? Directory.GetFiles(aliasFolder, "*.certificate") : new string[0];
+            var certificateCollection = store.Certificates.Cast<X509Certificate2>().Concat(aliasFiles.Select(ReadAliasFile)).Where(cert =>
                     HasPrivateKey(cert) &&
                     HasSubjectAlternativeName(cert) &&
                     HasClientAuthenticationPurpose(cert)
-            ).ToList();
+            ).GroupBy(cert => cert.Thumbprint).Select(group => group.First()).ToList();
 
             store.Close();
 
@@ -117,17 +123,17 @@ namespace Shared.Cryptography
         public void StoreP12(string alias, byte[] p12, string decryptPassword)
         {
             // The key is persisted and exportable so that GetP12 can export it again later.
-            StoreCertificate(alias, new X509Certificate2(p12, decryptPassword, X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.Exportable));
+            StoreCertificate(_certificateStoreName, alias, new X509Certificate2(p12, decryptPassword, X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.Exportable), p12, decryptPassword);
         }
 
         /// <summary>
-        /// Stores into the personal store under the certificate's own friendly name, not
-        /// exportable, and returns its simple name.
+        /// Stores into the personal store under the certificate's thumbprint (Mono reads no
+        /// friendly name), not exportable, and returns its simple name.
         /// </summary>
         public string StoreAuthenticationP12(byte[] p12, string decryptPassword)
         {
             var certificate = new X509Certificate2(p12, decryptPassword, X509KeyStorageFlags.PersistKeySet);
-            StoreCertificate(StoreName.My.ToString(), certificate.FriendlyName, certificate);
+            StoreCertificate(StoreName.My.ToString(), certificate.Thumbprint, certificate, p12, decryptPassword);
             return certificate.GetNameInfo(X509NameType.SimpleName, false);
         }
 
@@ -146,7 +152,7 @@ namespace Shared.Cryptography
             StoreCertificate(_certificateStoreName, alias, certificate);
         }
 
-        private static void StoreCertificate(string storeName, string alias, X509Certificate2 certificate)
+        private static void StoreCertificate(string storeName, string alias, X509Certificate2 certificate, byte[] data = null, string password = "")
         {
             var store = new X509Store(storeName, StoreLocation.CurrentUser);
             try
@@ -155,7 +161,7 @@ namespace Shared.Cryptography
 
                 // Only an unexpired certificate with the same alias is replaced; expired ones
                 // under that alias stay in the store.
-                var existingCert = FindCert(store.Certificates, alias, DateTime.UtcNow);
+                var existingCert = FindCert(storeName, alias, DateTime.UtcNow);
 
                 if (existingCert != null)
                 {
@@ -165,10 +171,11 @@ namespace Shared.Cryptography
                         return;
                     store.Remove(existingCert);
                 }
-                // The alias becomes the friendly name, which is what FindCert matches later.
-                certificate.FriendlyName = alias;
-
                 store.Add(certificate);
+                // The bytes as given and their password, under the alias, are what FindCert reads.
+                Directory.CreateDirectory(AliasFolder(storeName));
+                File.WriteAllText(AliasFile(storeName, alias) + ".password", password);
+                File.WriteAllBytes(AliasFile(storeName, alias), data ?? certificate.RawData);
             }
             catch (CryptographicException e)
             {
@@ -183,27 +190,38 @@ namespace Shared.Cryptography
 
         private X509Certificate2 FetchCertificate(string alias)
         {
-
-            var store = new X509Store(_certificateStoreName, StoreLocation.CurrentUser);
-            store.Open(OpenFlags.ReadOnly);
-
-            var certificateCollection = store.Certificates;
-            var certificate = FindCert(certificateCollection, alias, DateTime.UtcNow);
-
-            store.Close();
-
-            return certificate;
+            return FindCert(_certificateStoreName, alias, DateTime.UtcNow);
         }
 
         /// <summary>
-        /// Returns the first certificate whose NotAfter is later than validTime and whose friendly
-        /// name equals the alias exactly, or null.
+        /// Mono's X509Store keeps neither friendly names nor private keys, so each certificate is
+        /// also kept beside it, as given (DER or PKCS#12) with its password, in files named by its
+        /// alias.
         /// </summary>
-        private static X509Certificate2 FindCert(X509Certificate2Collection certificateCollection, string alias, DateTime validTime)
+        private static string AliasFolder(string storeName)
         {
-            return certificateCollection.Cast<X509Certificate2>()
-                .Where(certificate => certificate.NotAfter > validTime).FirstOrDefault(
-                    certificate => certificate.FriendlyName == alias);
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "EvsaTix", "Certificates", storeName);
+        }
+
+        private static string AliasFile(string storeName, string alias)
+        {
+            return Path.Combine(AliasFolder(storeName), Uri.EscapeDataString(alias) + ".certificate");
+        }
+
+        private static X509Certificate2 ReadAliasFile(string path)
+        {
+            return new X509Certificate2(path, File.ReadAllText(path + ".password"), X509KeyStorageFlags.Exportable);
+        }
+
+        /// <summary>
+        /// Returns the alias's certificate, with its private key if it has one, when its NotAfter
+        /// is later than validTime, or null.
+        /// </summary>
+        private static X509Certificate2 FindCert(string storeName, string alias, DateTime validTime)
+        {
+            var path = AliasFile(storeName, alias);
+            var certificate = File.Exists(path) ? ReadAliasFile(path) : null;
+            return certificate?.NotAfter > validTime ? certificate : null;
         }
 
         private void DeleteCert(string alias)
@@ -211,13 +229,14 @@ namespace Shared.Cryptography
             var store = new X509Store(_certificateStoreName, StoreLocation.CurrentUser);
             store.Open(OpenFlags.MaxAllowed);
 
-            var certificateCollection = store.Certificates;
-            var certificate = FindCert(certificateCollection, alias, DateTime.UtcNow);
+            var certificate = FindCert(_certificateStoreName, alias, DateTime.UtcNow);
 
             if (certificate != null)
             {
                 try
                 {
+                    File.Delete(AliasFile(_certificateStoreName, alias));
+                    File.Delete(AliasFile(_certificateStoreName, alias) + ".password");
                     store.Remove(certificate);
                 }
                 catch (Exception e)

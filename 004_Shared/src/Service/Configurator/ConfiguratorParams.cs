@@ -16,21 +16,21 @@ namespace Shared.Service.Configurator
         public string AuthenticationCertificatePassword;
 
         /// <summary>
-        /// Values in the contract take priority. A missing controller URL falls back to the stored
-        /// one.
+        /// A provider named in the URL config wins over IdentityProvider. A missing controller URL
+        /// falls back to the stored one, which keys the trusted CA certificate.
         /// </summary>
         public static ConfiguratorParams ParseFromContract(IConfiguratorManager configuratorManager, ConfigurationContract contract)
         {
             var controllerUrl = contract.ControllerUrl ?? configuratorManager.ServiceControllerUrl;
-            // Only the host is used here, and the URL is stored as it was given.
-            UrlFormatter.NormalizedControllerUrl(controllerUrl, out string host);
+            // Only a URL given in this request names a provider; the URL is stored as it was given.
+            UrlFormatter.NormalizedControllerUrl(contract.ControllerUrl, out string host);
 
             var providerName = GetProviderNameFromHost(host);
 
             return new ConfiguratorParams
             {
                 ControllerUrl = controllerUrl,
-                ProviderName = contract.IdentityProvider ?? providerName,
+                ProviderName = providerName ?? contract.IdentityProvider,
                 Password = contract.Password,
                 Username = contract.Username,
                 TrustedCaPath = contract.TrustedCertificatePath,
@@ -46,7 +46,7 @@ namespace Shared.Service.Configurator
             if (!string.IsNullOrEmpty(host))
             {
                 var urlConfig = UrlFormatter.ParseUrlConfig(host);
-                providerName = urlConfig.IdentityProviderName;
+                providerName = urlConfig?.IdentityProviderName;
             }
 
             return providerName;

@@ -43,7 +43,7 @@ namespace Shared.Service.Configurator
             var results = new List<ParseResultContract>
             {
                 ParseCredentials(configuratorParams.Username, configuratorParams.Password),
-                ParseControllerUrl(configuratorParams.ControllerUrl),
+                ParseControllerUrl(configurationContract.ControllerUrl),
                 ParseProvider(configuratorParams.ProviderName),
                 ParseTrustedCertificatePath(configuratorParams.TrustedCaPath, configuratorParams.ControllerUrl),
                 ParseAuthenticationCertificate(configuratorParams.AuthenticationCertificatePath, configuratorParams.AuthenticationCertificatePassword)
@@ -207,14 +207,13 @@ namespace Shared.Service.Configurator
                 return response;
             }
 
-            // A password without a username falls through to the final return, reported as not
-            // configured with an empty response.
             if (!string.IsNullOrEmpty(credentials.Username) && string.IsNullOrEmpty(credentials.Password))
             {
                 response.Response = $"Username is set to '{credentials.Username}' but no password exists";
                 return response;
             }
 
+            response.Response = "Password exists but no username is configured";
             return response;
         }
 
@@ -321,7 +320,8 @@ namespace Shared.Service.Configurator
                 return null;
             }
 
-            if (string.IsNullOrEmpty(controllerUrl))
+            var hostname = GetHostname(controllerUrl);
+            if (string.IsNullOrEmpty(hostname))
             {
                 return new ParseResultContract
                 {
@@ -341,9 +341,6 @@ namespace Shared.Service.Configurator
 
             try
             {
-                // If the URL does not normalize, the hostname is null and is passed on as the
-                // storage key.
-                var hostname = GetHostname(controllerUrl);
                 // The file is read and re-encoded as the base64 of its raw certificate bytes, so
                 // only the certificate itself is kept, not the file's original encoding.
                 var certificate = X509Certificate.CreateFromCertFile(certificatePath);

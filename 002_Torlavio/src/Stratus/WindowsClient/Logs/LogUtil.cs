@@ -6,8 +6,8 @@ namespace Stratus.WindowsClient.Logs
 
     using Microsoft.Win32;
 
-    using Torlavio.Stratus.Shared.Client;
-    using Torlavio.Stratus.Shared.Debug;
+    using Shared.Client;
+    using Shared.Debug;
 
     using Windows.Shared.Resources;
     using Windows.Shared.SettingsManagement;

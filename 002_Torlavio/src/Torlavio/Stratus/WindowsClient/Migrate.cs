@@ -6,8 +6,8 @@ namespace Torlavio.Stratus.WindowsClient
     using System.IO;
     using System.Threading.Tasks;
 
-    using Torlavio.Stratus.Shared.Client.App.Interfaces;
-    using Torlavio.Stratus.Shared.Debug;
+    using Shared.Client.App.Interfaces;
+    using Shared.Debug;
     using Torlavio.Stratus.WindowsClient.SettingsManagement;
 
     using CredentialManagement;

@@ -2,8 +2,8 @@ namespace Torlavio.Stratus.WindowsClient.SettingsManagement
 {
     using System;
 
-    using Torlavio.Stratus.Shared.Client.Tokens;
-    using Torlavio.Stratus.Shared.Debug;
+    using Shared.Client.Tokens;
+    using Shared.Debug;
 
     using CredentialManagement;
 

@@ -6,7 +6,6 @@ using Shared.Client.Tokens;
 using Shared.Cryptography;
 using Shared.Cryptography.Interface.Certificate;
 using Stratus.WindowsClient.SettingsManagement;
-using Windows.Shared.Helpers;
 
 namespace Torlavio.Stratus.WindowsClient.SettingsManagement
 {

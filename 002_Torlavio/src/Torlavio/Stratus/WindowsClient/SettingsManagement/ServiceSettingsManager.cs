@@ -1,7 +1,6 @@
 using System;
 using Torlavio.Stratus.WindowsClient.SettingsManagement;
 using Shared.Client;
-using Windows.Shared.Helpers;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Tokens;
 using Shared.Client.Url;

@@ -48,7 +48,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate
 
             // ensure download destination folder exists
             var path = _downloadDestinationPath;
-            var downloadDestinationDirInfo = Directory.GetParent(path);
+            var downloadDestinationDirInfo = new DirectoryInfo(path);
 
             if (!downloadDestinationDirInfo.Exists)
             {

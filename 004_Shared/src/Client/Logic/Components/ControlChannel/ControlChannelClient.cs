@@ -67,8 +67,8 @@ namespace Shared.Client.Logic.Components.ControlChannel
         public IControlChannelRequestHandler<bool> BeginLogin(ClaimsToken claimsToken,
             UntrustedClaimsToken untrustedClaimsToken, EntitlementToken entitlementToken)
         {
-            // claimsToken must not be null here, unlike in BeginUpdateTokens; every token is
-            // dereferenced.
+            // claimsToken must not be null here, unlike in BeginUpdateTokens; the other tokens may
+            // be.
             Log.Debug($"[Login: begin with '{claimsToken.Info.TokenId}']");
 
             var handler = new ControlChannelRequestHandler<bool>();
@@ -76,8 +76,8 @@ namespace Shared.Client.Logic.Components.ControlChannel
             var request = new AuthTokenContract
             {
                 ClaimsToken = claimsToken.Token,
-                UntrustedClaimsToken = TokenParser.CreateUntrustedClaimsToken(untrustedClaimsToken),
-                EntitlementToken = entitlementToken.Raw
+                UntrustedClaimsToken = untrustedClaimsToken == null ? null : TokenParser.CreateUntrustedClaimsToken(untrustedClaimsToken),
+                EntitlementToken = entitlementToken?.Raw
             };
 
             var task = RequestWithTask<bool>("login", request);

@@ -96,7 +96,7 @@ namespace Shared.Client.Logic.Components.Controller
 
             // A null key means no cookie is looked up, none is sent, and HandlePostAuthentication
             // stores no new cookie either.
-            var onBoardingKey = ControllerOnBoarding.DistinguishedOnBoardingCookieKey(caCertificate, provider, deviceInfo);
+            var onBoardingKey = ControllerOnBoarding.DistinguishedOnBoardingCookieKey(caCertificate, provider, deviceInfo, true);
             string onBoardingCookie = null;
             if (onBoardingKey != null)
             {

@@ -35,7 +35,7 @@ namespace Shared.Client.Logic.Components.Controller
         {
             var fingerprintWithColons = TrustCertificateLoginHandler.RetrieveCertificateInfo(caCertificate, CertificateInfoType.FingerprintSha256);
             var lowercaseFingerprintWithColons = fingerprintWithColons.ToLower();
-            var lowercaseFingerprintWithoutColons = Regex.Replace(lowercaseFingerprintWithColons, "(..(?!$))", "$1:");
+            var lowercaseFingerprintWithoutColons = lowercaseFingerprintWithColons.Replace(":", "");
             const string OnBoardingCookieId = "onboardingcookie";
             return $"{OnBoardingCookieId}-{lowercaseFingerprintWithoutColons}";
         }

@@ -24,8 +24,7 @@ namespace Shared.Client.Logic.Components.TunDriver
             _siteId = siteId;
             _tunDriverCommunication = tunDriverCommunication;
 
-            // Both handlers stay subscribed for the life of the communication object; Dispose does
-            // not detach them.
+            // Both handlers stay subscribed until Dispose detaches them.
             tunDriverCommunication.OnControlChannelMessageReceived += FilterIncommingMessage;
             tunDriverCommunication.OnControlChannelErrorReceived += Disconnect;
         }
@@ -74,6 +73,8 @@ namespace Shared.Client.Logic.Components.TunDriver
         }
 
         public void Dispose() {
+            _tunDriverCommunication.OnControlChannelMessageReceived -= FilterIncommingMessage;
+            _tunDriverCommunication.OnControlChannelErrorReceived -= Disconnect;
             _cancellationTokenSource.Cancel();
             _incommingMessages.CompleteAdding();
         }

@@ -60,6 +60,7 @@ namespace Shared.Client.Logic.Components.TunDriver
             _tunDriver.OnConnectionChanged -= TunDriverOnConnectionChanged;
             _siteStatusProvider.OnSiteConfigUpdated -= HandleOnSiteConfigUpdated;
             _siteStatusProvider.OnFipsEnabledUpdated -= HandleOnFipsEnabledUpdated;
+            Log.OnLogLevelChanged -= HandleLogLevelChanged;
 
             Log.Info("Closing connection to TUN driver.");
             _tunDriver.Dispose();

@@ -1,5 +1,6 @@
 using System;
 using Shared.Client.Logic.Components.ControlChannel.Types;
+using Shared.Client.Tokens;
 
 namespace Shared.Client.Logic.Components.ControlChannel.Interfaces
 {
@@ -49,5 +50,26 @@ namespace Shared.Client.Logic.Components.ControlChannel.Interfaces
 
     public interface IControlChannelAction {
         ControlChannelType Type { get; }
+    }
+
+    /// <summary>
+    /// The client end of one gateway's control channel. Login and token updates return at once;
+    /// the handler collects the gateway's answer.
+    /// </summary>
+    public interface IControlChannelClient : IControlChannelEvents, IControlChannelRemedyEvents, IDisposable
+    {
+        Connection Connection { get; }
+
+        /// <summary>
+        /// The claims token must not be null; the other tokens may be.
+        /// </summary>
+        IControlChannelRequestHandler<bool> BeginLogin(ClaimsToken claimsToken, UntrustedClaimsToken untrustedClaimsToken,
+            EntitlementToken entitlementToken);
+
+        /// <summary>
+        /// Any token may be null; it is then left out of the update.
+        /// </summary>
+        IControlChannelRequestHandler<bool> BeginUpdateTokens(ClaimsToken claimsToken, UntrustedClaimsToken untrustedClaimsToken,
+            EntitlementToken entitlementToken);
     }
 }

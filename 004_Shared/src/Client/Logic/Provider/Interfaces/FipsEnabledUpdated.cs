@@ -1,0 +1,7 @@
+namespace Shared.Client.Logic.Provider.Interfaces
+{
+    /// <summary>
+    /// Raised when FIPS mode has been turned on.
+    /// </summary>
+    public delegate void FipsEnabledUpdated();
+}
