@@ -10,22 +10,24 @@ with its own CA:
 
 The state folder holds the CA (ca.pem is what `WindowsServiceConfigurator set -e` takes), the
 server certificate, a client certificate per certificate user (<username>.p12, 3DES/SHA-1, for
-certificate sign-in) and state.json (licences taken, OTP seeds, on-boarding cookies, addresses);
-they are created on the first start and loaded on later ones. Port 0 picks a free port. On start
-it prints "port=", "url=", "ca=" and "p12=" lines, then "ready". The client is pointed at it by
+certificate sign-in), the token secret (jwt-secret) and state.json (licences taken, OTP seeds,
+on-boarding cookies, addresses); they are made on the first start and loaded on later ones.
+Port 0 picks a free port. On start it prints "port=", "url=", "ca=", "jwt_secret_file=" and
+"p12=" lines, then "ready". The client is pointed at it by
 `WindowsServiceConfigurator set -o https://127.0.0.1:PORT`.
 
 The configuration (JSON; every key optional, see DEFAULTS): users (username, password,
 firstName, lastName, passwordExpires), identityProviders (name, displayName, type Credentials |
 Certificate | Saml, default), sites (name, routes, ipv4Pool, optional users and deviceClaims that
 an entitlement requires, gateways: name, controlChannelUrl, vpndUrl, vpnProtocol, weight),
-licenseLimit with licenseBy "user" | "device"
-(authorization answers 402 once that many distinct users or devices hold a licence),
-otpEnrollment (sign-in answers 412 until the device is on-boarded with a TOTP code), token
-lifetimes, nextCa, apiVersions, certificateUsers, p12Password, and the optional DNS, FIPS,
-inactivity, message-of-the-day, ring-fence, on-demand claim and device-script settings.
+licenseLimit and licenseBy "user" | "device" (authorization answers 402 once that many distinct
+users or devices hold a licence), otpEnrollment (sign-in answers 412 until the device is
+on-boarded with a TOTP code), token lifetimes, nextCa, apiVersions, certificateUsers,
+p12Password, jwtSecret, and the optional DNS, FIPS, inactivity, message-of-the-day, ring-fence,
+on-demand claim and device-script settings.
 
-Tokens are JWTs signed RS256 with the CA key; OTP codes are TOTP (RFC 6238, SHA-1, 6 digits,
+Claims and entitlement tokens are JWTs signed HS256 with the token secret (the tun service
+stand-in checks them with --jwt-secret-file). OTP codes are TOTP (RFC 6238: SHA-1, 6 digits,
 30 s) of the seed issued here. Errors carry a JSON body {"message"}; a 412 carries
 {"otpRequired", "otpMessage", "message"}; a SAML sign-in without a response gets 303 to
 /saml/login, whose form returns the SAML response to present.
@@ -214,26 +216,6 @@ class Pki:
     def ca_base64_der(self):
         return base64.b64encode(self.ca_cert.public_bytes(serialization.Encoding.DER)).decode()
 
-    def sign_jwt(self, payload):
-        header = {"alg": "RS256", "typ": "JWT",
-                  "kid": self.ca_cert.fingerprint(hashes.SHA256()).hex()[:16]}
-        signing_input = b64url(json.dumps(header).encode()) + "." + b64url(json.dumps(payload).encode())
-        signature = self.ca_key.sign(signing_input.encode(), padding.PKCS1v15(), hashes.SHA256())
-        return signing_input + "." + b64url(signature)
-
-    def verify_jwt(self, token):
-        """The payload of a token signed here and not expired; 401 otherwise."""
-        try:
-            header, payload, signature = token.split(".")
-            self.ca_key.public_key().verify(b64url_decode(signature), (header + "." + payload).encode(),
-                                            padding.PKCS1v15(), hashes.SHA256())
-            claims = json.loads(b64url_decode(payload))
-        except Exception:
-            raise HttpError(401, "The token is not valid.")
-        if claims.get("exp", 0) < now():
-            raise HttpError(401, "The token has expired.")
-        return claims
-
     def verify_signed_data(self, signed):
         """The certificate of a SignedData proof: issued here, valid now, signing a fresh time."""
         try:
@@ -267,9 +249,14 @@ class Controller:
         if os.path.exists(self.state_path):
             with open(self.state_path) as f:
                 self.state.update(json.load(f))
-        self.saml_key = hashlib.sha256(self.pki.ca_key.private_bytes(
-            serialization.Encoding.DER, serialization.PrivateFormat.PKCS8,
-            serialization.NoEncryption())).digest()
+        self.secret_path = os.path.join(folder, "jwt-secret")
+        if config.get("jwtSecret"):
+            self.pki._write(self.secret_path, config["jwtSecret"].encode())
+        elif not os.path.exists(self.secret_path):
+            self.pki._write(self.secret_path, secrets.token_urlsafe(32).encode())
+        with open(self.secret_path, "rb") as f:
+            self.secret = f.read().strip()
+        self.saml_key = hmac.new(self.secret, b"saml", hashlib.sha256).digest()
         self.base_url = None
 
     def save(self):
@@ -343,6 +330,27 @@ class Controller:
 
     # --- tokens
 
+    def sign_jwt(self, payload):
+        signing_input = b64url(json.dumps({"alg": "HS256", "typ": "JWT"}).encode()) + "." + \
+            b64url(json.dumps(payload).encode())
+        return signing_input + "." + b64url(hmac.new(self.secret, signing_input.encode(), hashlib.sha256).digest())
+
+    def verify_jwt(self, token):
+        """The payload of a token signed here and not expired; 401 otherwise."""
+        try:
+            header, payload, signature = token.split(".")
+            good = hmac.new(self.secret, (header + "." + payload).encode(), hashlib.sha256).digest()
+            valid = json.loads(b64url_decode(header)).get("alg") == "HS256" and \
+                hmac.compare_digest(b64url_decode(signature), good)
+            claims = json.loads(b64url_decode(payload))
+        except Exception:
+            valid = False
+        if not valid:
+            raise HttpError(401, "The token is not valid.")
+        if claims.get("exp", 0) < now():
+            raise HttpError(401, "The token has expired.")
+        return claims
+
     def claims_token(self, username, distinguished_name, provider, device_id, extra=None):
         user = self.user(username) or {}
         issued = now()
@@ -351,13 +359,13 @@ class Controller:
                    "firstName": user.get("firstName"), "lastName": user.get("lastName"),
                    "provider": provider["name"], "deviceId": device_id}
         payload.update(extra or {})
-        return self.pki.sign_jwt(payload)
+        return self.sign_jwt(payload)
 
     def bearer(self, headers):
         value = headers.get("Authorization") or ""
         if not value.startswith("Bearer "):
             raise HttpError(401, "A claims token is required.")
-        return self.pki.verify_jwt(value[len("Bearer "):])
+        return self.verify_jwt(value[len("Bearer "):])
 
     def renewed(self, claims, extra=None):
         """A new claims token with the claims of an old one, plus extra claims."""
@@ -365,7 +373,7 @@ class Controller:
         keep.update(extra or {})
         issued = now()
         keep.update({"jti": str(uuid.uuid4()), "iat": issued, "exp": issued + int(self.config["claimsTokenLifetime"])})
-        return self.pki.sign_jwt(keep)
+        return self.sign_jwt(keep)
 
     # --- sign-in (R4, R7, R8)
 
@@ -473,7 +481,7 @@ class Controller:
     def entitlement_token(self, site, claims):
         site_id = site.get("id") or str(uuid.uuid5(NAMESPACE, "site:" + site["name"]))
         issued = now()
-        return self.pki.sign_jwt({
+        return self.sign_jwt({
             "jti": str(uuid.uuid4()), "iat": issued, "exp": issued + int(self.config["entitlementTokenLifetime"]),
             "sub": claims.get("distinguishedName"), "claimsTokenId": claims.get("jti"),
             "site": {"id": site_id, "name": site["name"], "apiVersion": site.get("apiVersion", 4),
@@ -710,6 +718,7 @@ def main():
     print("port=%d" % port)
     print("url=%s" % controller.base_url)
     print("ca=%s" % controller.pki.path("ca.pem"))
+    print("jwt_secret_file=%s" % controller.secret_path)
     for username in config["certificateUsers"]:
         print("p12=%s password=%s" % (controller.pki.client_p12(username, config["p12Password"]), config["p12Password"]))
     print("ready", flush=True)

@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Threading;
 using CommandLine;
+using Shared.Debug;
+using Torlavio.Stratus.WindowsClient.Application;
+using Torlavio.Stratus.WindowsClient.Application.Interfaces;
 using Torlavio.Stratus.WindowsClient.Proxy;
 using WindowsShared.CommandLine;
 
@@ -23,7 +26,7 @@ namespace Torlavio.Stratus.WindowsClient
             var options = WindowsCommandLineParser.Parse<ClientOptions, HeadlessOptions, PlapOptions, PlapBackwardCompatibilityOptions, UtilityOptions>(args, Console.Out);
             return options.MapResultWithFirstIfNoVerb<ClientOptions, HeadlessOptions, PlapOptions, PlapBackwardCompatibilityOptions, UtilityOptions, int>(
                 (ClientOptions opts) => RunApplication(opts),
-                (HeadlessOptions opts) => RunApplication(opts),
+                (HeadlessOptions opts) => RunApplication(new HeadlessApplication(), opts),
                 (PlapOptions opts) => RunApplication(opts),
                 (PlapBackwardCompatibilityOptions opts) => RunApplication(opts),
                 (UtilityOptions opts) => RunUtility(opts),
@@ -31,12 +34,48 @@ namespace Torlavio.Stratus.WindowsClient
         }
 
         /// <summary>
-        /// TEMPORARY: each application is joined here as it compiles (headless, client, plap).
+        /// TEMPORARY: each application is joined here as it compiles (client, plap).
         /// </summary>
         private static int RunApplication(WindowsOptions options)
         {
             Console.Error.WriteLine($"The mode '{options.GetType().Name}' is not part of this build yet.");
             return ExitCodeFailure;
+        }
+
+        /// <summary>
+        /// Runs the application's steps in order; migration brackets the configuration, and an
+        /// available update ends the run before the start.
+        /// </summary>
+        private static int RunApplication(IWindowsApplication application, WindowsOptions options)
+        {
+            try
+            {
+                application.SetupLog(options, options.GetParsedLogLevel());
+                var upgradeRequired = application.UpgradeRequired();
+                if (upgradeRequired)
+                {
+                    application.PreMigration();
+                }
+
+                var configuration = application.CreateConfiguration();
+                if (upgradeRequired)
+                {
+                    application.PostMigration(configuration.SecureStorageBase);
+                }
+
+                if (!application.CheckUpdateAvailable(configuration.VersionUpdateLogic))
+                {
+                    application.Start(configuration);
+                }
+
+                return ExitCodeSuccess;
+            }
+            catch (Exception e)
+            {
+                Log.Fatal($"The mode '{options.GetType().Name}' ended with an error: {e}");
+                Console.Error.WriteLine($"The mode '{options.GetType().Name}' ended with an error: {e.Message}");
+                return ExitCodeFailure;
+            }
         }
 
         /// <summary>

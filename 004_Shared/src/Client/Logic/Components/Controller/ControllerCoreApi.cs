@@ -21,39 +21,38 @@ using Shared.Openssl.Exceptions;
 
 namespace Shared.Client.Logic.Components.Controller
 {
-    // The Controller's REST API, shared with the stand-in stubs/controller/controller.py. JSON in
-    // and out. C: sent with "Authorization: Bearer <claims token>". After R1 every call goes over
-    // the connection that Initialize opened, validated against the stored CA, with
+    // The Controller's REST API, shared with the stand-in stubs/controller/controller.py. JSON in and
+    // out. C: sent with "Authorization: Bearer <claims token>". After R1 every call goes over the
+    // connection that Initialize opened, validated against the stored CA, with the header
     // "Accept: application/vnd.evsatix.client-v<apiVersion>+json".
     //
-    // call                       verb and path                                    request -> response
-    // R1  GetCaCertificate       GET  /api/certificate/ca (no CA trusted yet)     -> {certificate: base64 DER}
-    // R1b Initialize             GET  /api/status (406: API version unknown)      -> {apiVersion}
-    // R2  RetrieveProviderNames  GET  /api/identity-providers                     -> [{id, name, displayName, type: Credentials|Certificate|Saml, default}]
-    // R3  ..ByName / R3' ..ById  GET  /api/identity-providers?name=N | /{id}      -> {id, name, ...} (404: none)
-    // R4  GetClaimsToken         POST /api/authentication                         {providerName, deviceId, onBoardingCookie, claimsToken,
-    //                                 username, password | signedData{data, signature, certificate} | samlResponse}
-    //                                 -> {claimsToken, onDemandClaims[{claimName, command, parameters}], deviceScripts[{name, checksum}],
-    //                                 dnsServers, dnsSearchDomains, blockLocalDnsRequests, fipsEnabled, inactivityTimeoutMinutes,
-    //                                 onBoardingCookie, passwordWarning{message, expires}}
-    //                                 401 {message}; 303 + Location (SAML); 412 {otpRequired, otpMessage, message}
-    // R5  Authorize         C    POST /api/authorization                          {untrustedClaimsToken} -> {entitlementTokens[],
-    //                                 ringfenceRules[{name, actions[{action, direction, protocol, hosts, ports, types}]}],
-    //                                 uiInfos[{siteName, connectedGateway, entitlements}], messageOfTheDay, clientUpdateUrl,
-    //                                 tamperProofing}; 402: licence limit reached
-    // R6  SignVpnCertificate C   POST /api/certificate/sign                       {publicKey: PEM} -> {certificate: PEM}
-    // R7  InitializeOnBoardingOtpSeed POST /api/authentication/onboarding/otp/initialize  as R4 -> {type: Secret|RadiusChallenge|Push|Fido2|
-    //                                 AlreadySeeded, secret, barcode, otpAuthUrl, responseMessage, state, timeout, sendPassword,
-    //                                 challenge, isRegistrationFlow}
-    // R8  OnBoardWithOtp         POST /api/authentication/onboarding/otp          as R4 + {otp, state, timeout} -> as R4; 401 {message}
-    // R9  RefreshClaimsToken C   POST /api/authentication/refresh                 -> {claimsToken} (404: not supported)
-    // R10 GetNextCaCertificate C GET  /api/certificate/ca/next                    -> {certificate: base64 DER} (404: none)
-    // R11 InitializeOtpSeed  C   POST /api/authentication/otp/initialize          {providerId, userPassword} -> as R7
-    // R12 GetOtpAuthentication.. C POST /api/authentication/otp                   {claimSuffix, providerId, otp, state, timeout, push, fido2}
-    //                                 -> {claimsToken}; 401 {message}
-    // R13 DownloadScripts    C   POST /api/device-scripts                         {names[]} -> [{name, content: base64}]
-    // R14 GetEnterPassword.. C   POST /api/authentication/password                {claimSuffix, providerId, password | samlToken |
-    //                                 signedData} -> {claimsToken}
+    // R1   GET  /api/certificate/ca             (no CA trusted yet)  -> {certificate: base64 DER}
+    // R1b  GET  /api/status                     (Initialize; 406: API version unknown) -> {apiVersion}
+    // R2   GET  /api/identity-providers         -> [{id, name, displayName, type: Credentials|Certificate|Saml, default}]
+    // R3   GET  /api/identity-providers?name=N  -> {id, name, displayName, type, default}; 404: none
+    // R3'  GET  /api/identity-providers/{id}    -> as R3
+    // R4   POST /api/authentication             {providerName, deviceId, onBoardingCookie, claimsToken, username, password
+    //                                           | signedData{data, signature, certificate} | samlResponse}
+    //        -> {claimsToken, onDemandClaims[{claimName, command, parameters}], deviceScripts[{name, checksum}], dnsServers,
+    //            dnsSearchDomains, blockLocalDnsRequests, fipsEnabled, inactivityTimeoutMinutes, onBoardingCookie,
+    //            passwordWarning{message, expires}}
+    //        401 {message}; 303 + Location (SAML); 412 {otpRequired, otpMessage, message}
+    // R5   POST /api/authorization         C    {untrustedClaimsToken}
+    //        -> {entitlementTokens[], ringfenceRules[{name, actions[{action, direction, protocol, hosts, ports, types}]}],
+    //            uiInfos[{siteName, connectedGateway, entitlements}], messageOfTheDay, clientUpdateUrl, tamperProofing}
+    //        402 {message}: licence limit reached
+    // R6   POST /api/certificate/sign      C    {publicKey: PEM} -> {certificate: PEM}
+    // R7   POST /api/authentication/onboarding/otp/initialize   as R4
+    //        -> {type: Secret|RadiusChallenge|Push|Fido2|AlreadySeeded, secret, barcode, otpAuthUrl, responseMessage,
+    //            state, timeout, sendPassword, challenge, isRegistrationFlow}
+    // R8   POST /api/authentication/onboarding/otp              as R4 + {otp, state, timeout} -> as R4; 401 {message}
+    // R9   POST /api/authentication/refresh C   -> {claimsToken}; 404: not supported
+    // R10  GET  /api/certificate/ca/next    C   -> {certificate: base64 DER}; 404: none
+    // R11  POST /api/authentication/otp/initialize C  {providerId, userPassword} -> as R7
+    // R12  POST /api/authentication/otp     C   {claimSuffix, providerId, otp, state, timeout, push, fido2} -> {claimsToken};
+    //        401 {message}
+    // R13  POST /api/device-scripts         C   {names[]} -> [{name, content: base64}]
+    // R14  POST /api/authentication/password C  {claimSuffix, providerId, password | samlToken | signedData} -> {claimsToken}
 
     /// <summary>
     /// The client of the Controller's REST API (table above). Failures arrive as HttpException
