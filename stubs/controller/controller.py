@@ -59,6 +59,8 @@ from cryptography.hazmat.primitives.asymmetric import padding, rsa
 from cryptography.hazmat.primitives.serialization import pkcs12
 from cryptography.x509.oid import ExtendedKeyUsageOID, NameOID
 
+import qr
+
 DEFAULTS = {
     "users": [{"username": "user1", "password": "secret", "firstName": "Ada", "lastName": "User"}],
     "identityProviders": [
@@ -203,9 +205,11 @@ class Pki:
         path = self.path(username + ".p12")
         if not os.path.exists(path):
             key = rsa.generate_private_key(public_exponent=65537, key_size=2048)
+            # The client only offers certificates that carry a UPN (CertificateManager.FindAuthenticationCertificates).
+            upn = x509.OtherName(x509.ObjectIdentifier("1.3.6.1.4.1.311.20.2.3"), b"\x0c" + bytes([len(username.encode())]) + username.encode())
             cert = self.issue(x509.Name([x509.NameAttribute(NameOID.COMMON_NAME, username),
                                          x509.NameAttribute(NameOID.ORGANIZATION_NAME, "EvsaTix")]),
-                              key.public_key(), 365, ExtendedKeyUsageOID.CLIENT_AUTH)
+                              key.public_key(), 365, ExtendedKeyUsageOID.CLIENT_AUTH, [upn])
             encryption = (serialization.PrivateFormat.PKCS12.encryption_builder().kdf_rounds(2048)
                           .key_cert_algorithm(pkcs12.PBES.PBESv1SHA1And3KeyTripleDESCBC)
                           .hmac_hash(hashes.SHA1()).build(password.encode()))
@@ -437,7 +441,7 @@ class Controller:
         if seed["enrolled"]:
             return {"type": "AlreadySeeded"}
         url = "otpauth://totp/EvsaTix:%s?secret=%s&issuer=EvsaTix" % (urllib.parse.quote(username), seed["secret"])
-        return {"type": "Secret", "secret": seed["secret"], "barcode": None, "otpAuthUrl": url}
+        return {"type": "Secret", "secret": seed["secret"], "barcode": base64.b64encode(qr.png(url)).decode(), "otpAuthUrl": url}
 
     def initialize_on_boarding(self, request):
         provider = self.provider(name=request.get("providerName"))

@@ -219,7 +219,7 @@ namespace Shared.Cryptography
         /// </summary>
         private static X509Certificate2 FindCert(string storeName, string alias, DateTime validTime)
         {
-            var path = AliasFile(storeName, alias);
+            var path = alias == null ? null : AliasFile(storeName, alias);
             var certificate = File.Exists(path) ? ReadAliasFile(path) : null;
             return certificate?.NotAfter > validTime ? certificate : null;
         }

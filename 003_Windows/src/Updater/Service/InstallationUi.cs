@@ -82,21 +82,22 @@ namespace Windows.Updater.Service
 			}
 			
 			Log.Debug($"Starting client connection");
-			StartClientConnection();
-			return true;
+			return StartClientConnection();
 		}
 
-		private void StartClientConnection()
+		private bool StartClientConnection()
 		{
 			try
 			{
 				var stream = _clientPipeFactory.Create();
 				_jsonrRpcWorker = new JsonRpcWorker(new NullJsonRpcService(), stream, "evsatix.updater.ui_jsonrpc");
 				_jsonrRpcWorker.Start();
+				return true;
 			}
 			catch (Exception e)
 			{
 				Log.Warn($"Could not start installation UI pipe connection due to {e.Message}");
+				return false;
 			}
 		}
 

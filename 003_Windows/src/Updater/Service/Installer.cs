@@ -53,11 +53,10 @@ namespace Windows.Updater.Service
                     return false;
                 }
 
-                // new Uri throws on a relative or malformed path, so callers must pass an absolute
-                // path.
-                if (new Uri(path).IsUnc)
+                // A relative or malformed path is refused like a network one.
+                if (!Uri.TryCreate(path, UriKind.Absolute, out var uri) || uri.IsUnc)
                 {
-                    Log.Warn("Installer in path " + path + " is on a network drive");
+                    Log.Warn("Installer in path " + path + " is not a local absolute path");
                     return false;
                 }
 
@@ -128,12 +127,21 @@ namespace Windows.Updater.Service
 
         /// <summary>
         /// Disables inherited rules and removes every explicit rule, leaving only full control for
-        /// the current account.
+        /// the current account. Off Windows, where Mono has no file ACLs, the copy (owned by the
+        /// current account, which made it) gets the mode 0700 through Mono.Posix.
         /// </summary>
         private static bool RestrictedPermissions(string filePath)
         {
             try
             {
+                if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                {
+                    var unixFile = Activator.CreateInstance(Type.GetType("Mono.Unix.UnixFileInfo, Mono.Posix, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756", true), filePath);
+                    var permissions = unixFile.GetType().GetProperty("FileAccessPermissions");
+                    permissions.SetValue(unixFile, Enum.Parse(permissions.PropertyType, "UserReadWriteExecute"));
+                    return true;
+                }
+
                 var file = new FileInfo(filePath);
                 var ac = file.GetAccessControl();
                 // Protecting the ACL without preserving inherited rules drops them from the copy.

@@ -82,7 +82,7 @@ namespace Windows.Updater.Service
 				System.Threading.Thread.Sleep(StatusRetrySleepTime);
 			}
 
-			if (i == MaxTriesService)
+			if (curState != ServiceState.NotInstalled)
 			{
 				Log.Warn("Service was never fully removed");
 				return false;
@@ -103,7 +103,7 @@ namespace Windows.Updater.Service
 				Log.Warn($"Could not install current service '{serviceName}' in path '{fullPath}' with reason '{e.Message}'");
 				return false;
 			}
-			catch (InvalidOperationException e)
+			catch (Exception e) when (e is InvalidOperationException || e is System.ComponentModel.Win32Exception)
 			{
 				Log.Warn($"Could not set restart options for service '{serviceName}' in path '{fullPath}' with reason '{e.Message}'");
 				return false;

@@ -101,6 +101,18 @@ namespace Shared.Client.Logic
         }
 
         /// <summary>
+        /// For a host that brings its own untrusted claims handler: the handler and the token
+        /// provider it renews are the ones every created logic uses.
+        /// </summary>
+        [UsedImplicitly]
+        public LogicFactory(AppConfiguration appConfig, ITextCommunicationFactory tunTextCommunicationFactory, ActionCenter actionCenter,
+            IVersionUpdateLogic versionUpdateLogic, ITokenProvider tokenProvider, UntrustedClaimsHandler untrustedClaimsHandler)
+            : this(appConfig, CreateDefaultTunDriver(tunTextCommunicationFactory), actionCenter, versionUpdateLogic, tokenProvider,
+                new ProviderHandlerFactory(), untrustedClaimsHandler)
+        {
+        }
+
+        /// <summary>
         /// One set of shared instances is built here and handed to every sub-factory, so all
         /// created logic uses the same token provider, certificate provider, controller API and
         /// untrusted claims handler.
@@ -110,15 +122,16 @@ namespace Shared.Client.Logic
             ActionCenter actionCenter,
             IVersionUpdateLogic versionUpdateLogic,
             ITokenProvider tokenProvider,
-            ProviderHandlerFactory providerHandlerFactory)
+            ProviderHandlerFactory providerHandlerFactory,
+            UntrustedClaimsHandler untrustedClaimsHandler = null)
         {
             _appConfig = appConfig;
             _tokenProvider = tokenProvider;
             _actionCenter = actionCenter;
             _versionUpdateLogic = versionUpdateLogic;
-            // The claims handler is built first because the controller API and several factories
+            // The claims handler, unless given, is built first because the controller API and several factories
             // below depend on it.
-            UntrustedClaimsHandler untrustedClaimsHandler = new UntrustedClaimsHandler(SettingsManager, appConfig.SystemInformationProvider,
+            untrustedClaimsHandler = untrustedClaimsHandler ?? new UntrustedClaimsHandler(SettingsManager, appConfig.SystemInformationProvider,
                 appConfig.DemandClaimProvider, appConfig.DeviceScriptHandler, TimeoutSettings.RunScriptTimeout, TimeoutSettings.DeviceClaimsUpdateInterval);
             // The certificate provider must exist before the controller API and the login API,
             // which both take it.

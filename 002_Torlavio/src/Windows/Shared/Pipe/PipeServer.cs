@@ -121,7 +121,14 @@ namespace Windows.Shared.Pipe
             // If the 5000 ms wait times out, identity stays null and the comparison fails, which
             // rejects the client.
             resetEvent.WaitOne(CheckUserTimeout);
-            return string.Equals(allowedUser, identity?.Name, StringComparison.CurrentCultureIgnoreCase);
+            // Mono names the client's Unix account without a domain: an account of this machine.
+            var name = identity?.Name;
+            if (name != null && !name.Contains("\\"))
+            {
+                name = Environment.UserDomainName + "\\" + name;
+            }
+
+            return string.Equals(allowedUser, name, StringComparison.CurrentCultureIgnoreCase);
         }
     }
 }

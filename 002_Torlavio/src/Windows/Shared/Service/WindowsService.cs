@@ -3,20 +3,24 @@ using System.ServiceProcess;
 using System.Threading;
 using Shared.Debug;
 using Shared.Service.Interfaces;
+using Windows.Shared.Interfaces;
+using Windows.Shared.UserSessionInfo;
 
 namespace Windows.Shared.Service
 {
     /// <summary>
     /// Hosts an ISystemService: under the service control manager on Windows, otherwise in the
     /// foreground until Ctrl+C or SIGTERM. Either way it ends with Stopping and Dispose.
+    /// Session logons and logoffs go to the given consumer: from the service control manager, or
+    /// in the foreground from the session notice pipe.
     /// </summary>
     public static class WindowsService
     {
-        public static void Start(ISystemService service)
+        public static void Start(ISystemService service, ISessionChangeConsumer sessionChangeConsumer = null)
         {
             if (Environment.OSVersion.Platform == PlatformID.Win32NT && !Environment.UserInteractive)
             {
-                ServiceBase.Run(new SystemServiceHost(service));
+                ServiceBase.Run(new SystemServiceHost(service, sessionChangeConsumer));
                 return;
             }
 
@@ -38,8 +42,10 @@ namespace Windows.Shared.Service
 
             Log.Info("Starting service in the foreground");
             service.StartService();
+            var sessionNotices = sessionChangeConsumer == null ? null : new SessionNoticeListener(sessionChangeConsumer);
             stopped.WaitOne();
             Log.Info("Stopping service");
+            sessionNotices?.Dispose();
             service.Stopping();
             service.Dispose();
         }
@@ -61,10 +67,13 @@ namespace Windows.Shared.Service
         private class SystemServiceHost : ServiceBase
         {
             private readonly ISystemService _service;
+            private readonly ISessionChangeConsumer _sessionChangeConsumer;
 
-            public SystemServiceHost(ISystemService service)
+            public SystemServiceHost(ISystemService service, ISessionChangeConsumer sessionChangeConsumer)
             {
                 _service = service;
+                _sessionChangeConsumer = sessionChangeConsumer;
+                CanHandleSessionChangeEvent = sessionChangeConsumer != null;
             }
 
             protected override void OnStart(string[] args)
@@ -76,6 +85,26 @@ namespace Windows.Shared.Service
             {
                 _service.Stopping();
                 _service.Dispose();
+            }
+
+            protected override void OnSessionChange(SessionChangeDescription change)
+            {
+                var user = change.Reason == SessionChangeReason.SessionLogon || change.Reason == SessionChangeReason.SessionLogoff
+                    ? Session.GetUser(change.SessionId)
+                    : null;
+                if (user == null)
+                {
+                    return;
+                }
+
+                if (change.Reason == SessionChangeReason.SessionLogon)
+                {
+                    _sessionChangeConsumer.NewSessionUser(user);
+                }
+                else
+                {
+                    _sessionChangeConsumer.RemovedSessionUser(user);
+                }
             }
         }
     }

@@ -198,7 +198,9 @@ namespace Shared.Client.Logic.Provider
                 // both must come from this same call.
                 VpnCertificate = _sslProvider.CreateCertificate(rsaKeyPair, signedClientCertificate);
             }
-            return true;
+            // The shim gives null when the signed certificate does not fit the key (or cannot be
+            // read); that is a failed step, not a certificate.
+            return VpnCertificate != null;
         }
 
         private static bool SignVpnCertificate(string rsaPublicKey, out string vpnCertificate, IVpnCertificateFetcher fetcher, ClaimsToken token)

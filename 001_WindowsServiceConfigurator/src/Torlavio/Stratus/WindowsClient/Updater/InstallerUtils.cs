@@ -20,9 +20,9 @@ namespace Torlavio.Stratus.WindowsClient.Updater
                 {
                     Arguments = arguments,
                     CreateNoWindow = true,
-                    UseShellExecute = false,
-                    RedirectStandardError = true,
-                    RedirectStandardOutput = true
+                    // Output is not redirected: nothing reads it, and an unread pipe would block
+                    // an installer that writes more than the pipe holds.
+                    UseShellExecute = false
                 },
                 EnableRaisingEvents = true
             };

@@ -5,7 +5,6 @@ using Torlavio.Stratus.WindowsClient.Script;
 using Torlavio.Stratus.WindowsClient.SettingsManagement;
 using Shared.Client.App.Configuration;
 using Shared.Client.App.Interfaces;
-using Shared.Client.Communication.Component.Interfaces;
 using Shared.Client.DeviceClaims;
 using Shared.Client.DeviceClaims.Implementations;
 using Shared.Client.Logic.Components.Controller.Contracts;

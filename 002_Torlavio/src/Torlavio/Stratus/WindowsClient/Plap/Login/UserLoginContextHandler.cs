@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics.CodeAnalysis;
 using Torlavio.Stratus.WindowsClient.Plap.RpcService.Interfaces;
 using Shared.Client.App.Interfaces;
@@ -43,7 +44,7 @@ namespace Torlavio.Stratus.WindowsClient.Plap.Login
             string userString = user.CreateUserString();
             Log.Debug($"New session as user '{userString}', with expected user as '{PlapUser}'.");
 
-            if (PlapUser == userString)
+            if (string.Equals(PlapUser, userString, StringComparison.OrdinalIgnoreCase))
             {
                 Log.Info($"Creating new login context for user '{user.Name}.'");
                 // The flag is cleared before the context runs, so device-claim updates from here
@@ -73,7 +74,7 @@ namespace Torlavio.Stratus.WindowsClient.Plap.Login
             string userString = user.CreateUserString();
             Log.Debug($"Session removal detected for '{userString}', with expected user '{PlapUser}'");
 
-            if (PlapUser == userString)
+            if (string.Equals(PlapUser, userString, StringComparison.OrdinalIgnoreCase))
             {
                 Log.Info("The currently logged in PLAP user has logged out");
 

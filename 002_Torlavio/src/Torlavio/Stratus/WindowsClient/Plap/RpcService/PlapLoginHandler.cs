@@ -3,12 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using Torlavio.Stratus.WindowsClient.Plap.RpcService.Contracts;
 using Torlavio.Stratus.WindowsClient.Plap.RpcService.Interfaces;
-using Torlavio.Stratus.WindowsClient.Plap.Shared;
 using Torlavio.Stratus.WindowsClient.Utility;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
-using Shared.Client.Logic.Components.Ui.Session;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
@@ -301,7 +299,7 @@ namespace Torlavio.Stratus.WindowsClient.Plap.RpcService
             Log.Debug($"Current login status '{loginContract.Status}'");
             // For example the message "Unsupported provider" becomes "Unsupported provider."; with
             // no error the field is an empty string, never null.
-            loginContract.Error = (_lastError?.ErrorMessage != null ? _lastError?.ErrorMessage + "." : "");
+            loginContract.Error = (_lastError?.ErrorMessage != null ? _lastError.ErrorMessage.TrimEnd('.') + "." : "");
             return loginContract;
         }
 
