@@ -9,6 +9,7 @@ namespace Shared.Client.Service
 
     using Http;
     using Http.Header;
+    using Http.Server;
     using Resources;
 
     /// <summary>

@@ -25,10 +25,10 @@ namespace Torlavio.Stratus.WindowsClient
         {
             var options = WindowsCommandLineParser.Parse<ClientOptions, HeadlessOptions, PlapOptions, PlapBackwardCompatibilityOptions, UtilityOptions>(args, Console.Out);
             return options.MapResultWithFirstIfNoVerb<ClientOptions, HeadlessOptions, PlapOptions, PlapBackwardCompatibilityOptions, UtilityOptions, int>(
-                (ClientOptions opts) => RunApplication(opts),
+                (ClientOptions opts) => RunApplication(new ClientApplication(opts), opts),
                 (HeadlessOptions opts) => RunApplication(new HeadlessApplication(), opts),
-                (PlapOptions opts) => RunApplication(opts),
-                (PlapBackwardCompatibilityOptions opts) => RunApplication(opts),
+                (PlapOptions opts) => RunApplication(new PlapApplication(), opts),
+                (PlapBackwardCompatibilityOptions opts) => RunApplication(new PlapApplication(), opts),
                 (UtilityOptions opts) => RunUtility(opts),
                 (IEnumerable<Error> _) => ExitCodeFailure);
         }

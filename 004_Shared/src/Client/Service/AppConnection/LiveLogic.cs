@@ -5,7 +5,6 @@ using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Service.AppConnection.Contracts;
 using Shared.Client.Service.AppConnection.Contracts.Incoming;
-using Shared.Client.Service.AppConnection.Contracts.Outgoing;
 using Shared.Client.Types;
 using Shared.Client.Vpn;
 using Shared.Debug;
@@ -17,7 +16,6 @@ using System.Diagnostics;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Url;
 using Shared.Client.Resources;
-using Shared.Client.Logic.Product;
 using Shared.Utility.Thread;
 
 namespace Shared.Client.Service.AppConnection

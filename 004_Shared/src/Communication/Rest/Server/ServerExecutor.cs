@@ -30,30 +30,13 @@ namespace Shared.Communication.Rest.Server
             Log.Debug($"JsonRestServer.Request is processing '{requestDescription}'");
             try
             {
-                // Paths outside /api are answered with 404 before the service sees them.
-                if (!request.Uri.Path.StartsWith("/api", StringComparison.OrdinalIgnoreCase))
+                // Paths the service has no contract for are answered with 404 before it sees them.
+                var contractType = Service.PathToType(request.Uri);
+                if (contractType == null)
                 {
                     throw new HttpException(HttpStatusCodes.NotFoundError,
-                        $"URL '{request.Uri.Path}' doesn't begin with '/api'");
+                        $"URL '{request.Uri.Path}' is not served");
                 }
-
-                var restRequest = new RestServerRequest()
-                {
-                    Request = request
-                };
-
-                try
-                {
-                    var parameters = NamedParameter.FromMutliple(request.Uri.Query);
-                    restRequest.RestParameters = parameters;
-                }
-                catch (Exception e)
-                {
-                    throw new HttpException(HttpStatusCodes.BadRequestError, e.Message);
-                }
-
-
-                var response = new RestServerResponse();
 
                 // The content type is checked only when there is a body; a missing header gives
                 // 415 and a wrong one gives 400.
@@ -69,29 +52,24 @@ namespace Shared.Communication.Rest.Server
                         throw new HttpException(HttpStatusCodes.BadRequestError, "");
                     }
                 }
-                var result = Service.HandleRequest(request.Uri.AbsolutePath, restRequest, response);
-                // Other non-success codes fall through and get a 200 response.
-                if (result != RestResponseCode.Success)
+                var contract = CreateContract(request, contractType);
+                if (contract == null && !AllowNullContract)
                 {
-                    switch (result)
-                    {
-                        case RestResponseCode.Error:
-                            throw new HttpException(HttpStatusCodes.InternalServerError, "");
-                        case RestResponseCode.UserError:
-                            throw new HttpException(HttpStatusCodes.BadRequestError, "");
-                        case RestResponseCode.NotFound:
-                            throw new HttpException(HttpStatusCodes.NotFoundError, "");
-                        // No content is sent by way of an exception, so its response carries no
-                        // JSON body.
-                        case RestResponseCode.NoContent:
-                            throw new HttpException(HttpStatusCodes.NoContent, "");
-                    }
+                    throw new HttpException(HttpStatusCodes.BadRequestError, "");
                 }
 
+                // The method is the verb and the path, e.g. "post_saml" for POST /saml.
+                var result = Service.Execute($"{request.Method}_{request.Uri.AbsolutePath.Trim('/').Replace('/', '_')}".ToLowerInvariant(),
+                    contract, request.Headers);
+
                 // Check to see if any response data was given
-                if (response.ResponseData != null)
+                if (result is HttpResponse page)
                 {
-                    var body = Serializer.ToJson(response.ResponseData);
+                    httpResponse = page;
+                }
+                else if (result != null)
+                {
+                    var body = Serializer.ToJson(result);
 
                     httpResponse = new HttpResponse(HttpStatusCodes.OK, body)
                     {

@@ -1,8 +1,6 @@
 using System.Diagnostics;
 using Microsoft.Win32;
 using Shared.Client.App.Interfaces;
-using Windows.Shared.Helpers;
-using Windows.Shared.Platform.Windows;
 using Windows.Shared.Resources;
 using Windows.Shared.SettingsManagement;
 using Windows.Shared.UserSessionInfo;

@@ -5,6 +5,7 @@ using System.IO;
 using Shared.Client.Logic.Components.Remedy.Types;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Service;
 using Shared.Debug;
 
 namespace Shared.Client.Logic.IdentityProviders.Handler
@@ -89,6 +90,7 @@ namespace Shared.Client.Logic.IdentityProviders.Handler
             _provider.Token = null;
             _provider.OnTokenReceived -= HandleTokenReceived;
             _provider.OnTokenReceived += HandleTokenReceived;
+            SamlTokenReceiver.Expect(_provider);
 
             // Only a web address is opened, never a local program or file.
             if (!Uri.TryCreate(_provider.Location, UriKind.Absolute, out var location) ||
@@ -102,7 +104,10 @@ namespace Shared.Client.Logic.IdentityProviders.Handler
             try
             {
                 Log.Info($"Opening the identity provider '{_provider.GetName()}' in the browser.");
-                Process.Start(location.AbsoluteUri);
+                // Mono's shell execute cannot open a web address; off Windows xdg-open does.
+                Process.Start(Environment.OSVersion.Platform == PlatformID.Win32NT
+                    ? new ProcessStartInfo(location.AbsoluteUri)
+                    : new ProcessStartInfo("xdg-open", "\"" + location.AbsoluteUri + "\"") {UseShellExecute = false});
             }
             catch (Exception e) when (e is Win32Exception || e is InvalidOperationException || e is IOException || e is PlatformNotSupportedException)
             {

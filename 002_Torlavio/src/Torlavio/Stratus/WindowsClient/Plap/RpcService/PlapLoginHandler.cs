@@ -405,7 +405,12 @@ namespace Torlavio.Stratus.WindowsClient.Plap.RpcService
             // Only the first pending action is considered, and only if it is a login action;
             // anything else is ignored.
             var loginAction = GetLoginAction();
-            if (loginAction == null) return;
+            if (loginAction == null)
+            {
+                // A prompt the logic has taken back is forgotten, so it is never answered again.
+                if (!_actionCenter.GetPendingConsumerActions().Contains(_loginAction)) _loginAction = null;
+                return;
+            }
 
             Log.Debug($"Stored a loginaction '{loginAction.GetType()}' for PLAP service");
             // Cached before handling so Initialize and Login can check it, even when handling
