@@ -34,15 +34,6 @@ namespace Torlavio.Stratus.WindowsClient
         }
 
         /// <summary>
-        /// TEMPORARY: each application is joined here as it compiles (client, plap).
-        /// </summary>
-        private static int RunApplication(WindowsOptions options)
-        {
-            Console.Error.WriteLine($"The mode '{options.GetType().Name}' is not part of this build yet.");
-            return ExitCodeFailure;
-        }
-
-        /// <summary>
         /// Runs the application's steps in order; migration brackets the configuration, and an
         /// available update ends the run before the start.
         /// </summary>
