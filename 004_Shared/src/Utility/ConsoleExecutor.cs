@@ -50,5 +50,30 @@ namespace Shared.Utility
 
             return Execute(shellExecutor, shellExecutorArgument + " '" + arguments + "'");
         }
+
+        /// <summary>
+        /// Quotes one argument so that quotes and trailing backslashes inside it survive the
+        /// command-line split (MSVCRT rules, which Mono also follows on Unix).
+        /// </summary>
+        public static string QuoteArgument(string argument)
+        {
+            var quoted = new System.Text.StringBuilder("\"");
+            var backslashes = 0;
+            foreach (var c in argument)
+            {
+                if (c == '\\')
+                {
+                    backslashes++;
+                    continue;
+                }
+
+                quoted.Append('\\', c == '"' ? backslashes * 2 + 1 : backslashes);
+                backslashes = 0;
+                quoted.Append(c);
+            }
+
+            quoted.Append('\\', backslashes * 2);
+            return quoted.Append('"').ToString();
+        }
     }
 }

@@ -1,3 +1,4 @@
+using global::Shared.Utility;
 using System;
 using Shared.Debug;
 
@@ -55,7 +56,7 @@ namespace Windows.Shared.Service
                 Log.Warn($"Service '{serviceName}' did not stop, deleting it anyway");
             }
 
-            var error = ServiceStatus.RunSc($"delete {ServiceStatus.Quote(serviceName)}", out var output);
+            var error = ServiceStatus.RunSc($"delete {ConsoleExecutor.QuoteArgument(serviceName)}", out var output);
             if (error == ErrorServiceMarkedForDelete)
             {
                 Log.Info($"Service '{serviceName}' is already marked for deletion");
@@ -79,7 +80,7 @@ namespace Windows.Shared.Service
             try
             {
                 error = ServiceStatus.RunSc(
-                    $"create {ServiceStatus.Quote(serviceName)} binPath= {ServiceStatus.Quote(commandLine)} DisplayName= {ServiceStatus.Quote(displayName)} start= auto",
+                    $"create {ConsoleExecutor.QuoteArgument(serviceName)} binPath= {ConsoleExecutor.QuoteArgument(commandLine)} DisplayName= {ConsoleExecutor.QuoteArgument(displayName)} start= auto",
                     out output);
             }
             catch (Exception e)
@@ -98,7 +99,7 @@ namespace Windows.Shared.Service
 
             try
             {
-                error = ServiceStatus.RunSc($"start {ServiceStatus.Quote(serviceName)}", out output);
+                error = ServiceStatus.RunSc($"start {ConsoleExecutor.QuoteArgument(serviceName)}", out output);
             }
             catch (Exception e)
             {

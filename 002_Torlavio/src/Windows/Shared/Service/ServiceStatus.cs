@@ -1,3 +1,4 @@
+using global::Shared.Utility;
 using System;
 using System.Diagnostics;
 using System.Text;
@@ -61,7 +62,7 @@ namespace Windows.Shared.Service
             string output;
             try
             {
-                error = RunSc($"query {Quote(serviceName)}", out output);
+                error = RunSc($"query {ConsoleExecutor.QuoteArgument(serviceName)}", out output);
             }
             catch (Exception e)
             {
@@ -89,7 +90,7 @@ namespace Windows.Shared.Service
         /// </summary>
         internal static void StopService(string serviceName)
         {
-            var error = RunSc($"stop {Quote(serviceName)}", out var output);
+            var error = RunSc($"stop {ConsoleExecutor.QuoteArgument(serviceName)}", out var output);
             if (error != 0 && error != ErrorServiceNotActive && error != ErrorServiceDoesNotExist)
             {
                 throw new ApplicationException($"Could not stop service '{serviceName}' (sc error {error}): {output.Trim()}");
@@ -174,31 +175,6 @@ namespace Windows.Shared.Service
         {
             var match = FailedPattern.Match(output);
             return match.Success && int.TryParse(match.Groups[1].Value, out var error) ? error : (int?)null;
-        }
-
-        /// <summary>
-        /// Quotes an sc argument so that quotes and trailing backslashes inside it survive the
-        /// command-line split (MSVCRT rules, which also hold for Mono's split on Unix).
-        /// </summary>
-        internal static string Quote(string argument)
-        {
-            var quoted = new StringBuilder("\"");
-            var backslashes = 0;
-            foreach (var c in argument)
-            {
-                if (c == '\\')
-                {
-                    backslashes++;
-                    continue;
-                }
-
-                quoted.Append('\\', c == '"' ? backslashes * 2 + 1 : backslashes);
-                backslashes = 0;
-                quoted.Append(c);
-            }
-
-            quoted.Append('\\', backslashes * 2);
-            return quoted.Append('"').ToString();
         }
 
         /// <summary>

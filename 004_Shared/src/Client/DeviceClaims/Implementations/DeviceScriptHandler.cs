@@ -152,7 +152,7 @@ namespace Shared.Client.DeviceClaims.Implementations
                 return handler.CreateStartInfo(scriptPath, args);
             }
 
-            var quotedScript = ScriptExtensionHandler.Quote(scriptPath);
+            var quotedScript = ConsoleExecutor.QuoteArgument(scriptPath);
             if (PlatformInformation.DetectOs() != Debug.OperatingSystem.Windows)
             {
                 var interpreterLine = File.ReadLines(scriptPath).FirstOrDefault() ?? string.Empty;
@@ -162,7 +162,7 @@ namespace Shared.Client.DeviceClaims.Implementations
                     var parts = interpreterLine.Substring(2).Trim().Split(new[] { ' ', '\t' }, 2, StringSplitOptions.RemoveEmptyEntries);
                     if (parts.Length > 0)
                     {
-                        var interpreterArgument = parts.Length > 1 ? ScriptExtensionHandler.Quote(parts[1].Trim()) + " " : string.Empty;
+                        var interpreterArgument = parts.Length > 1 ? ConsoleExecutor.QuoteArgument(parts[1].Trim()) + " " : string.Empty;
                         return new ProcessStartInfo(parts[0], $"{interpreterArgument}{quotedScript} {args}".TrimEnd());
                     }
                 }

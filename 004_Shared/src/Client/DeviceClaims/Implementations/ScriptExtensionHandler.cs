@@ -54,31 +54,6 @@ namespace Shared.Client.DeviceClaims.Implementations
         /// </summary>
         protected abstract string CreateArguments(string scriptPath, string args);
 
-        /// <summary>
-        /// Quotes one argument so that quotes and trailing backslashes inside it survive the
-        /// command-line split (MSVCRT rules, which Mono also follows on Unix).
-        /// </summary>
-        protected internal static string Quote(string argument)
-        {
-            var quoted = new StringBuilder("\"");
-            var backslashes = 0;
-            foreach (var c in argument)
-            {
-                if (c == '\\')
-                {
-                    backslashes++;
-                    continue;
-                }
-
-                quoted.Append('\\', c == '"' ? backslashes * 2 + 1 : backslashes);
-                backslashes = 0;
-                quoted.Append(c);
-            }
-
-            quoted.Append('\\', backslashes * 2);
-            return quoted.Append('"').ToString();
-        }
-
         private string FindInterpreter()
         {
             var searchPath = (Environment.GetEnvironmentVariable("PATH") ?? string.Empty)

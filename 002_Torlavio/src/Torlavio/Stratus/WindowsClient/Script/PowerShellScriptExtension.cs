@@ -1,3 +1,4 @@
+using Shared.Utility;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -37,7 +38,7 @@ namespace Torlavio.Stratus.WindowsClient.Script
         protected override string CreateArguments(string scriptPath, string args)
         {
             var executionPolicy = IsWindows ? "-ExecutionPolicy Bypass " : string.Empty;
-            return $"-NoLogo -NoProfile -NonInteractive {executionPolicy}-File {Quote(scriptPath)} {args}".TrimEnd();
+            return $"-NoLogo -NoProfile -NonInteractive {executionPolicy}-File {ConsoleExecutor.QuoteArgument(scriptPath)} {args}".TrimEnd();
         }
 
         private static bool IsWindows => Environment.OSVersion.Platform == PlatformID.Win32NT;

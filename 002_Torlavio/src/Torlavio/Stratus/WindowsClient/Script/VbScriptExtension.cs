@@ -1,3 +1,4 @@
+using Shared.Utility;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -35,7 +36,7 @@ namespace Torlavio.Stratus.WindowsClient.Script
         /// </summary>
         protected override string CreateArguments(string scriptPath, string args)
         {
-            return $"//NoLogo {Quote(scriptPath)} {args}".TrimEnd();
+            return $"//NoLogo {ConsoleExecutor.QuoteArgument(scriptPath)} {args}".TrimEnd();
         }
     }
 }
