@@ -39,6 +39,8 @@ line, one answer line each ("ok ..." or "error ..."). Send one with
                                              login (update-tokens then gets code 0), site -> connected
   drop-channel <site>                        on_send_to_error for the site; login forgotten, site ->
                                              connected
+  down <site>                                the tunnel to the site's gateway is lost: login forgotten, site ->
+                                             disconnected until the next deploy
   push <site> <method> <json-params>         any other gateway notice (on_display_message, on_reason, ...)
   error <code> <message...>                  on_error {code, message} on the pipe (1-6: TunDriverError)
   drop-pipe                                  closes the client's connection (its reconnect path)
@@ -430,6 +432,12 @@ class TunService:
             sent = self.send("on_send_to_error", {"id": None, "site_id": name})
             self.report()
             return "ok on_send_to_error sent" if sent else "error no client connected"
+        elif cmd == "down":
+            gateway.session = None
+            with self.lock:
+                site.update(status="disconnected", gateway=None, error="tunnel lost")
+            self.report()
+            return "ok site disconnected"
         elif cmd == "push" and len(args) >= 1:
             try:
                 notice = (args[0], json.loads(" ".join(args[1:]) or "{}"))

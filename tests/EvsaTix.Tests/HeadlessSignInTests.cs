@@ -1,4 +1,7 @@
+using System;
+using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace EvsaTix.Tests
@@ -38,15 +41,42 @@ namespace EvsaTix.Tests
         public void ReportsAWrongPasswordAndSignsInOnceItIsCorrected()
         {
             _standIns.Configure(out _, "set", "-o", _standIns.ControllerUrl, "-e", _standIns.CaPath, "-r", "local", "-u", "user1", "-p", "wrong");
-            var output = "";
-            _standIns.WaitUntil(() => _standIns.Configure(out output, "get", "-s") == 78 && output.Contains("Authentication failed"),
-                "get -s to report the failed sign-in");
-            Assert.Contains("- Authentication failed. Check your username and password.", output);
-            Assert.False(StandInsFixture.ShowsConnected(output));
+            Assert.False(StandInsFixture.ShowsConnected(WaitForStatus(78, "- Authentication failed. Check your username and password.")));
             var before = _standIns.Deployed();
 
             _standIns.Configure(out _, "set", "-u", "user1", "-p", StandInsFixture.Password);
             _standIns.WaitUntilConnected(now => before.Sites.Values.All(site => site.Claims != now.Sites["site1"].Claims));
+        }
+
+        [Fact]
+        public void DoesNotConnectWithoutATrustedCaAndSaysWhy()
+        {
+            _standIns.Configure(out _, "reset", "-c");
+            // The stand-in's own CA is not one the system trusts.
+            _standIns.Configure(out _, "set", "-o", _standIns.ControllerUrl, "-r", "local", "-u", "user1", "-p", StandInsFixture.Password);
+            Assert.False(StandInsFixture.ShowsConnected(WaitForStatus(78, "- Missing trusted CA certificate")));
+
+            var foreignCa = Path.GetTempFileName();
+            File.WriteAllBytes(foreignCa, Convert.FromBase64String(_standIns.ForeignCa()));
+            _standIns.Configure(out _, "set", "-e", foreignCa);
+            Assert.False(StandInsFixture.ShowsConnected(WaitForStatus(78, "- The Controller certificate is not valid.")));
+            Assert.Empty(_standIns.Deployed().Sites);
+        }
+
+        [Fact]
+        public void ReportsConnectingWhenASiteIsLostAndPartlyConnectedOnceTheTimeoutPasses()
+        {
+            _standIns.SignIn();
+            _standIns.Tun("down site2");
+            WaitForStatus(0, "Connecting");
+            // The connecting timeout is 30 s.
+            Thread.Sleep(TimeSpan.FromSeconds(20));
+            _standIns.Configure(out var output, "get", "-s");
+            Assert.Contains("Connecting", output);
+            WaitForStatus(0, "Connected to some gateways but not all.");
+
+            _standIns.Tun("drop-pipe");
+            _standIns.WaitUntilConnected();
         }
 
         [Fact]
@@ -84,6 +114,16 @@ namespace EvsaTix.Tests
             _standIns.Tun("drop-pipe");
             var after = _standIns.WaitUntilConnected(now => now.Id != before.Id);
             Assert.True(after.Sites.Values.All(site => site.Claims == before.Sites["site1"].Claims));
+        }
+
+        /// <summary>
+        /// Waits until get -s exits with the code and prints the text; its output.
+        /// </summary>
+        private string WaitForStatus(int exitCode, string text)
+        {
+            var output = "";
+            _standIns.WaitUntil(() => _standIns.Configure(out output, "get", "-s") == exitCode && output.Contains(text), "get -s to print " + text);
+            return output;
         }
     }
 }
