@@ -221,9 +221,9 @@ namespace Shared.Proxy
             }
 
             var vpnDeployment = Json.Serializer.ToObject<VpnDeployment>(deploymentJson);
-            // A deployment that differs as text but compares equal once parsed is also treated as
-            // unchanged. The stored JSON and certificates are then left as they were.
-            if (vpnDeployment.Equals(_vpnDeployment))
+            // A deployment that differs as text but compares equal once parsed, with the same
+            // certificate and CA, is also treated as unchanged. The stored JSON is then left as it was.
+            if (vpnDeployment.Equals(_vpnDeployment) && p12 == _p12 && ca == _ca)
             {
                 return;
             }
