@@ -15,8 +15,6 @@ namespace Torlavio.Stratus.WindowsClient.Updater
     /// </summary>
     public class WindowsHeadlessVersionUpdateLogic : IVersionUpdateLogic
     {
-        private const string UpdaterPipeName = "evsatix.updater.service";
-
         private readonly FileDownloader _fileDownloader = new FileDownloader(ProgramPaths.TempEvsaTixPath);
         private string _url;
         private string _installerPath;
@@ -66,15 +64,10 @@ namespace Torlavio.Stratus.WindowsClient.Updater
 
             try
             {
-                var communication = new PipeClientFactory(UpdaterPipeName, TimeoutSettings.DefaultTimeouts.ConnectionTimeout).Create();
-                using (var worker = new JsonRpcWorker(new NullJsonRpcService(), communication, "updaterClient"))
+                if (!RequestUpdate(installerPath, TimeoutSettings.DefaultTimeouts.ConnectionTimeout))
                 {
-                    worker.Start();
-                    if (!worker.RequestWithObject<bool>("update", new {path = installerPath}))
-                    {
-                        Log.Warn($"The updater refused the installer '{installerPath}'");
-                        return false;
-                    }
+                    Log.Warn($"The updater refused the installer '{installerPath}'");
+                    return false;
                 }
             }
             catch (Exception e)
@@ -86,6 +79,20 @@ namespace Torlavio.Stratus.WindowsClient.Updater
             Log.Info($"The updater accepted the installer '{installerPath}'");
             _installerPath = null;
             return true;
+        }
+
+        /// <summary>
+        /// Sends update{path} to the updater service; whether it accepted the installer. Throws
+        /// when the updater cannot be reached.
+        /// </summary>
+        internal static bool RequestUpdate(string installerPath, int connectionTimeout)
+        {
+            var communication = new PipeClientFactory(ServiceConstants.UpdateServicePipeName, connectionTimeout).Create();
+            using (var worker = new JsonRpcWorker(new NullJsonRpcService(), communication, "updaterClient"))
+            {
+                worker.Start();
+                return worker.RequestWithObject<bool>("update", new {path = installerPath});
+            }
         }
 
         public void CheckPostUpgrade()

@@ -5,9 +5,7 @@ using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Resources;
-using Shared.Communication.JsonRpc;
 using Shared.Debug;
-using Windows.Shared.Pipe;
 using Windows.Shared.Resources;
 
 namespace Torlavio.Stratus.WindowsClient.Updater
@@ -41,12 +39,7 @@ namespace Torlavio.Stratus.WindowsClient.Updater
             bool accepted;
             try
             {
-                var communication = new PipeClientFactory(ServiceConstants.UpdateServicePipeName, SettingsManager.TimeoutSettings.ConnectionTimeout).Create();
-                using (var worker = new JsonRpcWorker(new NullJsonRpcService(), communication, "updaterClient"))
-                {
-                    worker.Start();
-                    accepted = worker.RequestWithObject<bool>("update", new {path = Path.GetFullPath(installerPath)});
-                }
+                accepted = WindowsHeadlessVersionUpdateLogic.RequestUpdate(Path.GetFullPath(installerPath), SettingsManager.TimeoutSettings.ConnectionTimeout);
             }
             catch (Exception e)
             {
