@@ -35,18 +35,7 @@ namespace Shared.Client.Logic.IdentityProviders.Handler
                 done();
             }
 
-            void HandleCancel()
-            {
-                ClosePrompt();
-            }
-
-            prompt.OnUserInput += HandleInput;
-            prompt.OnCancel += HandleCancel;
-            OpenPrompt(prompt, error => prompt.ErrorMessage = error, () =>
-            {
-                prompt.OnUserInput -= HandleInput;
-                prompt.OnCancel -= HandleCancel;
-            });
+            OpenPrompt(prompt, HandleInput, ClosePrompt);
         }
 
         /// <summary>

@@ -48,18 +48,7 @@ namespace Shared.Client.Logic.IdentityProviders.Handler
                 done();
             }
 
-            void HandleCancel()
-            {
-                ClosePrompt();
-            }
-
-            prompt.OnUserInput += HandleInput;
-            prompt.OnCancel += HandleCancel;
-            OpenPrompt(prompt, error => prompt.ErrorMessage = error, () =>
-            {
-                prompt.OnUserInput -= HandleInput;
-                prompt.OnCancel -= HandleCancel;
-            });
+            OpenPrompt(prompt, HandleInput, ClosePrompt);
         }
 
         public override IRemedyAction CreateEnterPasswordAction(string message, RemedyProperties remedyProperties)

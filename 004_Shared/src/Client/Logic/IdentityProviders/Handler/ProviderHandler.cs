@@ -3,6 +3,7 @@ using Shared.Client.Logic.Components.Remedy.Types;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Service.AppConnection.Contracts;
 using Shared.Debug;
 
 namespace Shared.Client.Logic.IdentityProviders.Handler
@@ -67,16 +68,23 @@ namespace Shared.Client.Logic.IdentityProviders.Handler
         }
 
         /// <summary>
-        /// Shows the prompt in place of any open one. showError puts an error into it, and release
-        /// detaches the handler's events from it when it is closed.
+        /// Shows the prompt in place of any open one, with onInput and onCancel attached to its
+        /// answer until it is closed.
         /// </summary>
-        protected void OpenPrompt(IAction prompt, System.Action<ErrorMessage> showError, Action release)
+        protected void OpenPrompt<TContract>(Components.Ui.ProviderActions.Action<TContract> prompt, Action onInput, Action onCancel)
+            where TContract : LiveActionContract
         {
             ClosePrompt();
 
+            prompt.OnUserInput += onInput;
+            prompt.OnCancel += onCancel;
             _prompt = prompt;
-            _showPromptError = showError;
-            _releasePrompt = release;
+            _showPromptError = error => prompt.ErrorMessage = error;
+            _releasePrompt = () =>
+            {
+                prompt.OnUserInput -= onInput;
+                prompt.OnCancel -= onCancel;
+            };
             ActionCenter.RequestNewInput(prompt);
         }
 

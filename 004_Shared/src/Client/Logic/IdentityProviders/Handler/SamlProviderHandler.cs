@@ -60,13 +60,7 @@ namespace Shared.Client.Logic.IdentityProviders.Handler
                 _done = null;
             }
 
-            prompt.OnUserInput += HandleInput;
-            prompt.OnCancel += HandleCancel;
-            OpenPrompt(prompt, error => prompt.ErrorMessage = error, () =>
-            {
-                prompt.OnUserInput -= HandleInput;
-                prompt.OnCancel -= HandleCancel;
-            });
+            OpenPrompt(prompt, HandleInput, HandleCancel);
         }
 
         public override IRemedyAction CreateEnterPasswordAction(string message, RemedyProperties remedyProperties)
