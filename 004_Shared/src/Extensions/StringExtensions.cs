@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 
 namespace Shared.Extensions
 {
@@ -11,6 +12,14 @@ namespace Shared.Extensions
         public static List<string> ToArray(this string message)
         {
             return new List<string> { message };
+        }
+
+        /// <summary>
+        /// The wire form of a .NET name: "NotInitialized" becomes "not-initialized".
+        /// </summary>
+        public static string ToKebabCase(this string name)
+        {
+            return Regex.Replace(name, "([a-z0-9])([A-Z])", "$1-$2").ToLowerInvariant();
         }
     }
 }

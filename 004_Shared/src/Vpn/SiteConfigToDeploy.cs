@@ -1,6 +1,6 @@
 using System.Collections.Generic;
-using System.Text.RegularExpressions;
 using Shared.Client.Logic.Components.Sites.Types;
+using Shared.Extensions;
 using Shared.Openssl;
 
 namespace Shared.Vpn
@@ -17,8 +17,8 @@ namespace Shared.Vpn
             {
                 [site] = new SiteStatus
                 {
-                    // NotInitialized becomes "not-initialized", the form SiteStatus.SiteState reads.
-                    Status = Regex.Replace(status.ToString(), "(?<=[a-z])(?=[A-Z])", "-").ToLowerInvariant(),
+                    // The form SiteStatus.SiteState reads.
+                    Status = status.ToString().ToKebabCase(),
                     GatewayName = gwid,
                     Host = gwhost,
                     Ip = gwip,

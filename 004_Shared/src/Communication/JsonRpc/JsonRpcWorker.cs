@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -13,6 +12,7 @@ using Shared.Communication.JsonRpc.Types;
 using Shared.Communication.Rpc;
 using Shared.Communication.Rpc.Interfaces;
 using Shared.Debug;
+using Shared.Extensions;
 using Shared.Utility.Json;
 using Shared.Utility.Thread;
 
@@ -292,7 +292,7 @@ namespace Shared.Communication.JsonRpc
                 }
                 else if (parameters is JObject named)
                 {
-                    var name = kebabCase ? Regex.Replace(info.Name, "([a-z0-9])([A-Z])", "$1-$2").ToLowerInvariant() : info.Name;
+                    var name = kebabCase ? info.Name.ToKebabCase() : info.Name;
                     var value = Serializer.GetPropertyValue(named, name);
                     token = value as JToken ?? (value == null ? null : new JValue(value));
                     if (token == null && parameterInfos.Length == 1 && typeof(JToken).IsAssignableFrom(info.ParameterType))
