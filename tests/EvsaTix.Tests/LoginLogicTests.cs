@@ -28,11 +28,12 @@ namespace EvsaTix.Tests
             public readonly TokenProvider Tokens = new TokenProvider();
             public readonly ActionCenter Ui = new ActionCenter();
             public readonly List<string> Prompts = new List<string>();
+            public readonly TestSettings Settings;
             private readonly LoginLogic _logic;
 
             public Harness()
             {
-                var settings = new TestSettings { ControllerUrl = Controller.Url, PreferredProvider = "local" };
+                var settings = Settings = new TestSettings { ControllerUrl = Controller.Url, PreferredProvider = "local" };
                 Storage.StoreCaCertificate("127.0.0.1", TestCa.Base64Der);
                 Storage.StoreClientCertificate("CN=user1@127.0.0.1", "stored-p12");
                 var certificates = new CertificateProvider(Storage, Tokens);
@@ -125,6 +126,29 @@ namespace EvsaTix.Tests
 
                 Assert.True(loggedIn);
                 Assert.Equal("c1", login.Tokens.ClaimsToken.Info.TokenId);
+            }
+        }
+
+        [Fact]
+        public void AnAnswerGivenWhileAStepWaitsToBeProcessedIsKept()
+        {
+            using (var login = new Harness())
+            {
+                login.Settings.ControllerUrl = null;
+                Assert.False(login.Step());
+                // The prompt was answered and waits for the next step; another caller (the PLAP
+                // service reloading its configuration) sends it back to the controller URL.
+                ((ILoginAction)login.Ui.GetPendingConsumerActions().Single()).SubmitWithLinks(true);
+                login.Settings.ControllerUrl = login.Controller.Url;
+
+                var loggedIn = false;
+                for (var step = 0; step < 8 && !loggedIn; step++)
+                {
+                    loggedIn = login.Step();
+                }
+
+                Assert.True(loggedIn, string.Join(", ", login.Prompts));
+                Assert.Equal("ControllerUrlAction:", login.Prompts[1]);
             }
         }
 

@@ -38,6 +38,8 @@ namespace Shared.Client.Logic.Components.Login.Handler
         private readonly T _consumerAction;
         private TaskCompletionSource<LoginHandlerResult> _taskSource;
         private bool _autoStartOngoing;
+        private readonly object _resultLock = new object();
+        private LoginHandlerResult _finishedResult;
 
         protected abstract bool CanAutoLogin(bool allowAutoLogin);
         protected abstract void HandleInput(T action);
@@ -142,9 +144,19 @@ namespace Shared.Client.Logic.Components.Login.Handler
         public Task<LoginHandlerResult> Process()
         {
             RemoveErrorMessagesInternal(_consumerAction);
-            // A new task source is needed because the previous one was completed with
-            // NeedsProcessing by the input handler.
-            _taskSource = new TaskCompletionSource<LoginHandlerResult>();
+            lock (_resultLock)
+            {
+                // A Finish that came in on another thread after NeedsProcessing (the action was
+                // answered again) found the task completed already; its result is what follows.
+                if (_finishedResult != null)
+                {
+                    return Task.FromResult(_finishedResult);
+                }
+
+                // A new task source is needed because the previous one was completed with
+                // NeedsProcessing by the input handler.
+                _taskSource = new TaskCompletionSource<LoginHandlerResult>();
+            }
             HandleInput(_consumerAction);
             return _taskSource.Task;
         }
@@ -206,7 +218,11 @@ namespace Shared.Client.Logic.Components.Login.Handler
             CleanUp();
             ActionCenter.RemoveRequest(_consumerAction, true);
             // TrySetResult makes repeated Finish calls harmless; only the first result is kept.
-            _taskSource.TrySetResult(result);
+            lock (_resultLock)
+            {
+                _finishedResult = _finishedResult ?? result;
+                _taskSource.TrySetResult(result);
+            }
         }
 
         protected virtual void CleanUp()
