@@ -149,7 +149,7 @@ for line in s.makefile():
             {
                 Assert.True(service.Call("send_config", new[] { configuration }).Value<bool>("success"));
                 service.Call("request_initialize", new { username = User, domain = Domain });
-                Assert.Equal("Initialized", Poll(() => service.Call("check_initialize", new { username = User, domain = Domain })["status"], s => (string)s == "Initialized"));
+                Assert.Equal("Initialized", (string)Poll(() => service.Call("check_initialize", new { username = User, domain = Domain })["status"], s => (string)s == "Initialized"));
             }
         }
 

@@ -48,7 +48,7 @@ namespace EvsaTix.Tests
         private static void SignOut(PlapServiceFixture.Connection service)
         {
             Assert.True(service.Call("request_logout").Value<bool>("success"));
-            Assert.Equal("Idle", PlapServiceFixture.Poll(() => service.Call("get_status")["status"], s => (string)s == "Idle"));
+            Assert.Equal("Idle", (string)PlapServiceFixture.Poll(() => service.Call("get_status")["status"], s => (string)s == "Idle"));
         }
 
         [Fact]
@@ -61,9 +61,9 @@ namespace EvsaTix.Tests
                 using (var service = _fixture.Connect(_fixture.Plain))
                 {
                     var domain = "127.0.0.1:" + ((IPEndPoint)ldap.LocalEndpoint).Port;
-                    Assert.Equal("Success", SignIn(service, domain, PlapServiceFixture.Password)["status"]);
+                    Assert.Equal("Success", (string)SignIn(service, domain, PlapServiceFixture.Password)["status"]);
                     var status = service.Call("get_status");
-                    Assert.Equal("Connected", status["status"]);
+                    Assert.Equal("Connected", (string)status["status"]);
                     Assert.Empty(status["errors"]);
                     Assert.True(PlapServiceFixture.Poll(() => service.Call("check_ldap_connection", new { forceKill = false })["success"], s => (bool)s).Value<bool>());
                     SignOut(service);
@@ -85,8 +85,8 @@ namespace EvsaTix.Tests
             using (var service = _fixture.Connect(_fixture.Plain))
             {
                 var login = SignIn(service, domain, "wrong");
-                Assert.Equal("Error", login["status"]);
-                Assert.Equal("Authentication failed. Check your username and password.", login["error"]);
+                Assert.Equal("Error", (string)login["status"]);
+                Assert.Equal("Authentication failed. Check your username and password.", (string)login["error"]);
                 Assert.Equal(new[] { "Authentication failed. Check your username and password." }, service.Call("get_status")["errors"].Values<string>());
                 for (var i = 0; i < 8; i++)
                 {
@@ -102,13 +102,13 @@ namespace EvsaTix.Tests
             using (var service = _fixture.Connect(_fixture.Otp))
             {
                 var login = SignIn(service, _fixture.Domain, PlapServiceFixture.Password);
-                Assert.Equal("OnboardingRequired", login["status"]);
+                Assert.Equal("OnboardingRequired", (string)login["status"]);
                 var image = Convert.FromBase64String(login.Value<string>("onboardingImage"));
                 Assert.Equal("BM", Encoding.ASCII.GetString(image, 0, 2));
                 Assert.Equal(image.Length, BitConverter.ToInt32(image, 2));
 
                 Assert.True(service.Call("request_onboarding", new { pin = Totp(login.Value<string>("onboardingSecret")) }).Value<bool>("success"));
-                Assert.Equal("Success", LoginStatus(service)["status"]);
+                Assert.Equal("Success", (string)LoginStatus(service)["status"]);
                 SignOut(service);
             }
         }
@@ -118,7 +118,7 @@ namespace EvsaTix.Tests
         {
             using (var service = _fixture.Connect(_fixture.Plain))
             {
-                Assert.Equal("Success", SignIn(service, _fixture.Domain.ToLowerInvariant(), PlapServiceFixture.Password)["status"]);
+                Assert.Equal("Success", (string)SignIn(service, _fixture.Domain.ToLowerInvariant(), PlapServiceFixture.Password)["status"]);
                 SendSessionNotice($@"logon SOMEONE\else");
                 SendSessionNotice($@"logon {_fixture.Domain.ToUpperInvariant()}\{_fixture.User}");
                 PlapServiceFixture.Wait(() => File.Exists(_fixture.UiNotes) && File.ReadAllText(_fixture.UiNotes).Contains("answered"), "the UI to be served");
@@ -129,7 +129,7 @@ namespace EvsaTix.Tests
 
                 SendSessionNotice($@"logoff {_fixture.Domain}\{_fixture.User}");
                 PlapServiceFixture.Wait(() => !Process.GetProcesses().Any(p => p.Id == int.Parse(started[1])), "the UI to be ended");
-                Assert.Equal("Idle", PlapServiceFixture.Poll(() => service.Call("get_status")["status"], s => (string)s == "Idle"));
+                Assert.Equal("Idle", (string)PlapServiceFixture.Poll(() => service.Call("get_status")["status"], s => (string)s == "Idle"));
             }
         }
 
