@@ -27,6 +27,8 @@ namespace EvsaTix.Tests
         private static readonly TimeSpan Patience = TimeSpan.FromSeconds(60);
 
         private readonly List<Process> _processes = new List<Process>();
+        private readonly Dictionary<string, Process> _services = new Dictionary<string, Process>();
+        private readonly Dictionary<string, JObject> _configurations = new Dictionary<string, JObject>();
         private readonly string _root;
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "plap-" + Guid.NewGuid().ToString("N").Substring(0, 8));
 
@@ -143,7 +145,27 @@ for line in s.makefile():
 <value name=""ExecutableServiceLocation"" type=""string"">{Path.Combine(Plain, "helper")}</value>
 </values>");
             Start(folder, "python3", "stubs/tun-service/tun_service.py --jwt-secret plap-test", "listening");
+            _configurations[folder] = configuration;
+            StartService(folder);
+        }
+
+        /// <summary>
+        /// Stops a service as the service control manager does (SIGTERM), fails unless it ends
+        /// within seconds, then starts and configures it again.
+        /// </summary>
+        public void Restart(string folder)
+        {
+            Process.Start("kill", "-TERM " + _services[folder].Id)?.WaitForExit();
+            Assert.True(_services[folder].WaitForExit(10000), "The PLAP service did not end on SIGTERM");
+            File.Delete(Path.Combine(folder, "CoreFxPipe_evsatix.plap.service"));
+            StartService(folder);
+        }
+
+        private void StartService(string folder)
+        {
+            var configuration = _configurations[folder];
             Start(folder, "mono", "bin/EvsaTix.exe plap", null);
+            _services[folder] = _processes.Last();
             Wait(() => File.Exists(Path.Combine(folder, "CoreFxPipe_evsatix.plap.service")), "the PLAP service's pipe");
             using (var service = Connect(folder))
             {

@@ -114,7 +114,7 @@ namespace EvsaTix.Tests
         }
 
         [Fact]
-        public void HandsTheConnectionToTheUsersSessionUntilLogoff()
+        public void HandsTheConnectionToTheUsersSessionUntilLogoffOrStop()
         {
             using (var service = _fixture.Connect(_fixture.Plain))
             {
@@ -130,7 +130,14 @@ namespace EvsaTix.Tests
                 SendSessionNotice($@"logoff {_fixture.Domain}\{_fixture.User}");
                 PlapServiceFixture.Wait(() => !Process.GetProcesses().Any(p => p.Id == int.Parse(started[1])), "the UI to be ended");
                 Assert.Equal("Idle", (string)PlapServiceFixture.Poll(() => service.Call("get_status")["status"], s => (string)s == "Idle"));
+
+                File.Delete(_fixture.UiNotes);
+                Assert.Equal("Success", (string)SignIn(service, _fixture.Domain, PlapServiceFixture.Password)["status"]);
+                SendSessionNotice($@"logon {_fixture.Domain}\{_fixture.User}");
+                PlapServiceFixture.Wait(() => File.Exists(_fixture.UiNotes) && File.ReadAllText(_fixture.UiNotes).Contains("answered"), "the UI to be served again");
             }
+
+            _fixture.Restart(_fixture.Plain);
         }
 
         [Fact]

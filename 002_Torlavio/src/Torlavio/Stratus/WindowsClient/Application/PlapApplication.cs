@@ -122,7 +122,8 @@ namespace Torlavio.Stratus.WindowsClient.Application
 
             WindowsService.Start(new PlapServiceApp(windowsConfig.LogicFactory,
                     new PipeServerFactory(ServiceConstants.PlapPipeServiceName, access, ServiceConstants.PlapPipeServiceName),
-                    new PlapJsonRpcServiceFactory(windowsConfig.ActionCenter, windowsConfig.ConfiguratorManager, loginContextHandler)),
+                    new PlapJsonRpcServiceFactory(windowsConfig.ActionCenter, windowsConfig.ConfiguratorManager, loginContextHandler),
+                    loginContextHandler),
                 loginContextHandler);
         }
     }

@@ -2,22 +2,26 @@ using Shared.Client.App;
 using Shared.Client.Logic;
 using Shared.Service;
 using Shared.Service.Interfaces;
+using Torlavio.Stratus.WindowsClient.Plap.RpcService.Interfaces;
 
 namespace Torlavio.Stratus.WindowsClient.Plap
 {
     /// <summary>
     /// The PLAP service: runs the logic without waiting for a UI and serves the logon screen's
-    /// credential provider, and the configurator, on the given server.
+    /// credential provider, and the configurator, on the given server. On stop, the user's login
+    /// context ends as at a logoff.
     /// </summary>
     public class PlapServiceApp : ApplicationContext, ISystemService
     {
         private readonly ServiceListener _serviceListener;
+        private readonly IPlapSessionConsumer _plapSessionConsumer;
 
         public PlapServiceApp(LogicFactory logicFactory, IServiceServerCommunicationFactory serverFactory,
-            IJsonRpcServiceOnConnectionFactory serviceFactory)
+            IJsonRpcServiceOnConnectionFactory serviceFactory, IPlapSessionConsumer plapSessionConsumer)
             : base(logicFactory, false)
         {
             _serviceListener = new ServiceListener(serverFactory, serviceFactory);
+            _plapSessionConsumer = plapSessionConsumer;
         }
 
         /// <summary>
@@ -36,6 +40,7 @@ namespace Torlavio.Stratus.WindowsClient.Plap
         public void Stopping()
         {
             _serviceListener.Dispose();
+            _plapSessionConsumer.LoggedOutPlapUser();
             ShutdownBusinessLogic();
         }
 
