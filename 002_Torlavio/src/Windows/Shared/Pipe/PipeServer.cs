@@ -73,9 +73,9 @@ namespace Windows.Shared.Pipe
                             {
                                 _pipeServer?.Disconnect();
                             }
-                            // A rejected user is dropped and the allowed one can still connect.
-                            Log.Warn($"User not allowed to connect to pipe '{_debugName}'");
-                            continue;
+                            // Thrown into the catch below, so one rejected user also stops the
+                            // accept loop.
+                            throw new SecurityException("User not allowed to connect to pipe");
                         }
                             
                         var communication = new PipeCommunication(new PipeServerCommunication(_pipeServer), _debugName, firstReadByte);
@@ -84,7 +84,7 @@ namespace Windows.Shared.Pipe
                     catch (Exception exception)
                     {
                         Log.Warn($"Pipe error occurred in '{_debugName}'. Error: {exception.GetType().Name} - '{exception.Message}'");
-                        // Any error, such as a disposed stream, ends the
+                        // Any error, including a rejected user or a disposed stream, ends the
                         // worker for good. It is never restarted here.
                         break;
                     }
