@@ -1,4 +1,4 @@
-// Stands in for the FIDO2 authenticator device (a USB or NFC security key): this machine has
+// STAND-IN for the FIDO2 authenticator device (a USB or NFC security key): this machine has
 // none the client can reach, so every operation ends as "no device found".
 using System.Threading.Tasks;
 using Shared.Debug;
