@@ -1,9 +1,10 @@
 // Stands in for the EvsaTix desktop UI (the GUI of `client` mode). It connects to the client's UI
 // pipe as the main connection, sends `ready`, answers every `simplesync.save`, prints the status
 // and each task it receives, and answers tasks from its input: typed lines, or a script file of
-// the same lines (then it stays connected until the client closes the pipe).
+// the same lines (then, unless it ends with quit, it stays connected until the client closes the
+// pipe). --plap connects to the PLAP service's UI pipe, as the service starts its UI.
 //
-//     mono bin/Gui.exe [-u PIPEARGS | --pipe NAME] [--script FILE] [--timeout SECONDS]
+//     mono bin/Gui.exe [-u PIPEARGS | --pipe NAME | --plap] [--script FILE] [--timeout SECONDS]
 //
 // Input lines (# starts a comment):
 //   answer <type> <json>   answer the next pending task of that type (one sent after the last
@@ -48,14 +49,15 @@ namespace Gui
         {
             var pipe = $"evsatix.ui.{Environment.UserName}";
             string script = null;
-            for (var i = 0; i + 1 < args.Length; i += 2)
+            for (var i = 0; i < args.Length; i++)
             {
                 switch (args[i])
                 {
-                    case "-u": pipe = "evsatix.ui." + args[i + 1]; break;
-                    case "--pipe": pipe = args[i + 1]; break;
-                    case "--script": script = args[i + 1]; break;
-                    case "--timeout": _timeout = TimeSpan.FromSeconds(double.Parse(args[i + 1])); break;
+                    case "--plap": pipe = "evsatix.plap.ui"; break;
+                    case "-u": pipe = "evsatix.ui." + args[++i]; break;
+                    case "--pipe": pipe = args[++i]; break;
+                    case "--script": script = args[++i]; break;
+                    case "--timeout": _timeout = TimeSpan.FromSeconds(double.Parse(args[++i])); break;
                 }
             }
 
@@ -75,12 +77,14 @@ namespace Gui
 
             var input = script == null ? Console.In : new StringReader(File.ReadAllText(script));
             string line;
+            var quit = false;
             while (!Disconnected.IsSet && (line = input.ReadLine()) != null)
             {
                 try
                 {
                     if (!Run(line.Trim(), worker, sender))
                     {
+                        quit = true;
                         break;
                     }
                 }
@@ -94,7 +98,7 @@ namespace Gui
                 }
             }
 
-            if (script != null)
+            if (script != null && !quit)
             {
                 Disconnected.Wait();
             }
