@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.IO.Pipes;
 using System.Threading;
 using Newtonsoft.Json.Linq;
@@ -76,6 +77,14 @@ namespace EvsaTix.Tests
 
             var missing = Assert.Throws<AggregateException>(() => _client.RequestWithObject<object>("missing"));
             Assert.Equal(-32601, Assert.IsType<RpcException>(missing.InnerException).RpcError.Code);
+        }
+
+        [Fact]
+        public void FailsACallOnALostConnectionWithItsIOException()
+        {
+            _listener.Dispose();
+
+            Assert.Throws<IOException>(() => _client.RequestWithObject<long>("subtract", new {minuend = 3, subtrahend = 1}));
         }
 
         [Fact]

@@ -80,12 +80,28 @@ namespace Shared.Communication.JsonRpc
 
         public T Request<T>(string method, params object[] args)
         {
-            return Send<T>(method, id => new JsonRpcRequest {method = method, parameters = args, id = id}).Result;
+            return Wait(Send<T>(method, id => new JsonRpcRequest {method = method, parameters = args, id = id}));
         }
 
         public T RequestWithObject<T>(string method, object parameters = null)
         {
-            return RequestWithObjectTask<T>(method, parameters).Result;
+            return Wait(RequestWithObjectTask<T>(method, parameters));
+        }
+
+        /// <summary>
+        /// The answer. A lost connection fails with its IOException, which the callers catch; an
+        /// error answer fails with an AggregateException holding the RpcException.
+        /// </summary>
+        private static T Wait<T>(Task<T> task)
+        {
+            try
+            {
+                return task.Result;
+            }
+            catch (AggregateException e) when (e.InnerException is IOException)
+            {
+                throw e.InnerException;
+            }
         }
 
         public Task<T> RequestWithObjectTask<T>(string method, object parameters)
