@@ -14,7 +14,7 @@ using Xunit;
 namespace EvsaTix.Tests
 {
     /// <summary>
-    /// Two `EvsaTix.exe plap` services, each configured once, as the configurator would, for its
+    /// Two `EvsaTix.exe plap` services, each configured as the configurator would, for its
     /// own Controller stand-in (the second demands OTP enrolment) and run beside its own tun
     /// service in a folder that is its TMPDIR (its pipes), HOME, USER (its keychain file) and
     /// MONO_REGISTRY_PATH (the UI and helper it starts), so they share nothing with other
@@ -150,7 +150,7 @@ for line in s.makefile():
         }
 
         /// <summary>
-        /// Stops a service as the service control manager does (SIGTERM), fails unless it ends
+        /// Stops a service with SIGTERM, as a foreground service is stopped, fails unless it ends
         /// within seconds, then starts and configures it again.
         /// </summary>
         public void Restart(string folder)
