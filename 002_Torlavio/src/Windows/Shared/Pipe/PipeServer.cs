@@ -55,7 +55,11 @@ namespace Windows.Shared.Pipe
                 {
                     // While a client holds the single pipe instance, no new connection can be
                     // accepted, so the loop polls once per second until it disconnects.
-                    if (_pipeServer.IsConnected)
+                    // Locked with PipeServerCommunication.Dispose: Mono's Disconnect reports the
+                    // stream disconnected before it has closed the connection's handle.
+                    bool connected;
+                    lock (_pipeServer) connected = _pipeServer.IsConnected;
+                    if (connected)
                     {
                         Log.Trace($"PipeServer '{_debugName}' is connected, will try again in 1sec");
                         Thread.Sleep(1000);

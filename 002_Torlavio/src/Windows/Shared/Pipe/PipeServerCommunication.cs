@@ -27,9 +27,13 @@ namespace Windows.Shared.Pipe
         {
             try
             {
-                if (_serverStream.IsConnected)
+                // Locked with PipeServer's poll, which must not see a half-done Disconnect.
+                lock (_serverStream)
                 {
-                    _serverStream.Disconnect();
+                    if (_serverStream.IsConnected)
+                    {
+                        _serverStream.Disconnect();
+                    }
                 }
             }
             catch (InvalidOperationException e) // Swallow if failing to disconnect
