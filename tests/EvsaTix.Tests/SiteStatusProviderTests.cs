@@ -73,6 +73,18 @@ namespace EvsaTix.Tests
         }
 
         [Fact]
+        public void ReportsASiteConnectedOnlyWhenItsFirstStateIsNotADrop()
+        {
+            var events = new List<string>();
+            _sites.OnVpndConnected += site => events.Add("connected " + site);
+            _sites.OnVpndDisconnected += site => events.Add("disconnected " + site);
+            _sites.Sites = Report("a:not-initialized", "b:not-initialized");
+            _sites.Sites = Report("a:disconnected", "b:up");
+            _sites.Sites = Report("a:disconnected", "b:disconnected");
+            Assert.Equal(new[] { "connected b", "disconnected b" }, events);
+        }
+
+        [Fact]
         public void DeploysTheEntitledSitesWhenTokensChangeAndHoldsThemBackForReauthentication()
         {
             var configs = new List<SiteConfig>();

@@ -153,7 +153,7 @@ namespace Shared.Client.Logic.Provider
 							Log.Info($"TUN failure on site '{entry.Key}'. {siteStatus.Error}");
 							OnVpndDisconnected?.Invoke(entry.Key);
 						}
-						else if (entry.Value.SiteState == SiteState.NotInitialized && siteStatus.SiteState != SiteState.NotInitialized)
+						else if (entry.Value.SiteState == SiteState.NotInitialized && siteStatus.SiteState != SiteState.Disconnected)
 						{
 							Log.Info($"TUN connected on site '{entry.Key}'. {siteStatus.Error}");
 							OnVpndConnected?.Invoke(entry.Key);
