@@ -73,7 +73,10 @@ namespace Shared.Client.Service.AppConnection
 
         public LiveUiContract GetStatus()
         {
-            return CreateLiveUiContract();
+            lock (this._lock)
+            {
+                return CreateLiveUiContract();
+            }
         }
 
         /// <summary>
