@@ -38,6 +38,8 @@ namespace Shared.Service
         /// </summary>
         public void Dispose()
         {
+            _actionCenter.OnPendingConsumerActionsUpdated -= ConsumerActionsUpdated;
+            _actionCenter.OnConnectionStatus -= ConnectionStatusUpdated;
             _stopRunning = true;
             _timeout.Cancel();
         }

@@ -472,6 +472,7 @@ namespace Shared.Client.Logic
             var loggingInState = internalState as LoggingInState;
             if (loggingInState != null)
             {
+                _loginLogic?.Dispose();
                 _loginLogic = null;
             }
 
