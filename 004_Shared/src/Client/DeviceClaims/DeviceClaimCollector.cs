@@ -196,7 +196,7 @@ namespace Shared.Client.DeviceClaims
                         {
                             settingsManager.ControllerUrl = uri;
                         }
-                        else
+                        else if (!uri.IsWellFormedOriginalString())
                         {
                             Log.Error($"Invalid controller url in app config: {controllerUrl}");
                         }

@@ -40,7 +40,7 @@ namespace Shared.Utility.Version
             }
             
             var infoVersion = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
-            return new ApplicationVersion(assembly.FullName, infoVersion);
+            return new ApplicationVersion(assembly.GetName().Name, infoVersion);
         }
     }
 }
