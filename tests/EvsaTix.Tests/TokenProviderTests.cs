@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
@@ -92,6 +93,28 @@ namespace EvsaTix.Tests
             tokens.AuthorizationData = Entitlements(Jwt.Entitlement("e1", "site1", 3600));
 
             Assert.Equal(new[] { TokenValidity.Valid, TokenValidity.Valid }, seen.ToArray());
+        }
+
+        [Fact]
+        public void TheDeviceClaimsTokenCarriesAFileTimeAsTheUtcTimeItNames()
+        {
+            var zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                var claims = new UntrustedClaimsToken();
+                // A file's time as OnDemandClaimProvider reads it.
+                claims.AddClaim("fileUpdated", new DateTime(2024, 1, 2, 3, 4, 5, DateTimeKind.Utc));
+                var payload = TokenParser.CreateUntrustedClaimsToken(claims).Split('.')[1].Replace('-', '+').Replace('_', '/');
+                payload = Encoding.UTF8.GetString(Convert.FromBase64String(payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=')));
+                Assert.Equal("{\"fileUpdated\":\"2024-01-02T03:04:05.000Z\"}", payload);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
     }
 }

@@ -13,7 +13,7 @@ namespace Shared.Utility.Json
         /// </summary>
         static Serializer()
         {
-            JsonConvert.DefaultSettings = () => new JsonSerializerSettings { DateTimeZoneHandling = DateTimeZoneHandling.Local, DateFormatString = "yyyy-MM-ddTHH:mm:ss.fffZ" }; 
+            JsonConvert.DefaultSettings = () => new JsonSerializerSettings { DateTimeZoneHandling = DateTimeZoneHandling.Utc, DateFormatString = "yyyy-MM-ddTHH:mm:ss.fffZ" }; 
         }
 
         public static string ToJson(object data)
