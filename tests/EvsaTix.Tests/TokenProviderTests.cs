@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using Shared.Client.DeviceClaims;
+using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Tokens;
@@ -114,6 +116,41 @@ namespace EvsaTix.Tests
             {
                 Environment.SetEnvironmentVariable("TZ", zone);
                 TimeZoneInfo.ClearCachedData();
+            }
+        }
+
+        [Fact]
+        public void ScheduledDeviceClaimsUpdatesNeverOverlapWhenOneOutlastsTheInterval()
+        {
+            var claims = new SlowDeviceClaims();
+            claims.RunDeviceClaimsUpdate(new List<OnDemandClaimContract>(), null, null);
+            Thread.Sleep(4000);
+            claims.CleanUp();
+            Assert.True(claims.Runs >= 2);
+            Assert.Equal(1, claims.MostRunning);
+        }
+
+        // Rebuilds every second; each scheduled rebuild takes 1.5 s.
+        private sealed class SlowDeviceClaims : UntrustedClaimsHandler
+        {
+            private int _running;
+            public int Runs, MostRunning;
+
+            public SlowDeviceClaims() : base(new TestSettings(), null, null, null, 10, 1) { }
+
+            protected override void StartDeviceClaimsUpdate(UntrustedClaimsToken oldUntrustedClaimsToken, List<OnDemandClaimContract> onDemandClaims,
+                List<DeviceScriptChecksumContract> deviceScriptChecksums, Func<IEnumerable<string>, List<DeviceScriptFileContract>> downloadFunction)
+            {
+                var running = Interlocked.Increment(ref _running);
+                lock (this)
+                {
+                    MostRunning = Math.Max(MostRunning, running);
+                }
+                if (Interlocked.Increment(ref Runs) > 1)
+                {
+                    Thread.Sleep(1500);
+                }
+                Interlocked.Decrement(ref _running);
             }
         }
     }

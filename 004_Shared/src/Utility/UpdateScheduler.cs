@@ -3,8 +3,8 @@ using System.Timers;
 namespace Shared.Utility
 {
     /// <summary>
-    /// Fires Triggered once per interval in milliseconds. When AutoSchedule is true it starts a new
-    /// timer after each trigger.
+    /// Fires Triggered once, the interval in milliseconds after ScheduleNewUpdate. When AutoSchedule
+    /// is true it starts a new timer after each trigger.
     /// </summary>
     public class UpdateScheduler
     {
@@ -52,11 +52,9 @@ namespace Shared.Utility
             {
                 StopScheduledUpdate();
 
-                _timer = new Timer();
+                _timer = new Timer { AutoReset = false };
                 _timer.Elapsed += NotifyTriggered;
-                // Adds to the Timer's default 100 ms interval, so an interval of 5000 gives 5100
-                // ms.
-                _timer.Interval += _interval;
+                _timer.Interval = _interval;
                 _timer.Enabled = true;
             }
         }
