@@ -18,29 +18,33 @@ namespace Shared.Utility
                 UseShellExecute = false,
                 CreateNoWindow = true,
             };
-            var process = new Process {StartInfo = processInfo};
-     
-            process.Start();
+            using (var process = new Process {StartInfo = processInfo})
+            {
+                process.Start();
 
-            var result = process.StandardOutput.ReadToEnd();
+                var result = process.StandardOutput.ReadToEnd();
 
-            return result.TrimEnd(Environment.NewLine.ToCharArray());
+                return result.TrimEnd(Environment.NewLine.ToCharArray());
+            }
         }
 
         /// <summary>
         /// Wraps the arguments in single quotes for the platform shell, so a single quote inside
-        /// the arguments ends the quoting early.
+        /// the arguments ends the quoting early. On Windows they go in double quotes after
+        /// cmd.exe's /S /C, which strips those two quotes and runs the rest as written.
         /// </summary>
         public static string ExecuteShell(string arguments)
         {
             var shellExecutor = "/bin/sh";
             var shellExecutorArgument = "-c";
+            var quote = "'";
             // Any system that is not Windows keeps the /bin/sh -c defaults set above.
             var os = Debug.PlatformInformation.DetectOs();
             if (os == Debug.OperatingSystem.Windows)
             {
                 shellExecutor = "cmd.exe";
-                shellExecutorArgument = "/C";
+                shellExecutorArgument = "/S /C";
+                quote = "\"";
             } 
             else if (os == Debug.OperatingSystem.Osx)
             {
@@ -48,7 +52,7 @@ namespace Shared.Utility
                 shellExecutorArgument = "-c";
             }
 
-            return Execute(shellExecutor, shellExecutorArgument + " '" + arguments + "'");
+            return Execute(shellExecutor, shellExecutorArgument + " " + quote + arguments + quote);
         }
 
         /// <summary>
