@@ -261,13 +261,15 @@ namespace Shared.Proxy
             // "claimsToken":"*". The unmasked contract message is what actually gets sent.
             string masked = Regex.Replace(ctrlData, "\"(claimsToken|entitlementToken|untrustedClaimsToken)\"[^\"]*\"[^\"]*\"", "\"$1\":\"*\"");
             bool ret = false;
-            lock (_vpnDeployment.Sites)
+            lock (_vpnProxySites)
             {
-                // Throws if the site has not finished connecting, because only ConnectSite adds
-                // entries to _vpnProxySites.
-                VpnProxySite vpnSiteTun = _vpnProxySites[contract.SiteId];
-                Log.Info($"SendToServer / {vpnSiteTun.Name} : {masked}");
-                ret = vpnSiteTun.SendTo(Json.Serializer.ToJson(contract.Message));
+                // A site that has not finished connecting has no entry, because only ConnectSite
+                // adds entries to _vpnProxySites; the send then fails and the error is raised.
+                if (_vpnProxySites.TryGetValue(contract.SiteId, out VpnProxySite vpnSiteTun))
+                {
+                    Log.Info($"SendToServer / {vpnSiteTun.Name} : {masked}");
+                    ret = vpnSiteTun.SendTo(Json.Serializer.ToJson(contract.Message));
+                }
             }
             if (!ret)
                 OnControlChannelErrorReceived?.Invoke(contract.SiteId);
@@ -354,7 +356,7 @@ namespace Shared.Proxy
 
                 // If no deployment existed this point is not reached, because the outer check
                 // requires _vpnDeployment to be non-null.
-                lock (vpnDeployment?.Sites)
+                lock (_vpnProxySites)
                 {
                     Log.Debug("Sites Logout");
                     foreach (VpnSite site in vpnDeployment?.Sites ?? new List<VpnSite>())
@@ -377,6 +379,9 @@ namespace Shared.Proxy
                 lock (_sites)
                 {
                     _sites.Statuses.Clear();
+                }
+                lock (_vpnProxySites)
+                {
                     _vpnProxySites.Clear();
                 }
             }
@@ -450,6 +455,7 @@ namespace Shared.Proxy
             if (!_proxyRunning)
             {
                 Log.Info("Running EvsaTix Sdp Proxy");
+                _proxyRunning = true;
                 _sdpProxyThread = new Thread(SdpProxyLoop) { IsBackground = true };
                 _sdpProxyThread.Start();
             }
@@ -458,7 +464,7 @@ namespace Shared.Proxy
         private void ConnectSite(VpnProxySite site)
         {
             // A site that fails to connect is neither registered nor given routes, and
-            // SendToServer to it will throw.
+            // SendToServer to it raises the control channel error.
             if (site.Connect(_p12, _ca, this))
             {
                 lock (_vpnProxySites)
@@ -507,7 +513,7 @@ namespace Shared.Proxy
                 bool hadSearchDomains = false;
                 // Only IPv4 DNS servers are registered, and only for sites that have an IPv4
                 // address. Each connecting site registers the same servers again.
-                foreach (string str in _vpnDeployment.DnsServers ?? new List<string>())
+                foreach (string str in _vpnDeployment?.DnsServers ?? new List<string>())
                 {
                     if (str.IndexOf(':') < 0 && site.Ip4 != null)
                     {
@@ -523,7 +529,7 @@ namespace Shared.Proxy
                 // starting with "dns.server" are skipped.
                 if (hadSearchDomains)
                 {
-                    foreach (string str in _vpnDeployment.SearchDomains ?? new List<string>())
+                    foreach (string str in _vpnDeployment?.SearchDomains ?? new List<string>())
                     {
                         if (!str.StartsWith("dns.server"))
                         {
@@ -569,9 +575,9 @@ namespace Shared.Proxy
         private void SdpProxyLoop()
         {
             Log.Info("Starting Sdp Proxy Loop.");
-            // The flag is set on the loop thread itself, so it stays false briefly after the
-            // thread starts. It is reset when sdp_proxy_run returns, whether the run stopped
-            // normally or failed.
+            // Redeploy sets the flag before it starts this thread, so a deployment that follows at
+            // once sees the loop running. It is reset when sdp_proxy_run returns, whether the run
+            // stopped normally or failed.
             _proxyRunning = true;
 
             if (_proxyPtr != IntPtr.Zero && SdpProxyWrapper.sdp_proxy_run(_proxyPtr) != 0)
