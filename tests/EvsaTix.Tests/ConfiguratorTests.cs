@@ -1,5 +1,10 @@
 using System;
 using System.IO;
+using Shared.Communication.JsonRpc.Interfaces;
+using Shared.Service;
+using Shared.Service.Configurator.Contracts;
+using Shared.Service.Interfaces;
+using Windows.Shared.Pipe;
 using WindowsServiceConfigurator.Options;
 using WindowsShared.CommandLine;
 using Xunit;
@@ -8,6 +13,22 @@ namespace EvsaTix.Tests
 {
     public class ConfiguratorTests
     {
+        /// <summary>
+        /// The headless service's side of a reset, answering with the success it is given.
+        /// </summary>
+        public class ResetService : IJsonRpcService, IJsonRpcServiceOnConnectionFactory
+        {
+            public bool Succeeds;
+
+            public IJsonRpcService CreateService() => this;
+
+            public GenericContract remove_config() => new GenericContract {Success = Succeeds};
+
+            public GenericContract request_reload() => new GenericContract {Success = Succeeds};
+
+            public void on_error(long code, string message) { }
+        }
+
         private static T Parse<T>(params string[] args) where T : class
         {
             var parsed = WindowsCommandLineParser.Parse<GetOptions, SetOptions, ResetOptions>(args, TextWriter.Null);
@@ -63,6 +84,21 @@ namespace EvsaTix.Tests
         {
             Assert.Equal(-1, Run(out var error, "get", "-s"));
             Assert.StartsWith("Error occurred while processing the request:", error);
+        }
+
+        [Fact]
+        public void ExitsWithAnErrorWhenTheServiceReportsAFailedReset()
+        {
+            var service = new ResetService();
+            using (var listener = new ServiceListener(new PipeServerFactory("evsatix.headless.service", PipeServerFactory.AdminAccessRule, "test"), service))
+            {
+                listener.Start();
+                Assert.Equal(78, Run(out _, "reset", "-c"));
+                Assert.Equal(78, Run(out _, "reset", "-s"));
+
+                service.Succeeds = true;
+                Assert.Equal(0, Run(out _, "reset", "-c"));
+            }
         }
     }
 }

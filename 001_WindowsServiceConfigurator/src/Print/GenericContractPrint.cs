@@ -18,8 +18,9 @@ namespace WindowsServiceConfigurator.Print
                 {
                     new ConsoleOutputSection()
                     {
+                        // A failure is named "Error", so ProcessCommand returns 78 for it.
                         PrintMode = ConsoleOutputSection.SectionPrintMode.Bullets,
-                        Name = contract.Success ? "Success" : "Failure",
+                        Name = contract.Success ? "Success" : "Error",
                         Items = new List<string>
                         {
                             contract.Success ? "Operation completed successfully." : "Operation failed."
