@@ -34,12 +34,14 @@ namespace Torlavio.Stratus.WindowsClient.Updater
                 if (!process.Start())
                 {
                     Log.Warn("Installer process could not be started");
+                    process.Dispose();
                     return false;
                 }
                 Log.Debug("Waiting for installer process to end");
                 // Waits with no timeout, so a hanging installer blocks the caller indefinitely.
                 process.WaitForExit();
                 exitCode = process.ExitCode;
+                process.Dispose();
                 return true;
             }
             catch (Exception e)
