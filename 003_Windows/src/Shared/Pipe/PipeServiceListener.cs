@@ -52,6 +52,7 @@ namespace Windows.Shared.Pipe
 			{
 				//No connection received, life app will no be updated, close pipe
 				octetCommunication.Dispose();
+				return;
 			}
 
 			if (octetCommunication is PipeCommunication pipeStream)
