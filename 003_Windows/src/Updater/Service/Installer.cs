@@ -82,12 +82,14 @@ namespace Windows.Updater.Service
                 // swapped between verification and execution.
                 if (!RestrictedPermissions(tempInstallerPath))
                 {
+                    File.Delete(tempInstallerPath);
                     return false;
                 }
 
                 if (!Verification.VerifyCert(tempInstallerPath))
                 {
                     Log.Warn("Certificate could not be verified");
+                    File.Delete(tempInstallerPath);
                     return false;
                 }
                 // Set inside the lock so a second request arriving after this point is refused.
@@ -175,6 +177,7 @@ namespace Windows.Updater.Service
                 {
                     SuccessfulInstallation();
                 }
+                File.Delete(path);
             }
             catch (Exception e)
             {
