@@ -110,6 +110,8 @@ namespace EvsaTix.Tests
 
                 _standIns.Tun("push site1 on_display_message {\"message\": \"Maintenance tonight\", \"actionIdentifier\": \"m1\"}");
                 AssertDone(client, client.Answer("display_message", new { }));
+                // The log tells of each remedy, never of the password given.
+                Assert.DoesNotContain("secret", client.Output);
             }
         }
 

@@ -26,7 +26,7 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
 
     public override string ToString()
     {
-      return string.Format("RemedyProperties: {0}, Message: {1}, Password: {2}", RemedyProperties, Message, Password);
+      return string.Format("RemedyProperties: {0}, Message: {1}", RemedyProperties, Message);
     }
 
     protected override void SubmitResponse(LiveEnterPasswordCredentialsActionContract contract)
