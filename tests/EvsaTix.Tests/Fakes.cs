@@ -161,12 +161,13 @@ namespace EvsaTix.Tests
         private readonly Dictionary<string, string> _values = new Dictionary<string, string>();
 
         public Credentials Credentials { get; set; }
+        public List<SecureCertificate> AuthenticationCertificates { get; } = new List<SecureCertificate>();
 
         public bool Available() => true;
         public void StoreCredentials(Credentials credentials) => Credentials = credentials;
         public Credentials FetchCredentials() => Credentials;
         public void RemoveCredentials() => Credentials = null;
-        public List<SecureCertificate> FetchAuthenticationCertificates() => new List<SecureCertificate>();
+        public List<SecureCertificate> FetchAuthenticationCertificates() => AuthenticationCertificates;
         public void StoreOnBoardingCookie(string key, string value) => _values["cookie:" + key] = value;
         public string FetchOnBoardingCookie(string key) => Get("cookie:" + key);
         public void StoreCaCertificate(string hostname, string certificate) => _values["ca:" + hostname] = certificate;

@@ -13,6 +13,7 @@ using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
+using Shared.Cryptography.Interface.Certificate;
 using Xunit;
 
 namespace EvsaTix.Tests
@@ -31,7 +32,7 @@ namespace EvsaTix.Tests
             public readonly TestSettings Settings;
             private readonly LoginLogic _logic;
 
-            public Harness()
+            public Harness(bool autoLogin = true)
             {
                 var settings = Settings = new TestSettings { ControllerUrl = Controller.Url, PreferredProvider = "local" };
                 Storage.StoreCaCertificate("127.0.0.1", TestCa.Base64Der);
@@ -40,7 +41,7 @@ namespace EvsaTix.Tests
                 var api = new ControllerApi(Storage, certificates, Tokens, new NoDeviceClaims(), 5);
                 var handlers = new LoginHandlerFactory(new ProviderHandlerFactory(), settings, Storage, Ui,
                     new ControllerLoginApi(api, certificates, Storage, Tokens), null);
-                _logic = new LoginLogic(handlers, new LoginData(new DeviceInfo("device-1")), true, null);
+                _logic = new LoginLogic(handlers, new LoginData(new DeviceInfo("device-1")), autoLogin, null);
 
                 Controller.On("GET /api/identity-providers", 200,
                     new[] { new { id = Guid.NewGuid(), name = "local", displayName = "Local", type = "Credentials", @default = true } });
@@ -58,6 +59,9 @@ namespace EvsaTix.Tests
                 Assert.True(step.Wait(20000), "the login step did not finish");
                 return step.Result;
             }
+
+            // A controller URL the OS hands over (BusinessLogic's MIME URL).
+            public void Restart(string controllerUrl) => _logic.RestartFromControllerUrl(controllerUrl);
 
             public void Dispose() => Controller.Dispose();
 
@@ -174,6 +178,57 @@ namespace EvsaTix.Tests
                 Assert.Equal(new[] { "ControllerUrlAction:", "ControllerUrlAction:" + I18NHelper.Localize("DisplayMessages.NotAController") },
                     login.Prompts);
                 Assert.DoesNotContain("GET /api/identity-providers", login.Controller.TakeCalls());
+            }
+        }
+
+        [Fact]
+        public void AControllerUrlFromTheOsThatFailsIsTriedOnlyOnce()
+        {
+            using (var login = new Harness())
+            {
+                login.Controller.On("GET /api/status", 404);
+                login.Restart(login.Controller.Url.ToString());
+                Assert.False(login.Step());
+                login.Controller.On("GET /api/status", 200, new { apiVersion = 4 });
+                Assert.False(login.Step());
+                login.Controller.TakeCalls();
+
+                // The URL the user confirmed is kept: the next step goes on from it.
+                Assert.False(login.Step());
+                Assert.Equal(new[] { "ControllerUrlAction:", "IdentityProviderAction:" }, login.Prompts);
+                Assert.Equal(new[] { "GET /api/identity-providers" }, login.Controller.TakeCalls());
+            }
+        }
+
+        // Signs by echoing the data; the fake Controller takes any proof.
+        private sealed class EchoSigner : ISignableSecureCertificate
+        {
+            public byte[] SignSecureCertificateData(SecureCertificate certificate, byte[] dataToSign, out bool requiresPin)
+            {
+                requiresPin = false;
+                return dataToSign;
+            }
+
+            public byte[] FetchSecureCertificateDer(SecureCertificate certificate) => Convert.FromBase64String(TestCa.Base64Der);
+        }
+
+        [Fact]
+        public void ARememberedCertificateWaitsForTheUserWhenAutoLoginIsOff()
+        {
+            using (var login = new Harness(autoLogin: false))
+            {
+                login.Settings.IsService = false;
+                login.Settings.DefaultRememberMe = true;
+                login.Settings.PreferredProvider = "cert";
+                login.Settings.PreferredAuthenticationCertificateName = "user1";
+                login.Storage.AuthenticationCertificates.Add(new SecureCertificate(new EchoSigner()) { Name = "user1", Id = "0a1b" });
+                login.Controller.On("GET /api/identity-providers", 200,
+                    new[] { new { id = Guid.NewGuid(), name = "cert", displayName = "Certificate", type = "Certificate", @default = true } });
+                login.Controller.On("POST /api/authentication", 200, new { claimsToken = Jwt.Claims("c1", 3600) });
+
+                Assert.False(login.Step());
+                Assert.Equal(new[] { "CertificateLoginAction:" }, login.Prompts);
+                Assert.True(login.Step());
             }
         }
     }

@@ -188,6 +188,9 @@ namespace Shared.Client.Logic.Components.Login
                 }
                 else
                 {
+                    // A restart that cannot go on by itself is done: later calls follow the
+                    // user's steps.
+                    _restartWithNewControllerUrl = false;
                     autoLoginDone = true;
                 }
             }

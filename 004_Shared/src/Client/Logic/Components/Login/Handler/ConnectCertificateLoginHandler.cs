@@ -40,9 +40,9 @@ namespace Shared.Client.Logic.Components.Login.Handler
 
         protected override bool CanAutoLogin(bool allowAutoLogin)
         {
-            // Unlike the credentials handler, allowAutoLogin is ignored: a remembered certificate
-            // provider always auto-logs in.
-            return _settingsManager.IsService || _provider.RememberMe();
+            // A service always auto-logs in; otherwise both the caller's permission and a
+            // remembered provider are needed, as for the credentials handler.
+            return _settingsManager.IsService || (allowAutoLogin && _provider.RememberMe());
         }
 
         protected override string AutoLoginText(CertificateLoginAction action)
