@@ -317,7 +317,9 @@ namespace Shared.Client.Logic.Components.Gateway
                 ProcessResult result = HandleLoginRequest(controlChannelClient);
                 if (result == ProcessResult.Aborted)
                 {
-                    // Wait until we have a valid token available
+                    // Wait until we have a valid token available; the login stays pending, so
+                    // the claims-token event leads to a login and not to an update.
+                    return result;
                 }
                 else
                 {
@@ -373,10 +375,10 @@ namespace Shared.Client.Logic.Components.Gateway
         {
             if (_loginRequestHandler == null)
             {
-                // With no claims token, login counts as Success without sending anything; the
-                // claims-token event sets _tokenAction to Update, not Login, once one arrives.
+                // With no claims token nothing is sent and the login is Aborted, not counted as
+                // done; _tokenAction stays Login until a claims token arrives.
                 if (!CreateLoginRequest(controlChannelClient, out _loginRequestHandler))
-                    return ProcessResult.Success;
+                    return ProcessResult.Aborted;
             }
 
             if (!_loginRequestHandler.ResultCollected())
