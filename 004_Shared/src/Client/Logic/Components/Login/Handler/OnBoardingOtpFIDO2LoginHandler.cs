@@ -160,16 +160,17 @@ namespace Shared.Client.Logic.Components.Login.Handler
                             }
                             else
                             {
-                                // This break leaves otp null or empty but not cancelled. The
-                                // finally block still sets HasResult, and HandleInput then tries
-                                // to fetch the token even though Finish was already called here.
+                                // The flag is set before Finish, as in the catch below, and the
+                                // task ends here: the failed result is not validated and the
+                                // finally block raises no processing.
+                                fido2Task.Canceled = true;
                                 GoBackToLogin(new ErrorMessage(DisplayMessages.OnBoardingFailedError));
-                                break;
+                                return;
                             }
                         }
                     }
-                    // A failed attempt whose result was empty but not null still reaches
-                    // validation.
+                    // Reached with a result, or after a cancel in the loop; a failed attempt's
+                    // empty but not null result then still reaches validation.
                     if (otp != null)
                     {
                         // Passing Canceled by ref lets a cancel during validation be seen inside
