@@ -123,10 +123,10 @@ namespace Shared.Client.Logic.Components.Remedy
                         Logic.ValidateOtp(request, ref fido2Task.Canceled);
                     }
                 }
-                catch (ErrorMessageException e)
+                catch (Exception e)
                 {
-                    // Setting this flag stops the finally block from reporting success after an
-                    // error.
+                    // Any failure, e.g. of the key device, is shown. Setting this flag stops the
+                    // finally block from reporting success after an error.
                     fido2Task.Canceled = true;
                     action.ErrorMessage = new ErrorMessage(e.Message);
                     action.Processing = false;
@@ -134,8 +134,7 @@ namespace Shared.Client.Logic.Components.Remedy
                 }
                 finally
                 {
-                    // Success is shown only when the task was neither cancelled nor failed. Other
-                    // exception types still reach this block and would be reported as success.
+                    // Success is shown only when the task was neither cancelled nor failed.
                     if (!fido2Task.Canceled)
                     {
                         action.FIDO2Task = null;
