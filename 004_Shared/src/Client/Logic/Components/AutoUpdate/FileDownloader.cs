@@ -44,8 +44,6 @@ namespace Shared.Client.Logic.Components.AutoUpdate
                 return;
             }
 
-            _downloading = true;
-
             // ensure download destination folder exists
             var path = _downloadDestinationPath;
             var downloadDestinationDirInfo = new DirectoryInfo(path);
@@ -63,6 +61,9 @@ namespace Shared.Client.Logic.Components.AutoUpdate
 
             Log.Info($"Starting downloading package to '{path}' from '{url}'.");
 
+            // Set only once the folder and URL are ready, so a failure above lets a later request
+            // try again.
+            _downloading = true;
             DownloadFile(url, path);
         }
 
