@@ -75,14 +75,14 @@ namespace Shared.Client.Logic.Components.ControlChannel.Factory
                 var controlChannel = new JsonRpcWorker(clientRpcService, control,
                     $"{ControlChannelUrl.Host} Control Channel", true);
                 controlChannelClient = new ControlChannelClient(controlChannel, clientRpcService, _apiVersion);
-                // Starts the worker only after the client exists, so incoming messages have a
-                // client to route to.
-                controlChannel.Start();
                 _controlChannelReceiver =
                     new ControlChannelReceiver(_gatewayName, controlChannelClient, _remedyConsumer, _tokenProvider);
                 // Only the latest receiver and status provider are kept. A second call replaces
                 // the fields without disposing the earlier pair.
                 _controlChannelStatusProvider = new ControlChannelStatusProvider(_siteName, _gatewayName, gatewayLogic, controlChannelClient,_statusProvier);
+                // Starts the worker only after the client, the receiver and the status provider
+                // exist, so incoming messages and a closed channel reach their handlers.
+                controlChannel.Start();
                 return controlChannelClient;
             }
             catch (HttpNotAcceptableException exception)
