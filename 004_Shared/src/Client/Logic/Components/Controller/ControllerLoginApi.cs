@@ -262,7 +262,13 @@ namespace Shared.Client.Logic.Components.Controller
                 {
                     throw;
                 }
-                _controllerApi.UpdateClaimsToken(loginData.DeviceInfo, loginData.IdentityProvider);
+                var retryResponse = _controllerApi.UpdateClaimsToken(loginData.DeviceInfo, loginData.IdentityProvider);
+                if (retryResponse.PasswordWarning != null)
+                {
+                    loginData.Consumables = loginData.Consumables ?? new List<IConsumable>();
+                    loginData.Consumables.Add(new PasswordWarningConsumable(
+                        retryResponse.PasswordWarning.Message, retryResponse.PasswordWarning.Expires));
+                }
             }
             catch (HttpSeeOtherException)
             {
