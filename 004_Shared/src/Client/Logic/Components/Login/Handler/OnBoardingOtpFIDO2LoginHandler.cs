@@ -169,8 +169,8 @@ namespace Shared.Client.Logic.Components.Login.Handler
                             }
                         }
                     }
-                    // Reached with a result, or after a cancel in the loop; a failed attempt's
-                    // empty but not null result then still reaches validation.
+                    // Reached with a result, or when a cancel ends the loop; then a failed
+                    // attempt's empty but not null result still reaches validation.
                     if (otp != null)
                     {
                         // Passing Canceled by ref lets a cancel during validation be seen inside
