@@ -49,6 +49,21 @@ namespace EvsaTix.Tests
         }
 
         [Fact]
+        public void StartsTheSignInAgainOnALogoutAtTheCredentialsTask()
+        {
+            using (var client = new ClientSession(_standIns))
+            {
+                client.ChooseProvider(_standIns.ControllerUrl, "Local users");
+                client.WaitForTask("credentials");
+                client.Call<object>("logout", new {reason = (string) null});
+                // The login waits for this answer; the logout then discards it and starts the sign-in again.
+                var discarded = client.Answer("credentials", new {username = "user1", password = "secret"});
+                Assert.NotEqual((string) discarded["id"], (string) client.Answer("credentials", new {username = "user1", password = "secret"})["id"]);
+                client.WaitFor(model => model.Status == "connected", "status connected");
+            }
+        }
+
+        [Fact]
         public void SignsInWithTheUsersCertificate()
         {
             var user = _standIns.NewUser();

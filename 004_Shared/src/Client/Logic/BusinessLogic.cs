@@ -494,13 +494,13 @@ namespace Shared.Client.Logic
             var disconnectingState = internalState as DisconnectingState;
             if (disconnectingState != null)
             {
-                _tunDriverLogic.Dispose();
+                _tunDriverLogic?.Dispose();
                 _tunDriverLogic = null;
 
-                _siteStatusProvider.Dispose();
+                _siteStatusProvider?.Dispose();
                 _siteStatusProvider = null;
 
-                _sitesLogic.Dispose();
+                _sitesLogic?.Dispose();
                 _sitesLogic = null;
 
                 _loginData = null;

@@ -76,9 +76,9 @@ namespace Shared.Client.Logic
 
         protected override bool IsValidTransition(IInternalState newState)
         {
-            // The only way out of logging in is success; there is no direct return to idle from
-            // here.
-            return newState is LoggedInState;
+            // Out of logging in by success, or by a logout that starts the login again; there is
+            // no direct return to idle from here.
+            return newState is LoggedInState || newState is DisconnectingState;
         }
 
         public override string ToString()
