@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Shared.Communication.JsonRpc;
 using Shared.Communication.JsonRpc.Interfaces;
@@ -85,6 +87,31 @@ namespace EvsaTix.Tests
             _listener.Dispose();
 
             Assert.Throws<IOException>(() => _client.RequestWithObject<long>("subtract", new {minuend = 3, subtrahend = 1}));
+        }
+
+        [Fact]
+        public async Task ServesTheAllowedUserAfterRejectingAnotherAccount()
+        {
+            var name = "evsatix.test." + Guid.NewGuid().ToString("N");
+            var allowedUser = Environment.UserDomainName + "\\" + Environment.UserName;
+            using (var listener = new ServiceListener(new PipeServerFactory(name, PipeServerFactory.UserAccessRule, name, allowedUser: allowedUser), _service))
+            {
+                listener.Start();
+                var path = Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + name);
+                // Any account may open the pipe, as its user access rule lets it on Windows.
+                Process.Start("chmod", "666 " + path)?.WaitForExit();
+                // The account nobody writes a byte and reads until the server drops it.
+                Process.Start("setpriv", "--reuid=nobody --regid=nogroup --clear-groups /usr/bin/python3 -c " +
+                    $"\"import socket; s = socket.socket(socket.AF_UNIX); s.connect('{path}'); s.sendall(b'{{'); s.recv(1)\"")?.WaitForExit();
+
+                using (var client = new JsonRpcWorker(new NullJsonRpcService(), new PipeClientFactory(name, 5).Create(), "test"))
+                {
+                    client.Start();
+                    var answer = client.RequestWithObjectTask<long>("subtract", new {minuend = 10, subtrahend = 3});
+                    Assert.True(await Task.WhenAny(answer, Task.Delay(10000)) == answer, "The allowed user was not served");
+                    Assert.Equal(7L, await answer);
+                }
+            }
         }
 
         [Fact]

@@ -77,9 +77,9 @@ namespace Windows.Shared.Pipe
                             {
                                 _pipeServer?.Disconnect();
                             }
-                            // Thrown into the catch below, so one rejected user also stops the
-                            // accept loop.
-                            throw new SecurityException("User not allowed to connect to pipe");
+                            // A rejected user is dropped and the allowed one can still connect.
+                            Log.Warn($"User not allowed to connect to pipe '{_debugName}'");
+                            continue;
                         }
                             
                         var communication = new PipeCommunication(new PipeServerCommunication(_pipeServer), _debugName, firstReadByte);
@@ -88,9 +88,21 @@ namespace Windows.Shared.Pipe
                     catch (Exception exception)
                     {
                         Log.Warn($"Pipe error occurred in '{_debugName}'. Error: {exception.GetType().Name} - '{exception.Message}'");
-                        // Any error, including a rejected user or a disposed stream, ends the
-                        // worker for good. It is never restarted here.
-                        break;
+                        // Only Dispose ends the worker. After any other error the client, if any,
+                        // is dropped and the next one is awaited.
+                        if (_cancellationTokenSource.Token.IsCancellationRequested)
+                        {
+                            break;
+                        }
+
+                        try
+                        {
+                            lock (_pipeServer) _pipeServer.Disconnect();
+                        }
+                        catch (InvalidOperationException)
+                        {
+                            // No client was connected.
+                        }
                     }
                 }
                 Log.Debug($"PipeServer '{_debugName}' ending");
