@@ -97,6 +97,32 @@ namespace EvsaTix.Tests
         }
 
         [Fact]
+        public void KeepsNoUserSessionWhenItsUiCannotBeStarted()
+        {
+            var ui = Path.Combine(_fixture.Plain, "ui");
+            Process.Start("chmod", "-x " + ui)?.WaitForExit();
+            try
+            {
+                using (var service = _fixture.Connect(_fixture.Plain))
+                {
+                    Assert.Equal("Success", (string)SignIn(service, _fixture.Domain, PlapServiceFixture.Password)["status"]);
+                    File.Delete(_fixture.HelperNotes);
+                    SendSessionNotice($@"logon {_fixture.Domain}\{_fixture.User}");
+                    // The UI is started as soon as the helper has ended.
+                    PlapServiceFixture.Wait(() => File.Exists(_fixture.HelperNotes), "the helper");
+                    System.Threading.Thread.Sleep(1000);
+                    SignOut(service);
+                }
+            }
+            finally
+            {
+                Process.Start("chmod", "+x " + ui)?.WaitForExit();
+                SendSessionNotice($@"logoff {_fixture.Domain}\{_fixture.User}");
+                File.Delete(_fixture.HelperNotes);
+            }
+        }
+
+        [Fact]
         public void EnrolsTheOtpWithTheRightPinAfterShowingTheBarcode()
         {
             using (var service = _fixture.Connect(_fixture.Otp))

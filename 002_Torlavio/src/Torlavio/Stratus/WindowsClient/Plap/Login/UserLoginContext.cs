@@ -79,8 +79,8 @@ namespace Torlavio.Stratus.WindowsClient.Plap.Login
         }
 
         /// <summary>
-        /// Returns false if either step throws; the UI is started only after the wait has
-        /// completed.
+        /// Returns false if either step throws or the UI could not be started; the UI is started
+        /// only after the wait has completed.
         /// </summary>
         public async Task<bool> Run()
         {
@@ -95,7 +95,10 @@ namespace Torlavio.Stratus.WindowsClient.Plap.Login
             }
             try
             {
-                await Task.Factory.StartNew(StartClient, _clientCancellationToken.Token);
+                if (!await Task.Factory.StartNew(StartClient, _clientCancellationToken.Token))
+                {
+                    return false;
+                }
             }
             catch (Exception e)
             {
