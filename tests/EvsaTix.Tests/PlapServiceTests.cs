@@ -97,6 +97,32 @@ namespace EvsaTix.Tests
         }
 
         [Fact]
+        public void ForceKillStartsANewLdapCheckWhileTheLastOneRuns()
+        {
+            // With its one-place backlog taken, the listener leaves the next connection
+            // unanswered, as a domain controller that does not answer.
+            var ldap = new TcpListener(IPAddress.Loopback, 0);
+            ldap.Start(0);
+            using (var waiting = new TcpClient())
+            {
+                try
+                {
+                    waiting.Connect((IPEndPoint)ldap.LocalEndpoint);
+                    using (var service = _fixture.Connect(_fixture.Plain))
+                    {
+                        SignIn(service, "127.0.0.1:" + ((IPEndPoint)ldap.LocalEndpoint).Port, "wrong");
+                        Assert.False(service.Call("check_ldap_connection", new { forceKill = false }).Value<bool>("success"));
+                        Assert.False(service.Call("check_ldap_connection", new { forceKill = true }).Value<bool>("success"));
+                    }
+                }
+                finally
+                {
+                    ldap.Stop();
+                }
+            }
+        }
+
+        [Fact]
         public void KeepsNoUserSessionWhenItsUiCannotBeStarted()
         {
             var ui = Path.Combine(_fixture.Plain, "ui");

@@ -110,9 +110,9 @@ namespace Torlavio.Stratus.WindowsClient.Plap.RpcService
             if (forceKill)
             {
                 Log.Info("Stop any ongoing LDAP check");
-                // Disposing a running task throws, so a force kill is expected only after the
-                // previous check has finished.
-                _checkLdapTask?.Dispose();
+                // A running task cannot be disposed, so the previous check is dropped and disposed
+                // once it has finished.
+                _checkLdapTask?.ContinueWith(task => task.Dispose());
                 _checkLdapTask = null;
             }
             
