@@ -64,6 +64,25 @@ namespace EvsaTix.Tests
         }
 
         [Fact]
+        public void KeepsAnOldConfigurationThatCouldNotBeMoved()
+        {
+            var user = _standIns.NewUser();
+            var old = Path.Combine(_standIns.Home(user), ".local", "share", "Torlavio");
+            foreach (var name in new[] {"EvsaTix_Service.exe_Url_a", "EvsaTix_SDP_Service.exe_Url_b"})
+            {
+                Directory.CreateDirectory(Path.Combine(old, name, "1.0.0.0"));
+                File.WriteAllText(Path.Combine(old, name, "1.0.0.0", "user.config"), name);
+            }
+
+            // The client moves them before it serves its UI pipe. Both hold the same version's
+            // file, so the second cannot be copied where the first went and stays.
+            using (new ClientSession(_standIns, user))
+            {
+                Assert.Single(Directory.GetDirectories(old));
+            }
+        }
+
+        [Fact]
         public void SignsInWithTheUsersCertificate()
         {
             var user = _standIns.NewUser();

@@ -81,8 +81,11 @@ namespace Torlavio.Stratus.WindowsClient
                     var dirInfo = new DirectoryInfo(directory);
                     if (dirInfo.Name.StartsWith("EvsaTix_Service.exe") || dirInfo.Name.StartsWith("EvsaTix_SDP_Service.exe"))
                     {
-                        CopyFolder(directory, destinationPath);
-                        Directory.Delete(directory, true);
+                        // A folder that was not copied whole is kept.
+                        if (CopyFolder(directory, destinationPath))
+                        {
+                            Directory.Delete(directory, true);
+                        }
                     }
                 }
                 catch (Exception err) when (err is ArgumentException || err is UnauthorizedAccessException)
@@ -118,8 +121,9 @@ namespace Torlavio.Stratus.WindowsClient
             }
         }
 
-        private static void CopyFolder(string sourceDir, string targetDir)
+        private static bool CopyFolder(string sourceDir, string targetDir)
         {
+            bool copied = true;
             try
             {
                 Directory.CreateDirectory(targetDir);
@@ -127,7 +131,7 @@ namespace Torlavio.Stratus.WindowsClient
             catch (Exception err)
             {
                 Log.Dump("Error copying folder '" + err.Message + "'");
-                return;
+                return false;
             }
 
             foreach (string file in Directory.GetFiles(sourceDir))
@@ -139,6 +143,7 @@ namespace Torlavio.Stratus.WindowsClient
                 catch (Exception err)
                 {
                     Log.Dump("Error copying file '" + err.Message + "'");
+                    copied = false;
                 }
             }
 
@@ -146,13 +151,16 @@ namespace Torlavio.Stratus.WindowsClient
             {
                 try
                 {
-                    CopyFolder(subDir, Path.Combine(targetDir, Path.GetFileName(subDir)));
+                    copied &= CopyFolder(subDir, Path.Combine(targetDir, Path.GetFileName(subDir)));
                 }
                 catch (Exception err)
                 {
                     Log.Dump("Error copying folder '" + err.Message + "'");
+                    copied = false;
                 }
             }
+
+            return copied;
         }
 
         private static void MigrateCertificateFolderFromTorlavioToEvsaTix()
