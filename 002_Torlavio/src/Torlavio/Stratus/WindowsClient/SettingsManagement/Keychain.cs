@@ -131,6 +131,9 @@ namespace Torlavio.Stratus.WindowsClient.SettingsManagement
                     credential.Delete();
                 }
             }
+
+            // The credentials are kept under a fixed target outside the prefix.
+            RemoveCredentials();
         }
     }
 }
