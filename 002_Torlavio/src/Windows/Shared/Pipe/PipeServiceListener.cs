@@ -8,8 +8,8 @@ using Windows.Shared.Pipe.Interfaces;
 namespace Windows.Shared.Pipe
 {
     /// <summary>
-    /// Bridges pipe connections to LiveApp sessions and also exposes each raw PipeCommunication to
-    /// subscribers.
+    /// Bridges pipe connections to LiveApp sessions and also exposes the raw PipeCommunication of
+    /// each started session to subscribers.
     /// </summary>
     public class PipeServiceListener : IServiceListener, IPipeStreamTransceiver
     {
@@ -54,9 +54,9 @@ namespace Windows.Shared.Pipe
             if (appSlave == null) // Failed opening session
             {
                 octetCommunication.Dispose();
+                return;
             }
 
-            // Runs even when the session failed and the connection was already disposed above.
             if (octetCommunication is PipeCommunication pipeCommunication)
             {
                 OnPipeStreamOpen?.Invoke(pipeCommunication);

@@ -11,13 +11,17 @@ namespace Torlavio.Stratus.WindowsClient.Utility
         {
             Bitmap bitmap;
             using (var ms = new MemoryStream(Convert.FromBase64String(jpeg)))
+            using (var image = Image.FromStream(ms))
             {
-                bitmap = new Bitmap(Image.FromStream(ms));
+                bitmap = new Bitmap(image);
             }
 
-            var bmpStream = new MemoryStream();
-            bitmap.Save(bmpStream, ImageFormat.Bmp);
-            return Convert.ToBase64String(bmpStream.ToArray());
+            using (bitmap)
+            {
+                var bmpStream = new MemoryStream();
+                bitmap.Save(bmpStream, ImageFormat.Bmp);
+                return Convert.ToBase64String(bmpStream.ToArray());
+            }
         }
     }
 }

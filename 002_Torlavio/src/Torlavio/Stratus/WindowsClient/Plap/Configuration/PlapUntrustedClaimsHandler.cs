@@ -87,6 +87,12 @@ namespace Torlavio.Stratus.WindowsClient.Plap.Configuration
         private void OnPipeStreamOpen(Windows.Shared.Pipe.PipeCommunication pipeCommunication)
         {
             Log.Debug("ImpersonateStreamOpen");
+            // Only the latest pipe may clear the reference when it disconnects.
+            if (_pipeCommunication != null)
+            {
+                _pipeCommunication.OnDisconnected -= PipeCommunicationOnDisconnected;
+            }
+
             _pipeCommunication = pipeCommunication;
             _pipeCommunication.OnDisconnected += PipeCommunicationOnDisconnected;
 
@@ -110,9 +116,10 @@ namespace Torlavio.Stratus.WindowsClient.Plap.Configuration
         {
             try
             {
-                if (_pipeCommunication != null)
+                var pipeCommunication = _pipeCommunication;
+                if (pipeCommunication != null)
                 {
-                    _pipeCommunication.Impersonate(scope);
+                    pipeCommunication.Impersonate(scope);
                 }
                 else
                 {

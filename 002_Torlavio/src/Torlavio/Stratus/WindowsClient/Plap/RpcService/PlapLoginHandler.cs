@@ -57,8 +57,8 @@ namespace Torlavio.Stratus.WindowsClient.Plap.RpcService
         private readonly ActionCenter _actionCenter;
         private readonly IConfiguratorManager _configurationManager;
         /// <summary>
-        /// Set by Dispose; HandleLoginAction stops reacting to new actions once it is true, while
-        /// the event subscription itself stays in place.
+        /// Set by Dispose, which also leaves the action center's event; HandleLoginAction stops
+        /// reacting to new actions once it is true.
         /// </summary>
         private bool _stopRunning;
         /// <summary>
@@ -92,6 +92,7 @@ namespace Torlavio.Stratus.WindowsClient.Plap.RpcService
         public void Dispose()
         {
             _stopRunning = true;
+            _actionCenter.OnPendingConsumerActionsUpdated -= ConsumerActionsUpdated;
         }
 
         public void SetConfigRenewed()
