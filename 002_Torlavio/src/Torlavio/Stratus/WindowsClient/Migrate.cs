@@ -209,7 +209,7 @@ namespace Torlavio.Stratus.WindowsClient
 
                 Parallel.ForEach(credentialSet, (credential, state) =>
                 {
-                    string newTarget = credential.Target.Replace(oldName, newName);
+                    string newTarget = newName + credential.Target.Substring(oldName.Length);
                     Log.Info("Renaming credential '$" + credential.Target + "' to '$" + newTarget + "'.");
                     using (var clonedCredential = CloneCredential(credential, newTarget))
                     {

@@ -110,7 +110,7 @@ namespace Torlavio.Stratus.WindowsClient.SettingsManagement
 
                 foreach (Credential credential in credentialSet)
                 {
-                    string newTarget = credential.Target.Replace(oldPrefix, newPrefix);
+                    string newTarget = _targetPrefix + newPrefix + credential.Target.Substring((_targetPrefix + oldPrefix).Length);
                     Log.Info("Renaming credential '$" + credential.Target + "' to '$" + newTarget + "'.");
                     credential.Delete();
 
