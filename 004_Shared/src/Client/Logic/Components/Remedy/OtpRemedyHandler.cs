@@ -1,160 +1,138 @@
-using System;
-using System.Threading;
-using System.Threading.Tasks;
+using Shared.Client.Logic.Components.ControlChannel.Types;
 using Shared.Client.Logic.Components.Controller.Exceptions;
-using Shared.Client.Logic.Components.Login.Tasks;
-using Shared.Client.Logic.Components.Remedy.Types;
+using Shared.Client.Logic.Components.Remedy.Interfaces;
 using Shared.Client.Logic.Components.Remedy.Types.Otp;
-using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Resources;
 using Shared.Debug;
-using Shared.FIDO2;
 
 namespace Shared.Client.Logic.Components.Remedy
 {
-    public partial class OtpRemedyHandler
+    public partial class OtpRemedyHandler : ActionLifeCycleHandler
     {
-        /// <summary>
-        /// Runs the security key exchange on a worker task and loops until it yields a code, the
-        /// user cancels, or an error ends it. The cancel handler is wired here too.
-        /// </summary>
-        internal void StartFIDO2OtpTask(OtpAction action, FIDO2Otp fido2Request)
+        public OtpRemedyHandler(ActionLifeCycleLogic logic) : base(logic)
         {
-            var fido2Task = new FIDO2OtpTask();
+        }
 
-            fido2Task.Task = Task.Run(async () =>
+        /// <summary>
+        /// If the seed cannot be set up for the provider, the action is cancelled and removed and
+        /// never shown.
+        /// </summary>
+        protected override void InitiateAction(IRemedyAction action)
+        {
+            var otpAction = action as OtpAction;
+            if (!InitializeOtpSeed(otpAction))
             {
-                try
-                {
-                    string otp = null;
+                RemoveCancelledAction(action);
+            }
+        }
 
-                    var lastErrorCode = FIDO2ErrorCode.NO_ERROR;
-                    // The loop ends in one of three ways: a code arrives, the cancel flag is set,
-                    // or a non-retry error is shown and the same error then repeats silently.
-                    while (!fido2Task.Canceled)
-                    {
-                        // it is important, that we do not hold a lock during this operation.
-                        // Otherwise the whole UI might freeze when a web authn registration/authentication is running
-
-                        FIDO2Error errorCode;
-                        if (fido2Request.IsRegistrationFlow)
-                        {
-                            FIDO2Result result = await Logic.FIDO2Communication.Register(fido2Request.Challenge);
-                            otp = result.Result;
-                            errorCode = result.ErrorCode;
-                        }
-                        else
-                        {
-                            FIDO2Result result = await Logic.FIDO2Communication.Authenticate(fido2Request.Challenge);
-                            otp = result.Result;
-                            errorCode = result.ErrorCode;
-                        }
-
-                        // The user may have cancelled while the key operation was awaited. Stop
-                        // here so no error or success is shown for an action that has already been
-                        // removed.
-                        if (fido2Task.Canceled)
-                        {
-                            return;
-                        }
-
-                        var receivedKey = !String.IsNullOrEmpty(otp);
-                        // #1 operation was successful. We leave with a token to use.
-                        if (receivedKey && errorCode.error_code == FIDO2ErrorCode.NO_ERROR)
-                        {
-                            break;
-                        }
-
-                        // A repeated error is not shown again. The loop only sleeps and retries,
-                        // so the same message does not flash up again and again.
-                        if (lastErrorCode == errorCode.error_code)
-                        {
-                            // we need to sleep a bit, in case we start the registration/authentication several times in a row
-                            // this will happen if we retriggered without user interaction in between
-                            Thread.Sleep(500);
-                            continue;
-                        }
-
-                        // This is remembered only after the repeat check, so the first occurrence
-                        // of each distinct error is always shown once.
-                        lastErrorCode = errorCode.error_code;
-
-                        var errorMessage = (ErrorMessage)null;
-                        var processing = false;
-                        if (errorCode.IsInvalidKey())
-                        {
-                            errorMessage = new ErrorMessage(DisplayMessages.FIDO2IncorrectKeyError);
-                        }
-                        else if (errorCode.error_code == FIDO2ErrorCode.PIN_REQUIRED)
-                        {
-                            errorMessage = new ErrorMessage(DisplayMessages.FIDO2UnlockKeyError);
-                        }
-                        else if (errorCode.ShouldRetry())
-                        {
-                            // we jump back to the beginning in order to trigger the registration/authentication again
-                            processing = true;
-                        }
-                        else
-                        {
-                            Log.Error(string.Format("Error while using FIDO2 devices. Error code: {0}", errorCode.error_code));
-                            errorMessage = new ErrorMessage(DisplayMessages.InternalError);
-                        }
-
-                        // If the error should be retried, the message stays null and Processing
-                        // stays true, so the user sees the spinner while the loop starts the key
-                        // operation again.
-                        action.ErrorMessage = errorMessage;
-                        action.Processing = processing;
-                        RequestNewInput(action);
-
-                        errorMessage = null;
-                    }
-
-                    // The code is null only when the loop ended by cancellation.
-                    if (otp != null)
-                    {
-                        var request = new OtpRequestInformation(action.RemedyProperties, otp, null,
-                                action.Timeout, false, true, action.SendPassword);
-                        // Passing the cancel flag by ref lets a later cancel reach the validation
-                        // call.
-                        Logic.ValidateOtp(request, ref fido2Task.Canceled);
-                    }
-                }
-                catch (Exception e)
-                {
-                    // Any failure, e.g. of the key device, is shown. Setting this flag stops the
-                    // finally block from reporting success after an error.
-                    fido2Task.Canceled = true;
-                    action.ErrorMessage = new ErrorMessage(e.Message);
-                    action.Processing = false;
-                    RequestNewInput(action);
-                }
-                finally
-                {
-                    // Success is shown only when the task was neither cancelled nor failed.
-                    if (!fido2Task.Canceled)
-                    {
-                        action.FIDO2Task = null;
-                        ShowSuccessfulFeedback(action);
-                    }
-                }
-            });
-
-            action.ResetEvents();
-            // ResetEvents above clears old handlers first, so each restart has exactly one cancel
-            // handler.
-            action.OnCancel += () =>
+        public override void Consume(IConsumable action)
+        {
+            var otp = action as RemedyOtp;
+            if (otp != null)
             {
-                Log.Info("Cancelling FIDO2 remedy.");
-                fido2Task.Canceled = true;
-                action.FIDO2Task = null;
-                Logic.RemoveRequest(action);
+                // otp normal and otp challenge
+                var otpAction = new OtpAction(otp.Message, otp.RemedyProperties);
+                RequestAction(otpAction, otp.ActionIdentifier);
+            }
+        }
+
+        bool InitializeOtpSeed(OtpAction action)
+        {
+            IOtpSeed otpSeed;
+            if (!Logic.InitializeOtpSeed(action.RemedyProperties.ProviderId, out otpSeed))
+            {
+                return false;
+            }
+            // for radius
+            action.Message = RadiusChallenge.ReplaceRadiusMessagePlaceholder(action.Message, otpSeed);
+
+            otpSeed.InitializeAction(action, this);
+
+            return true;
+        }
+
+        internal void RequestNewInput(OtpAction action)
+        {
+            Logic.RequestNewInput(action, action.Processing);
+        }
+
+        /// <summary>
+        /// Shows the secret or barcode first. Continuing or cancelling both remove this screen and
+        /// go on to code entry.
+        /// </summary>
+        internal void RequestOtpSeedInformationAction(SecretOtp otpSeed, OtpAction otpNormalAction)
+        {
+            var otpSeedInformation = otpSeed.ToInfoAction(otpNormalAction.Message);
+            otpSeedInformation.OnUserInput += () =>
+            {
+                Logic.RemoveRequest(otpSeedInformation);
+                Logic.RequestNewInput(otpNormalAction);
             };
+            otpSeedInformation.OnCancel += () =>
+            {
+                Log.Info("OTP Seed action with message '" + otpSeedInformation.Message +
+                         "' has been cancelled by the user.");
+                Logic.RemoveRequest(otpSeedInformation);
+                Logic.RequestNewInput(otpNormalAction);
+            };
+            Logic.RequestNewInput(otpSeedInformation);
+        }
 
-            action.FIDO2Task = fido2Task;
+        private void HandleOtpResult(OtpAction action)
+        {
+            // A typed code is never a push or a key result, and it never sends the password.
+            var otpRequest = new OtpRequestInformation(action.RemedyProperties, action.Otp, action.RadiusState, action.Timeout, false, false, false);
+            try
+            {
+                // A typed check cannot be cancelled in the middle, so this flag stays false.
+                var cancelled = false;
+                Logic.ValidateOtp(otpRequest, ref cancelled);
+
+                ShowSuccessfulFeedback(action);
+            }
+            catch (ErrorMessageException e)
+            {
+                action.ErrorMessage = e.UiError.IfGlobalOtherwiseLocalError();
+                action.ExtraErrorMessage = e.UiError.ExtraMessage;
+                Logic.RequestNewInput(action);
+            }
+            catch (RadiusReinitializeException e)
+            {
+                action.ExtraErrorMessage = e.ExtraMessage;
+                // The server asked for a new challenge. The seed is loaded again so the message
+                // and state are refreshed before the user is asked to type the code again.
+                if (InitializeOtpSeed(action))
+                {
+                    action.ErrorMessage = new ErrorMessage (DisplayMessages.RadiusReEnter);
+                }
+                else
+                {
+                    action.ErrorMessage = new ErrorMessage(DisplayMessages.InternalError);
+                }
+                Logic.RequestNewInput(action);
+            }
+        }
+
+        public override void Process(IRemedyAction action)
+        {
+            var otpAction = action as OtpAction;
+            if (otpAction != null)
+            {
+                // Push actions come back here when their task requeues them. All others carry a
+                // typed code.
+                if (otpAction.Push)
+                {
+                    HandlePushResult(otpAction);
+                }
+                else
+                {
+                    HandleOtpResult(otpAction);
+                }
+            }
         }
     }
 }
