@@ -28,8 +28,7 @@ namespace Shared.Utility.Thread
 
             if (Debug.Log.IsTraceEnabled) Debug.Log.Trace($"Started thread {name} (count #{threadCount}, Id:{thread.ManagedThreadId})");
 
-            var longThreadHandle = new LongThreadHandle(thread);
-            return longThreadHandle;
+            return new LongThreadHandle(thread);
         }
     }
 }

@@ -33,8 +33,7 @@ namespace Shared.Utility.Url
                 }
 
                 // And register the uri with the ip address.
-                var ipUrl = new UriBuilder(url) {Host = hostname}.Uri;
-                return ipUrl;
+                return new UriBuilder(url) {Host = hostname}.Uri;
             }
             catch (AggregateException e)
             {

@@ -26,7 +26,6 @@ namespace Shared.Communication.Rest.Server
         /// </summary>
         protected override bool IsInvalidContentType(string contentType)
         {
-            var invalid = false;
             var contentTypeParts = contentType.Split(';');
             var contentEncodingString = "charset=utf-8";
             if (contentTypeParts.Length > 1)
@@ -35,8 +34,7 @@ namespace Shared.Communication.Rest.Server
             }
 
             var contentTypeString = contentTypeParts[0];
-            invalid = contentTypeString != "application/json" || contentEncodingString != "charset=utf-8";
-            return invalid;
+            return contentTypeString != "application/json" || contentEncodingString != "charset=utf-8";
         }
     }
 }
