@@ -90,9 +90,9 @@ namespace Shared.Proxy
             GCHandle gch = GCHandle.FromIntPtr(param);
             VpnProxySite siteProxy = (VpnProxySite)gch.Target;
             Log.Info(string.Format("Vpn Control Packet Received on site: '{0}' ... Total Bytes: {1}", siteProxy.Name, len));
-            byte[] p1Data = new byte[len];
-            Marshal.Copy(buf, p1Data, 0, len);
-            siteProxy.HandleControlPacket(p1Data, len);
+            byte[] packet = new byte[len];
+            Marshal.Copy(buf, packet, 0, len);
+            siteProxy.HandleControlPacket(packet, len);
         }
 
         private static readonly SdpProxyWrapper.VpnCloseCallback vpnCloseCallback = new SdpProxyWrapper.VpnCloseCallback(VpnProxySiteClose);
@@ -197,9 +197,7 @@ namespace Shared.Proxy
                 var statuses = SiteConfigToDeploy.ConvertToSiteStatus(site, gwid, gwhost, gwip, status, error, protocolVersion);
                 foreach (var item in statuses)
                 {
-                    string s = item.Key;
-                    SiteStatus t = item.Value;
-                    _sites.Statuses[s] = t;
+                    _sites.Statuses[item.Key] = item.Value;
                 }
                 OnSiteStatusChanged?.Invoke(_sites, _ip4, _ip6);
             }
@@ -260,7 +258,7 @@ namespace Shared.Proxy
             // Masks token values before logging. For example "claimsToken":"abc" becomes
             // "claimsToken":"*". The unmasked contract message is what actually gets sent.
             string masked = Regex.Replace(ctrlData, "\"(claimsToken|entitlementToken|untrustedClaimsToken)\"[^\"]*\"[^\"]*\"", "\"$1\":\"*\"");
-            bool ret = false;
+            bool sent = false;
             lock (_vpnProxySites)
             {
                 // A site that has not finished connecting has no entry, because only ConnectSite
@@ -268,10 +266,10 @@ namespace Shared.Proxy
                 if (_vpnProxySites.TryGetValue(contract.SiteId, out VpnProxySite vpnSiteTun))
                 {
                     Log.Info($"SendToServer / {vpnSiteTun.Name} : {masked}");
-                    ret = vpnSiteTun.SendTo(Json.Serializer.ToJson(contract.Message));
+                    sent = vpnSiteTun.SendTo(Json.Serializer.ToJson(contract.Message));
                 }
             }
-            if (!ret)
+            if (!sent)
                 OnControlChannelErrorReceived?.Invoke(contract.SiteId);
         }
 
@@ -485,23 +483,23 @@ namespace Shared.Proxy
                 }
 
                 Log.Info("Registering routes for " + site.Name);
-                foreach (string str in site.Routes)
+                foreach (string route in site.Routes)
                 {
-                    var ipPrefix = str.Split('/');
+                    var ipPrefix = route.Split('/');
                     if ((ipPrefix[0].IndexOf(':') < 0 && site.Ip4 != null) || (ipPrefix[0].IndexOf(':') >= 0 && site.Ip6 != null))
                     {
-                        AddSiteRoute(site.ProxySiteId, str);
+                        AddSiteRoute(site.ProxySiteId, route);
 
-                        Log.Info("Site '" + site.Name + "' Static route: " + str);
+                        Log.Info("Site '" + site.Name + "' Static route: " + route);
                     }
                 }
-                foreach (string str in site.DynamicRoutes)
+                foreach (string route in site.DynamicRoutes)
                 {
-                    var ipPrefix = str.Split('/');
+                    var ipPrefix = route.Split('/');
                     if ((ipPrefix[0].IndexOf(':') < 0 && site.Ip4 != null) || (ipPrefix[0].IndexOf(':') >= 0 && site.Ip6 != null))
                     {
-                        AddSiteRoute(site.ProxySiteId, str);
-                        Log.Info("Site '" + site.Name + "' Dynamic route: " + str);
+                        AddSiteRoute(site.ProxySiteId, route);
+                        Log.Info("Site '" + site.Name + "' Dynamic route: " + route);
                     }
                 }
 
@@ -510,46 +508,46 @@ namespace Shared.Proxy
                     Log.Info("Allocated IP4: " + site.Ip4 + " IP6: " + site.Ip6);
                 }
 
-                bool hadSearchDomains = false;
+                bool addedDnsServer = false;
                 // Only IPv4 DNS servers are registered, and only for sites that have an IPv4
                 // address. Each connecting site registers the same servers again.
-                foreach (string str in _vpnDeployment?.DnsServers ?? new List<string>())
+                foreach (string dnsServer in _vpnDeployment?.DnsServers ?? new List<string>())
                 {
-                    if (str.IndexOf(':') < 0 && site.Ip4 != null)
+                    if (dnsServer.IndexOf(':') < 0 && site.Ip4 != null)
                     {
                         lock (_proxyLibLock)
                         {
-                            SdpProxyWrapper.sdp_proxy_add_dns_server(_proxyPtr, str);
+                            SdpProxyWrapper.sdp_proxy_add_dns_server(_proxyPtr, dnsServer);
                         }
-                        Log.Info("DNS Server: " + str);
-                        hadSearchDomains = true;
+                        Log.Info("DNS Server: " + dnsServer);
+                        addedDnsServer = true;
                     }
                 }
                 // Search domains are pushed only if at least one DNS server was added. Entries
                 // starting with "dns.server" are skipped.
-                if (hadSearchDomains)
+                if (addedDnsServer)
                 {
-                    foreach (string str in _vpnDeployment?.SearchDomains ?? new List<string>())
+                    foreach (string searchDomain in _vpnDeployment?.SearchDomains ?? new List<string>())
                     {
-                        if (!str.StartsWith("dns.server"))
+                        if (!searchDomain.StartsWith("dns.server"))
                         {
                             lock (_proxyLibLock)
                             {
-                                SdpProxyWrapper.sdp_proxy_add_dns_search_domain(_proxyPtr, str);
+                                SdpProxyWrapper.sdp_proxy_add_dns_search_domain(_proxyPtr, searchDomain);
                             }
-                            Log.Info("DNS domain: " + str);
+                            Log.Info("DNS domain: " + searchDomain);
                         }
                     }
                 }
             }
         }
-        public void AddSiteRoute(long siteId, string routeIp4)
+        public void AddSiteRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                string[] ipPrefix = routeIp4.Split('/');
+                string[] ipPrefix = route.Split('/');
 
-                Log.Info(string.Format("Adding route {0} throw site {1}", routeIp4, siteId));
+                Log.Info(string.Format("Adding route {0} throw site {1}", route, siteId));
                 lock (_proxyLibLock)
                 {
                     SdpProxyWrapper.sdp_proxy_add_route(_proxyPtr, ipPrefix[0], ipPrefix[1], siteId);
@@ -557,13 +555,13 @@ namespace Shared.Proxy
             }
         }
 
-        public void RemoveSiteRoute(long siteId, string routeIp4)
+        public void RemoveSiteRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var ipPrefix = routeIp4.Split('/');
+                var ipPrefix = route.Split('/');
                 
-                Log.Info(string.Format("Removing route {0} from site {1}", routeIp4, siteId));
+                Log.Info(string.Format("Removing route {0} from site {1}", route, siteId));
 
                 lock (_proxyLibLock)
                 {

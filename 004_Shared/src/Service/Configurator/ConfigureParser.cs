@@ -60,13 +60,13 @@ namespace Shared.Service.Configurator
         {
             // The hostname is read before the URL is removed, because the CA certificate is stored
             // per hostname and could not be found afterwards.
-            var controllerUrl = GetHostname(_configuratorManager.ServiceControllerUrl);
+            var hostname = GetHostname(_configuratorManager.ServiceControllerUrl);
 
             _configuratorManager.RemoveControllerUrl();
             _configuratorManager.RemoveProvider();
             _configuratorManager.RemoveCredentials();
             // If no URL was stored or it does not normalize, the hostname passed here is null.
-            _configuratorManager.RemoveCaCert(controllerUrl);
+            _configuratorManager.RemoveCaCert(hostname);
             _configuratorManager.RemoveAuthenticationCertificateName();
 
             // Always reports success; the remove calls give no result to check.
@@ -106,16 +106,16 @@ namespace Shared.Service.Configurator
             // Only the normalized host is reported, so a stored URL with scheme, port or path
             // shows just its host name, and a URL that fails to normalize counts as not
             // configured.
-            var controllerUrl = GetHostname(_configuratorManager.ServiceControllerUrl);
+            var hostname = GetHostname(_configuratorManager.ServiceControllerUrl);
 
-            if (string.IsNullOrEmpty(controllerUrl))
+            if (string.IsNullOrEmpty(hostname))
             {
                 return response;
             }
 
             response.Configured = true;
-            response.Response = $"Controller URL set to '{controllerUrl}'";
-            response.Value = controllerUrl;
+            response.Response = $"Controller URL set to '{hostname}'";
+            response.Value = hostname;
 
             return response;
         }

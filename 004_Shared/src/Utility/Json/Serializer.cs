@@ -58,37 +58,37 @@ namespace Shared.Utility.Json
         /// <summary>
         /// Turns a JArray into object[] and returns any other value unchanged.
         /// </summary>
-        public static object SingleOrArrayHack(object s)
+        public static object SingleOrArrayHack(object value)
         {
             // https://github.com/JamesNK/Newtonsoft.Json/issues/716#issuecomment-71289135
 
             // Totes hacky to work around the DeserializeObject<SingleOrArray...<TDevice>>
-            var o = s as JArray;
-            if (o != null)
+            var array = value as JArray;
+            if (array != null)
             {
-                return o.ToObject<object[]>();
+                return array.ToObject<object[]>();
             }
-            return s;
+            return value;
         }
 
         /// <summary>
         /// Returns the raw value for a JValue and the JToken for anything else. Returns null when
         /// the value is not a JObject or the property is missing.
         /// </summary>
-        public static object GetPropertyValue(object s, string propertyName)
+        public static object GetPropertyValue(object json, string propertyName)
         {
             // EvsaTix SDP mixes _ (underscore) and - (hyphen) in their json names, we replace underscores with the correct character.
-            JObject o = s as JObject;
+            JObject jsonObject = json as JObject;
             object value = null;
-            if (o != null)
+            if (jsonObject != null)
             {
-                value = o.GetValue(propertyName);
+                value = jsonObject.GetValue(propertyName);
                 // If a name with underscores is not found, it retries with hyphens, so a_b becomes
                 // a-b.
                 if (value == null && propertyName.Contains("_"))
                 {
                     string propertyNameAlternative = propertyName.Replace("_", "-");
-                    value = o.GetValue(propertyNameAlternative);
+                    value = jsonObject.GetValue(propertyNameAlternative);
                 }
 
                 if (value is JValue v)

@@ -122,19 +122,19 @@ namespace Shared.Communication.Rpc.Fetcher.Factory
             string path;
             GetMethodAndPath(location, out method, out path);
 
-            var headerTypes = new HttpHeaderDictionary();
+            var requestHeaders = new HttpHeaderDictionary();
 
             if (headers != null && headers.Length >= 0)
             {
                 foreach (object header in headers)
                 {
-                    FillAuthenticationToHeaders(headerTypes, header);
+                    FillAuthenticationToHeaders(requestHeaders, header);
                 }
             }
 
             if (AcceptHeader != null)
             {
-                FillAuthenticationToHeaders(headerTypes, AcceptHeader);
+                FillAuthenticationToHeaders(requestHeaders, AcceptHeader);
             }
 
             // A fresh resolve is done only when no connection exists; a lost existing connection
@@ -155,7 +155,7 @@ namespace Shared.Communication.Rpc.Fetcher.Factory
                     {
                         _restConnection = _rest.CreateRest(_p12, _spa);
                     }
-                    result = _restConnection.Request<TReturnType>(method, path, inData, headerTypes, extraTimeout);
+                    result = _restConnection.Request<TReturnType>(method, path, inData, requestHeaders, extraTimeout);
 
                 }
                 catch (FormatException e)
