@@ -119,7 +119,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
             try
             {
                 Login();
-                IDefaultsManager_SelectedProvider.SetSelectedProvider(_settingsManager, _provider);
+                SelectedProviderExtensions.SetSelectedProvider(_settingsManager, _provider);
                 Finish(LoginState.LoggingIn);
             }
             catch (OnBoardingOtpException e)
@@ -135,7 +135,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
 
                 // The provider is stored before the seed request so that a later onboarding
                 // attempt keeps this selection.
-                IDefaultsManager_SelectedProvider.SetSelectedProvider(_settingsManager, _provider);
+                SelectedProviderExtensions.SetSelectedProvider(_settingsManager, _provider);
 
                 try
                 {

@@ -129,7 +129,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
             }
 
             _provider.SetRememberMe(action.RememberMe);
-            IDefaultsManager_SelectedProvider.SetSelectedProvider(_settingsManager, _provider);
+            SelectedProviderExtensions.SetSelectedProvider(_settingsManager, _provider);
 
             if (action.RememberMe)
             {

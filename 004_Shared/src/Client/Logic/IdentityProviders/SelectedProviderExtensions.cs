@@ -14,7 +14,7 @@ namespace Shared.Client.Logic.IdentityProviders
     /// JSON: kind, id, names, remember-me and the chosen certificate. No password or SAML response
     /// is written.
     /// </summary>
-    public static class IDefaultsManager_SelectedProvider
+    public static class SelectedProviderExtensions
     {
         /// <summary>
         /// The stored provider, or null when none is stored or it cannot be read. A stored
