@@ -27,25 +27,25 @@ namespace Shared.Client.DeviceClaims
 
         public static ComparableDictionary GetSystemClaims(this ISystemInformationProvider systemInformationProvider, bool isService)
         {
-            var tc = systemInformationProvider.GetCustomSystemInformation() ?? new Dictionary<string, object>();
+            var claims = systemInformationProvider.GetCustomSystemInformation() ?? new Dictionary<string, object>();
 
             // required so DeviceClaimChecks can be more easily evaluated
             var isUserAdmin = systemInformationProvider.IsAdmin();
-            tc.Add(NameAdminClaim, isUserAdmin);
+            claims.Add(NameAdminClaim, isUserAdmin);
             var clientVersion = systemInformationProvider.GetClientVersion();
-            tc.Add(NameClientVersion, clientVersion);
+            claims.Add(NameClientVersion, clientVersion);
             var os = systemInformationProvider.OsInformation;
-            tc.Add(NameOs, os);
+            claims.Add(NameOs, os);
             var locale = systemInformationProvider.GetLocale();
-            tc.Add(NameLocale, locale);
+            claims.Add(NameLocale, locale);
             var firewallEnabled = systemInformationProvider.IsFirewallEnabled();
-            tc.Add(NameFirewallEnabled, firewallEnabled);
+            claims.Add(NameFirewallEnabled, firewallEnabled);
             var macs = systemInformationProvider.MacAddresses;
-            tc.Add(NameMacAddresses, macs);
-            tc.Add(NameClientIps, GetClientIps());
-            tc.Add(NameService, isService);
+            claims.Add(NameMacAddresses, macs);
+            claims.Add(NameClientIps, GetClientIps());
+            claims.Add(NameService, isService);
 
-            return new ComparableDictionary(tc);
+            return new ComparableDictionary(claims);
         }
 
         public static object GetOnDemandClaimValue(this IOnDemandClaimProvider onDemandClaimProvider, OnDemandClaimContract onDemandClaim)
@@ -183,8 +183,7 @@ namespace Shared.Client.DeviceClaims
                 Log.Info($"Loading managed app config: {provisionedConfig}");
                 if (enforced || provisionedConfig != settingsManager.ManagedAppConfig)
                 {
-                    var itemsJson = provisionedConfig;
-                    var items = Serializer.ToObject<Dictionary<string, string>>(itemsJson);
+                    var items = Serializer.ToObject<Dictionary<string, string>>(provisionedConfig);
 
                     string controllerUrl;
                     items.TryGetValue(ManagedAppConfigControllerUrl, out controllerUrl);

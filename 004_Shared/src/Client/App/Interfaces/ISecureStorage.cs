@@ -46,7 +46,7 @@ namespace Shared.Client.App.Interfaces
         void RemoveClientCertificate(string distinguishedName);
 
         string GetSpaConfig();
-        void StoreSpaConfig(string urlConfigString);
+        void StoreSpaConfig(string spaConfig);
         void ClearSpaConfig();
 
         /// <summary>

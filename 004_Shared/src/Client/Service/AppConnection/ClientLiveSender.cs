@@ -37,8 +37,7 @@ namespace Shared.Client.Service.AppConnection
         public Contracts.LiveUiContract GetAppStatus()
         {
             // The call blocks until the service answers with its status.
-            var status = _rpc.RequestWithObject<Contracts.LiveUiContract>("getStatus", null);
-            return status;
+            return _rpc.RequestWithObject<Contracts.LiveUiContract>("getStatus", null);
         }
 
         public bool Exit()

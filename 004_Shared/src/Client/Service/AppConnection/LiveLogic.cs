@@ -125,11 +125,10 @@ namespace Shared.Client.Service.AppConnection
 
         protected virtual LiveProductVersionsContract GetProductVersions()
         {
-            var versions = new LiveProductVersionsContract()
+            return new LiveProductVersionsContract()
             {
                 Client = ApplicationVersion.Current().Version
             };
-            return versions;
         }
 
         /// <summary>
@@ -182,14 +181,14 @@ namespace Shared.Client.Service.AppConnection
             // it. New actions get fresh ids.
             foreach (var action in Consumer.GetPendingConsumerActions())
             {
-                string newId;
-                if (!_actionToUi.GetIdFromObject(action, out newId))
+                string actionId;
+                if (!_actionToUi.GetIdFromObject(action, out actionId))
                 {
-                    newId = GenerateNewId();
-                    _actionToUi.AddObject(action, newId);
+                    actionId = GenerateNewId();
+                    _actionToUi.AddObject(action, actionId);
                 }
 
-                root.Tasks.Add(action.CreateContract(newId));
+                root.Tasks.Add(action.CreateContract(actionId));
             }
 
             return root;

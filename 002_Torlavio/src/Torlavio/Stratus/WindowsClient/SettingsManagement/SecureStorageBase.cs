@@ -163,7 +163,7 @@ namespace Torlavio.Stratus.WindowsClient.SettingsManagement
             return null;
         }
 
-        public virtual void StoreSpaConfig(string urlConfigString)
+        public virtual void StoreSpaConfig(string spaConfig)
         {
         }
 

@@ -18,10 +18,10 @@ namespace Shared.Client.Service.AppConnection.Contracts
       get { return "renewCertificate"; }
     }
 
-    public LiveRenewCertificateActionContract(string name, int timeleft)
+    public LiveRenewCertificateActionContract(string name, int timeLeft)
     {
       Name = name;
-      TimeLeft = timeleft;
+      TimeLeft = timeLeft;
     }
 
     public override string ToString()

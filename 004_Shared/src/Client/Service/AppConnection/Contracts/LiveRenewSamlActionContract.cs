@@ -18,10 +18,10 @@ namespace Shared.Client.Service.AppConnection.Contracts
       get { return "renewSaml"; }
     }
 
-    public LiveRenewSamlActionContract(string name, int timeleft)
+    public LiveRenewSamlActionContract(string name, int timeLeft)
     {
       Name = name;
-      TimeLeft = timeleft;
+      TimeLeft = timeLeft;
     }
 
     public override string ToString()

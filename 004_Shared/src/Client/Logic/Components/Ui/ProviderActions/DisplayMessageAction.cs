@@ -6,7 +6,7 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
     /// <summary>
     /// Shows a message sent by a gateway; the user only acknowledges it.
     /// </summary>
-    public class DisplayMessageAction : RemedyAction<LiveDisplayMesssageActionContract>
+    public class DisplayMessageAction : RemedyAction<LiveDisplayMessageActionContract>
     {
         public DisplayMessageAction(string message) : base(message)
         {
@@ -20,18 +20,18 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
         /// <summary>
         /// The reply carries no data, so any reply acknowledges the message.
         /// </summary>
-        protected override void SubmitResponse(LiveDisplayMesssageActionContract contract)
+        protected override void SubmitResponse(LiveDisplayMessageActionContract contract)
         {
             Log.Trace("[FeedTask: displayMessageAction]");
 
             Submit();
         }
 
-        protected override LiveDisplayMesssageActionContract CreateRemedyContract()
+        protected override LiveDisplayMessageActionContract CreateRemedyContract()
         {
             Log.Debug("[Contract: displayMessageAction]");
 
-            return new LiveDisplayMesssageActionContract(Message)
+            return new LiveDisplayMessageActionContract(Message)
             {
                 ShowSuccessfulCheck = ShowSuccessfulCheck
             };

@@ -7,14 +7,14 @@ namespace Shared.Client.Service.AppConnection.Contracts
   /// base.
   /// </summary>
   [DataContract]
-  public class LiveDisplayMesssageActionContract : LiveRemedyActionContract
+  public class LiveDisplayMessageActionContract : LiveRemedyActionContract
   {
     public override string Type
     {
       get { return "display_message"; }
     }
 
-    public LiveDisplayMesssageActionContract(string message) : base(message)
+    public LiveDisplayMessageActionContract(string message) : base(message)
     {
     }
   }
