@@ -100,7 +100,7 @@ namespace Torlavio.Stratus.WindowsClient.Application
         /// <summary>
         /// The headless service never reports an available update through this check.
         /// </summary>
-        public bool CheckUpdateAvailable(IVersionUpdateLogic windowsConfig)
+        public bool CheckUpdateAvailable(IVersionUpdateLogic updateLogic)
         {
             return false;
         }

@@ -63,7 +63,7 @@ namespace Torlavio.Stratus.WindowsClient.SettingsManagement
             // The lookup matches on thumbprint with an ordinal, case-sensitive comparison.
             var signingCert = _certificateManager.FindAuthenticationCertificates()
                                    .Find(
-                                       certificate2 => certificate2.Thumbprint == certificate.Id);
+                                       cert => cert.Thumbprint == certificate.Id);
             // Assigned before the lookup so the out value is set even when no certificate is
             // found.
             requiresPin = false;
@@ -79,7 +79,7 @@ namespace Torlavio.Stratus.WindowsClient.SettingsManagement
         {
             var signingCert = _certificateManager.FindAuthenticationCertificates()
                        .Find(
-                           certificate2 => certificate2.Thumbprint == certificate.Id);
+                           cert => cert.Thumbprint == certificate.Id);
             return signingCert != null ? CertificateManager.ExtractDer(signingCert) : null;
         }
 

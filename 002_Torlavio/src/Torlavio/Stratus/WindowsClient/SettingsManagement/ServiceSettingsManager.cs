@@ -19,7 +19,7 @@ namespace Torlavio.Stratus.WindowsClient.SettingsManagement
     public class ServiceSettingsManager : global::Stratus.WindowsClient.SettingsManagement.SettingsManager, IConfiguratorManager
     {
         private readonly SecureStorageBase _secureStorage;
-        private readonly Keychain _keyChain;
+        private readonly Keychain _keychain;
 
         private const string ControllerUrlKey = "ControllerUrl";
         private const string AuthenticationCertificateKey = "AuthenticationCertificate";
@@ -28,10 +28,10 @@ namespace Torlavio.Stratus.WindowsClient.SettingsManagement
         public override bool IsService { get; set; } = true;
 
 
-        public ServiceSettingsManager(SecureStorageBase secureStorage, Keychain keyChain)
+        public ServiceSettingsManager(SecureStorageBase secureStorage, Keychain keychain)
         {
             _secureStorage = secureStorage;
-            _keyChain = keyChain;
+            _keychain = keychain;
         }
 
         public override TimeoutSettings TimeoutSettings
@@ -87,25 +87,25 @@ namespace Torlavio.Stratus.WindowsClient.SettingsManagement
 
         public string ServiceControllerUrl
         {
-            get { return _keyChain.GetCustomValue(ControllerUrlKey); }
-            set { _keyChain.StoreCustomValue(ControllerUrlKey, value); }
+            get { return _keychain.GetCustomValue(ControllerUrlKey); }
+            set { _keychain.StoreCustomValue(ControllerUrlKey, value); }
         }
 
         public string ServiceProvider
         {
-            get { return _keyChain.GetCustomValue(PreferredProviderKey); }
-            set { _keyChain.StoreCustomValue(PreferredProviderKey, value); }
+            get { return _keychain.GetCustomValue(PreferredProviderKey); }
+            set { _keychain.StoreCustomValue(PreferredProviderKey, value); }
         }
 
         public string ServiceAuthenticationCertificateName
         {
             get
             {
-                return _keyChain.GetCustomValue(AuthenticationCertificateKey);
+                return _keychain.GetCustomValue(AuthenticationCertificateKey);
             }
             set
             {
-                _keyChain.StoreCustomValue(AuthenticationCertificateKey, value);
+                _keychain.StoreCustomValue(AuthenticationCertificateKey, value);
             }
         }
 
@@ -130,12 +130,12 @@ namespace Torlavio.Stratus.WindowsClient.SettingsManagement
 
         public void RemoveControllerUrl()
         {
-            _keyChain.RemoveCustomValue(ControllerUrlKey);
+            _keychain.RemoveCustomValue(ControllerUrlKey);
         }
 
         public void RemoveProvider()
         {
-            _keyChain.RemoveCustomValue(PreferredProviderKey);
+            _keychain.RemoveCustomValue(PreferredProviderKey);
         }
 
         public void RemoveCredentials()
@@ -150,7 +150,7 @@ namespace Torlavio.Stratus.WindowsClient.SettingsManagement
 
         public void RemoveAuthenticationCertificateName()
         {
-            _keyChain.RemoveCustomValue(AuthenticationCertificateKey);
+            _keychain.RemoveCustomValue(AuthenticationCertificateKey);
         }
 
         public Credentials GetCredentials()

@@ -30,12 +30,12 @@ namespace Torlavio.Stratus.WindowsClient.SettingsManagement
 
         public bool ShouldIBeRunning {
             get {
-                var active = Session.GetActiveConsoleSessionId();
+                var activeSessionId = Session.GetActiveConsoleSessionId();
                 // Run when not in normal desktop mode, when this process is in the active console
                 // session, or when that console session is not active.
                 var result = !_isNormalDesktopApp ||
-                             active == _processSessionId ||
-                             !Session.IsSessionActive(active);
+                             activeSessionId == _processSessionId ||
+                             !Session.IsSessionActive(activeSessionId);
                 if (result != _current)
                 {
                     _current = result;

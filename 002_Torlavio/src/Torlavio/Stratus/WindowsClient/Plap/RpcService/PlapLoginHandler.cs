@@ -149,7 +149,7 @@ namespace Torlavio.Stratus.WindowsClient.Plap.RpcService
         /// True only for an authentication action that is not already authenticating, meaning
         /// credentials can still be supplied to it.
         /// </summary>
-        private bool CheckActionAuthenticating(ILoginAction loginAction)
+        private bool CanTakeCredentials(ILoginAction loginAction)
         {
             return loginAction != null && !loginAction.Authenticating &&
                    loginAction is IAuthenticationsAction;
@@ -180,7 +180,7 @@ namespace Torlavio.Stratus.WindowsClient.Plap.RpcService
             _onboardingAction = null;
             CleanState();
 
-            if (CheckActionAuthenticating(_loginAction))
+            if (CanTakeCredentials(_loginAction))
             {
                 Log.Debug("LoginAction is in good state.");
                 return InitializeStatusCode.Initialized;
@@ -212,17 +212,17 @@ namespace Torlavio.Stratus.WindowsClient.Plap.RpcService
         {
             // Ready only once the service is fully disconnected and holds an authentication action
             // that can still take credentials.
-            return _actionCenter.ConnectionStatus.IsDisconnected() && CheckActionAuthenticating(_loginAction) ? InitializeStatusCode.Initialized : InitializeStatusCode.Initializing;
+            return _actionCenter.ConnectionStatus.IsDisconnected() && CanTakeCredentials(_loginAction) ? InitializeStatusCode.Initialized : InitializeStatusCode.Initializing;
         }
 
         private bool CheckUserAlreadyLoggedIn(string username, string domain, string loggedInPlapUser)
         {
-            var windowsUser = Windows.Shared.UserSessionInfo.WindowsUser.CreateUserString(username, domain);
+            var userString = Windows.Shared.UserSessionInfo.WindowsUser.CreateUserString(username, domain);
 
             if (_actionCenter.ConnectionStatus.IsLoggedIn() &&
-                string.Equals(windowsUser, loggedInPlapUser, StringComparison.CurrentCultureIgnoreCase))
+                string.Equals(userString, loggedInPlapUser, StringComparison.CurrentCultureIgnoreCase))
             {
-                Log.Debug($"Service is already logged in for user '{windowsUser}', no need to reinitialize");
+                Log.Debug($"Service is already logged in for user '{userString}', no need to reinitialize");
                 return true;
             }
 
@@ -235,7 +235,7 @@ namespace Torlavio.Stratus.WindowsClient.Plap.RpcService
             // string form contains ends up in the log.
             Log.Debug($"Doing login with '{credentials}'");
 
-            if (!CheckActionAuthenticating(_loginAction))
+            if (!CanTakeCredentials(_loginAction))
             {
                 Log.Warn("Can't login, no action exists");
                 return false;
@@ -459,7 +459,7 @@ namespace Torlavio.Stratus.WindowsClient.Plap.RpcService
 
             // Authentication actions wait for credentials from Login, which then responds through
             // SetConfigRenewed.
-            if (CheckActionAuthenticating(loginAction))
+            if (CanTakeCredentials(loginAction))
             {
                 Log.Debug("Got authentication action");
                 return;
