@@ -19,20 +19,20 @@ namespace Shared.Client.Logic.Components.Login
         private readonly LoginHandlerFactory _loginHandlerFactory;
         private bool _restartWithNewControllerUrl;
 
-        private string _providerControllerUrl;
+        private string _providedControllerUrl;
         private LoginHandlerResult _loginResult;
         private LoginState? _previousLoginState;
 
         private bool _init = true;
         private ILoginHandler _handler;
 
-        public LoginLogic(LoginHandlerFactory loginHandlerFactory, LoginData loginData, bool autoLogin, string providerControllerUrl)
+        public LoginLogic(LoginHandlerFactory loginHandlerFactory, LoginData loginData, bool autoLogin, string providedControllerUrl)
         {
             _loginData = loginData;
             _autoLogin = autoLogin;
             _loginHandlerFactory = loginHandlerFactory;
             
-            _providerControllerUrl = providerControllerUrl;
+            _providedControllerUrl = providedControllerUrl;
         }
 
         public void Dispose()
@@ -46,7 +46,7 @@ namespace Shared.Client.Logic.Components.Login
             Log.Info("Received controller URL from the OS.");
             // The next PrepareNextTask sees the restart flag and rebuilds the controller URL
             // handler from this URL, discarding the current step.
-            _providerControllerUrl = controllerUrl;
+            _providedControllerUrl = controllerUrl;
             _restartWithNewControllerUrl = true;
             _handler?.Finish(LoginState.ControllerUrl);
         }
@@ -146,10 +146,10 @@ namespace Shared.Client.Logic.Components.Login
         {
             uiError = null;
             var autoLoginDone = false;
-            _handler = _loginHandlerFactory.CreateControllerUrlLoginHandler(_providerControllerUrl, loginData);
+            _handler = _loginHandlerFactory.CreateControllerUrlLoginHandler(_providedControllerUrl, loginData);
             // The provider URL is used once; later controller handlers get a null URL unless
             // RestartFromControllerUrl supplies a new one.
-            _providerControllerUrl = null;
+            _providedControllerUrl = null;
 
             // Keeps chaining auto-login through successive handlers until one declines or its
             // prerequisites fail.

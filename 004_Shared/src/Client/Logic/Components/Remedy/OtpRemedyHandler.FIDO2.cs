@@ -39,18 +39,18 @@ namespace Shared.Client.Logic.Components.Remedy
                         // it is important, that we do not hold a lock during this operation.
                         // Otherwise the whole UI might freeze when a web authn registration/authentication is running
 
-                        FIDO2Error errorCode;
+                        FIDO2Error fido2Error;
                         if (fido2Request.IsRegistrationFlow)
                         {
                             FIDO2Result result = await Logic.FIDO2Communication.Register(fido2Request.Challenge);
                             otp = result.Result;
-                            errorCode = result.ErrorCode;
+                            fido2Error = result.ErrorCode;
                         }
                         else
                         {
                             FIDO2Result result = await Logic.FIDO2Communication.Authenticate(fido2Request.Challenge);
                             otp = result.Result;
-                            errorCode = result.ErrorCode;
+                            fido2Error = result.ErrorCode;
                         }
 
                         // The user may have cancelled while the key operation was awaited. Stop
@@ -63,14 +63,14 @@ namespace Shared.Client.Logic.Components.Remedy
 
                         var receivedKey = !String.IsNullOrEmpty(otp);
                         // #1 operation was successful. We leave with a token to use.
-                        if (receivedKey && errorCode.error_code == FIDO2ErrorCode.NO_ERROR)
+                        if (receivedKey && fido2Error.error_code == FIDO2ErrorCode.NO_ERROR)
                         {
                             break;
                         }
 
                         // A repeated error is not shown again. The loop only sleeps and retries,
                         // so the same message does not flash up again and again.
-                        if (lastErrorCode == errorCode.error_code)
+                        if (lastErrorCode == fido2Error.error_code)
                         {
                             // we need to sleep a bit, in case we start the registration/authentication several times in a row
                             // this will happen if we retriggered without user interaction in between
@@ -80,26 +80,26 @@ namespace Shared.Client.Logic.Components.Remedy
 
                         // This is remembered only after the repeat check, so the first occurrence
                         // of each distinct error is always shown once.
-                        lastErrorCode = errorCode.error_code;
+                        lastErrorCode = fido2Error.error_code;
 
                         var errorMessage = (ErrorMessage)null;
                         var processing = false;
-                        if (errorCode.IsInvalidKey())
+                        if (fido2Error.IsInvalidKey())
                         {
                             errorMessage = new ErrorMessage(DisplayMessages.FIDO2IncorrectKeyError);
                         }
-                        else if (errorCode.error_code == FIDO2ErrorCode.PIN_REQUIRED)
+                        else if (fido2Error.error_code == FIDO2ErrorCode.PIN_REQUIRED)
                         {
                             errorMessage = new ErrorMessage(DisplayMessages.FIDO2UnlockKeyError);
                         }
-                        else if (errorCode.ShouldRetry())
+                        else if (fido2Error.ShouldRetry())
                         {
                             // we jump back to the beginning in order to trigger the registration/authentication again
                             processing = true;
                         }
                         else
                         {
-                            Log.Error(string.Format("Error while using FIDO2 devices. Error code: {0}", errorCode.error_code));
+                            Log.Error(string.Format("Error while using FIDO2 devices. Error code: {0}", fido2Error.error_code));
                             errorMessage = new ErrorMessage(DisplayMessages.InternalError);
                         }
 

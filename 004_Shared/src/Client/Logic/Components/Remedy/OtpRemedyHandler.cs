@@ -29,9 +29,9 @@ namespace Shared.Client.Logic.Components.Remedy
             }
         }
 
-        public override void Consume(IConsumable action)
+        public override void Consume(IConsumable consumable)
         {
-            var otp = action as RemedyOtp;
+            var otp = consumable as RemedyOtp;
             if (otp != null)
             {
                 // otp normal and otp challenge

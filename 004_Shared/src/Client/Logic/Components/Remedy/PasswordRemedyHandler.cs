@@ -31,9 +31,9 @@ namespace Shared.Client.Logic.Components.Remedy
         {
         }
 
-        public override void Consume(IConsumable action)
+        public override void Consume(IConsumable consumable)
         {
-            var remedy = action as RemedyEnterPassword;
+            var remedy = consumable as RemedyEnterPassword;
 
             if (remedy != null)
             {
@@ -94,22 +94,22 @@ namespace Shared.Client.Logic.Components.Remedy
             ValidateEnterPassword(credentialsAction, info);
         }
 
-        private void HandleEnterPasswordCertificateResult(EnterPasswordCertificateAction certificationAction)
+        private void HandleEnterPasswordCertificateResult(EnterPasswordCertificateAction certificateAction)
         {
             // Creating the signed data can throw CryptographicException. Its message is shown and
             // the user is asked again.
             try
             {
                 var info = EnterPasswordInfo.Certificate(
-                    certificationAction.RemedyProperties,
-                    certificationAction.CreateSignedDataFunction());
+                    certificateAction.RemedyProperties,
+                    certificateAction.CreateSignedDataFunction());
 
-                ValidateEnterPassword(certificationAction, info);
+                ValidateEnterPassword(certificateAction, info);
             }
             catch (System.Security.Cryptography.CryptographicException e)
             {
-                certificationAction.ErrorMessage = new ErrorMessage(e.Message);
-                Logic.RequestNewInput(certificationAction);
+                certificateAction.ErrorMessage = new ErrorMessage(e.Message);
+                Logic.RequestNewInput(certificateAction);
             }
         }
 

@@ -13,9 +13,9 @@ namespace Shared.Client.Logic.Components.Remedy
         {
         }
 
-        public override void Consume(Interfaces.IConsumable blueprint)
+        public override void Consume(Interfaces.IConsumable consumable)
         {
-            var remedy = blueprint as PasswordWarningConsumable;
+            var remedy = consumable as PasswordWarningConsumable;
             if (remedy == null) return;
 
             // No action identifier is passed, unlike the other remedy handlers.
@@ -25,10 +25,10 @@ namespace Shared.Client.Logic.Components.Remedy
 
         public override void Process(IRemedyAction action)
         {
-            var provideraction = action as PasswordExpirationAction;
-            if (provideraction != null)
+            var providerAction = action as PasswordExpirationAction;
+            if (providerAction != null)
             {
-                Logic.RemoveRequest(provideraction);
+                Logic.RemoveRequest(providerAction);
             }
         }
     }

@@ -12,9 +12,9 @@ namespace Shared.Client.Logic.Components.Remedy
             _claimsHandler = claimsHandler;
         }
 
-        public override void Consume(Interfaces.IConsumable action)
+        public override void Consume(Interfaces.IConsumable consumable)
         {
-            var remedyReason = action as ControlChannel.Types.RemedyReason;
+            var remedyReason = consumable as ControlChannel.Types.RemedyReason;
             if (remedyReason != null)
             {
                 var reasonAction = new ReasonAction(remedyReason.RemedyProperties.ClaimSuffix, remedyReason.Message);

@@ -26,7 +26,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
         private readonly ISettingsManager _settingsManager;
         private readonly ISecureStorage _secureStorage;
         private readonly LoginData _loginData;
-        private readonly string _provideControllerUrl;
+        private readonly string _providedControllerUrl;
 
         /// <summary>
         /// Only set when no URL was passed in; stays null on a first setup, which the fingerprint
@@ -46,24 +46,24 @@ namespace Shared.Client.Logic.Components.Login.Handler
             ISettingsManager settingsManager,
             ISecureStorage secureStorage,
             LoginData loginData, 
-            string provideControllerUrl)
+            string providedControllerUrl)
             : base(actionCenter)
         {
             _controllerLoginApi = controllerLoginApi;
             _settingsManager = settingsManager;
             _secureStorage = secureStorage;
             _loginData = loginData;
-            _provideControllerUrl = provideControllerUrl;
+            _providedControllerUrl = providedControllerUrl;
         }
 
         protected override void DefaultActionData(ControllerUrlAction action)
         {
             // Configure controller to use
-            if (!string.IsNullOrEmpty(_provideControllerUrl))
+            if (!string.IsNullOrEmpty(_providedControllerUrl))
             {
                 // A URL passed in wins over the stored one; its embedded config is dropped here
                 // and parsed again in HandleInput.
-                action.ControllerUrlDisplayString = _provideControllerUrl;
+                action.ControllerUrlDisplayString = _providedControllerUrl;
                 string spaConfig;
                 action.ControllerUrl = UrlFormatter.NormalizedControllerUrl(action.ControllerUrlDisplayString, out spaConfig);
             }
@@ -87,7 +87,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
 
             // Stored SPA config only applies to the stored URL, so it is skipped for a passed-in
             // URL or when there is no URL.
-            if (!string.IsNullOrEmpty(_provideControllerUrl) || action.ControllerUrl == null)
+            if (!string.IsNullOrEmpty(_providedControllerUrl) || action.ControllerUrl == null)
             {
                 return;
             }
@@ -137,7 +137,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
         protected override bool CanAutoLogin(bool allowAutoLogin)
         {
             // Cannot auto login if no controller url has been stored
-            return _settingsManager.ControllerUrl != null || !String.IsNullOrEmpty(_provideControllerUrl);
+            return _settingsManager.ControllerUrl != null || !String.IsNullOrEmpty(_providedControllerUrl);
         }
 
         protected override void RemoveErrorMessages(ControllerUrlAction action)

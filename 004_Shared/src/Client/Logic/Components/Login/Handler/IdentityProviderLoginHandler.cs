@@ -96,10 +96,10 @@ namespace Shared.Client.Logic.Components.Login.Handler
             // Check if we have a login profile and therefore can skip the provider selection
             if (_loginData.IdentityProviderName != null)
             {
-                var selectedProvider2 = FindProvider(_loginData.IdentityProviderName); // Provider guid in login profile are not consistent with provider guid retrieved from controller, so try using provider name
-                if (selectedProvider2 != null)
+                var profileProvider = FindProvider(_loginData.IdentityProviderName); // Provider guid in login profile are not consistent with provider guid retrieved from controller, so try using provider name
+                if (profileProvider != null)
                 {
-                    HandleProfileProvider(action, selectedProvider2);
+                    HandleProfileProvider(action, profileProvider);
                     return;
                 }
             }

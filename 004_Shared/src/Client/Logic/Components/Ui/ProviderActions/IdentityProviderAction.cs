@@ -54,15 +54,13 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
 
       // When Providers is null, the names and default are null too. DefaultProvider is the first
       // provider marked Default, or null if none is.
-      var contract = new LiveIdentityProviderContract
+      return new LiveIdentityProviderContract
       {
         ValidationErrorMessage = ValidationError,
         Providers = Providers?.Select(p => p.GetName()).ToArray(),
         DefaultProvider = Providers?.Find(p => p.Default)?.GetName(),
         SelectedProvider = SelectListProvider?.GetName()
       };
-
-      return contract;
     }
   }
 }

@@ -31,8 +31,7 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
     protected override LiveMotdActionContract CreateRemedyContract()
     {
       Debug.Log.Debug("[Contract: messageOfTheDayAction]");
-      var c = new LiveMotdActionContract(Message);
-      return c;
+      return new LiveMotdActionContract(Message);
     }
   }
 }

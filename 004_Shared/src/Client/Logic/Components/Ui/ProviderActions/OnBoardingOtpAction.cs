@@ -35,7 +35,7 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
     {
       Debug.Log.Debug("[Contract: onBoardingOtpAction]");
       // The entered code is echoed back in the contract along with the enrolment details.
-      var contract = new LiveOnBoardingOtpContract(Message, Secret, Barcode, OtpAuthUrl)
+      return new LiveOnBoardingOtpContract(Message, Secret, Barcode, OtpAuthUrl)
       {
         PinErrorMessage = ErrorMessage.HasError(PinErrorMessage) ? PinErrorMessage.Message : null,
         ExtraMessage = ExtraMessage,
@@ -45,7 +45,6 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
         IsFIDO2RegistrationFlow = IsFIDO2RegistrationFlow,
         WaitingPush = WaitingPush
       };
-      return contract;
     }
   }
 }

@@ -49,8 +49,7 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
     {
       Debug.Log.Debug("[Contract: otpAction]");
       // The entered code is not included in the contract sent out.
-      var c = new LiveOtpActionContract(Message, ExtraErrorMessage, Push, FIDO2, ShowSuccessfulCheck);
-      return c;
+      return new LiveOtpActionContract(Message, ExtraErrorMessage, Push, FIDO2, ShowSuccessfulCheck);
     }
 
     /// <summary>

@@ -37,9 +37,9 @@ namespace Shared.Client.Logic.Components.Login.Handler.Factory
             return loginData.IdentityProvider.CreateLoginHandler(_actionCenter, _controllerLoginApi, _providerHandlerFactory, _settingsManager, _secureStorage, loginData);
         }
 
-        public ControllerUrlLoginHandler CreateControllerUrlLoginHandler(string provideControllerUrl, LoginData loginData)
+        public ControllerUrlLoginHandler CreateControllerUrlLoginHandler(string providedControllerUrl, LoginData loginData)
         {
-            return new ControllerUrlLoginHandler(_actionCenter, _controllerLoginApi, _settingsManager, _secureStorage, loginData, provideControllerUrl);
+            return new ControllerUrlLoginHandler(_actionCenter, _controllerLoginApi, _settingsManager, _secureStorage, loginData, providedControllerUrl);
         }
 
         public TrustCertificateLoginHandler CreateTrustCertificateLoginHandler(LoginData loginData)
