@@ -130,9 +130,9 @@ namespace WindowsServiceConfigurator
         /// Prints either the raw contract as indented JSON or the formatted sections. The exit code
         /// comes from the sections in both modes.
         /// </summary>
-        private static int ProcessCommand(object command, ConsoleOutput console, SharedOptions options)
+        private static int ProcessCommand(object response, ConsoleOutput console, SharedOptions options)
         {
-            if (command == null || console == null)
+            if (response == null || console == null)
             {
                 throw new Exception("Invalid command");
             }
@@ -141,7 +141,7 @@ namespace WindowsServiceConfigurator
 
             if (options.Json)
             {
-                Console.WriteLine(JsonConvert.SerializeObject(command, Formatting.Indented));
+                Console.WriteLine(JsonConvert.SerializeObject(response, Formatting.Indented));
             }
             else
             {
