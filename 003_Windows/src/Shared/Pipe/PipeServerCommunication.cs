@@ -51,14 +51,14 @@ namespace Windows.Shared.Pipe
 		{
 			try
 			{
-				var r = _serverStream.Read(buffer, offset, length);
+				var count = _serverStream.Read(buffer, offset, length);
 
-				if (r == 0)
+				if (count == 0)
 				{
 					throw new IOException("Connection failed.");
 				}
 
-				return r;
+				return count;
 			}
 			catch (InvalidOperationException)
 			{

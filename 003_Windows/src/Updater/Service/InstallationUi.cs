@@ -24,7 +24,7 @@ namespace Windows.Updater.Service
 		private const int ExitTimeout = 5;
 
 		private readonly PipeClientFactory _clientPipeFactory;
-		private JsonRpcWorker _jsonrRpcWorker;
+		private JsonRpcWorker _jsonRpcWorker;
 		private ProcessInformation? _process;
 
 
@@ -90,8 +90,8 @@ namespace Windows.Updater.Service
 			try
 			{
 				var stream = _clientPipeFactory.Create();
-				_jsonrRpcWorker = new JsonRpcWorker(new NullJsonRpcService(), stream, "evsatix.updater.ui_jsonrpc");
-				_jsonrRpcWorker.Start();
+				_jsonRpcWorker = new JsonRpcWorker(new NullJsonRpcService(), stream, "evsatix.updater.ui_jsonrpc");
+				_jsonRpcWorker.Start();
 				return true;
 			}
 			catch (Exception e)
@@ -125,24 +125,24 @@ namespace Windows.Updater.Service
 		{
 			Log.Debug($"Sending client ui command {api}");
 
-			if (_jsonrRpcWorker == null)
+			if (_jsonRpcWorker == null)
 			{
 				throw new IOException("Could not send command, connection doesn't exist");
 			}
 
-			_jsonrRpcWorker.Notification(api);
+			_jsonRpcWorker.Notification(api);
 		}
 
 		private bool SendRpcCommand(string api)
 		{
 			Log.Debug($"Sending client ui command {api}");
 
-			if (_jsonrRpcWorker == null)
+			if (_jsonRpcWorker == null)
 			{
 				throw new IOException("Could not send command, connection doesn't exist");
 			}
 
-			return _jsonrRpcWorker.RequestWithObject<bool>(api);
+			return _jsonRpcWorker.RequestWithObject<bool>(api);
 		}
 	}
 }
