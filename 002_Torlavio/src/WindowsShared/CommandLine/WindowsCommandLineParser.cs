@@ -60,7 +60,7 @@ namespace WindowsShared.CommandLine
 
         static string CreateHelp<T>(ParserResult<T> parsed, WindowsParsedResult res)
         {
-            var suffix = SentenceBuilder.Create();
+            var defaultBuilder = SentenceBuilder.Create();
             var newBuilder = new WindowsSentenceBuilder();
 
             // AutoBuild is given a width of 200 and a custom sentence builder. Null example text
@@ -81,11 +81,9 @@ namespace WindowsShared.CommandLine
                 return helpString.Heading;
 
             // The library's default usage heading is replaced with the custom builder's text.
-            var strWithImproveNewLines = NewLineFix(helpString.ToString().Replace(suffix.UsageHeadingText(), newBuilder.UsageHeadingText()), newBuilder);
+            var strWithImproveNewLines = NewLineFix(helpString.ToString().Replace(defaultBuilder.UsageHeadingText(), newBuilder.UsageHeadingText()), newBuilder);
 
-            var npmLikeStyle = HelpDashesFix(strWithImproveNewLines);
-
-            return npmLikeStyle;
+            return HelpDashesFix(strWithImproveNewLines);
         }
 
         static string NewLineFix(string helpString, SentenceBuilder newBuilder)
@@ -110,14 +108,14 @@ namespace WindowsShared.CommandLine
                 return helpString;
 
             var fromIndex = index + exampleStartString.Length;
-            var remove = helpString.Substring(fromIndex).IndexOf(Environment.NewLine+Environment.NewLine, System.StringComparison.Ordinal);
-            if (remove == -1)
+            var exampleLength = helpString.Substring(fromIndex).IndexOf(Environment.NewLine+Environment.NewLine, System.StringComparison.Ordinal);
+            if (exampleLength == -1)
                 return helpString;
 
-            var exampleString = helpString.Substring(fromIndex, remove).
+            var exampleString = helpString.Substring(fromIndex, exampleLength).
                 Replace(":" + Environment.NewLine, ":" + Environment.NewLine + "  "); // Used for quote on new command lines
 
-            helpString = helpString.Remove(fromIndex, remove);
+            helpString = helpString.Remove(fromIndex, exampleLength);
             helpString = helpString.Insert(fromIndex, exampleString);
 
             return helpString;

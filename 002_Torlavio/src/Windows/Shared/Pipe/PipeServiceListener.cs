@@ -50,8 +50,8 @@ namespace Windows.Shared.Pipe
             // Adapts the raw byte stream into line-based messages for the session logic.
             var octetCommunicationWrapper = new TextLineStreamToMessageCommunication(octetCommunication);
 
-            var appSlave = _liveApp.StartServiceConnection(octetCommunicationWrapper);
-            if (appSlave == null) // Failed opening session
+            var serviceConnection = _liveApp.StartServiceConnection(octetCommunicationWrapper);
+            if (serviceConnection == null) // Failed opening session
             {
                 octetCommunication.Dispose();
                 return;
