@@ -262,9 +262,9 @@ namespace Shared.Client.Logic.Components.Controller
             CoreApi.Initialize(controllerUrl, nextCaCertificate);
             Log.Info($"Next CA certificate is in use. Migrating storage.");
 
-            var previousCaCertificate = ControllerOnBoarding.GetOnBoardingPrefix(_certificateProvider.CaCertificate);
-            var nextOnBoardingKey = ControllerOnBoarding.GetOnBoardingPrefix(nextCaCertificate);
-            _secureStorage.MigrateNextCaCertificate(controllerUrl.Url.Host, previousCaCertificate, nextOnBoardingKey);
+            var previousOnBoardingPrefix = ControllerOnBoarding.GetOnBoardingPrefix(_certificateProvider.CaCertificate);
+            var nextOnBoardingPrefix = ControllerOnBoarding.GetOnBoardingPrefix(nextCaCertificate);
+            _secureStorage.MigrateNextCaCertificate(controllerUrl.Url.Host, previousOnBoardingPrefix, nextOnBoardingPrefix);
 
             _certificateProvider.CaCertificate = nextCaCertificate;
             // Cookies and certificates were stored under the old CA prefix. Forcing a VPN

@@ -466,7 +466,7 @@ namespace Shared.Client.Logic.Components.Controller
             catch (HttpException exception) when (!(exception is HttpPreconditionFailedException))
             {
                 string details = null;
-                if (exception.StatusCode == 401)
+                if (exception.StatusCode == HttpStatusCode.Unauthorized)
                 {
                     // Only a 401 carries a controller error body whose message is shown as
                     // details.
@@ -478,7 +478,7 @@ namespace Shared.Client.Logic.Components.Controller
                 var stateId = (seed as RadiusChallenge)?.State;
                 // A RADIUS challenge with a state that gets a 401 or 500 restarts the challenge
                 // instead of failing the login.
-                if (!string.IsNullOrEmpty(stateId) && (exception.StatusCode == 401 || exception.StatusCode == 500))
+                if (!string.IsNullOrEmpty(stateId) && (exception.StatusCode == HttpStatusCode.Unauthorized || exception.StatusCode == HttpStatusCode.InternalServerError))
                 {
                     throw new RadiusReinitializeException(exception, details);
                 }
@@ -486,9 +486,9 @@ namespace Shared.Client.Logic.Components.Controller
                 Log.Error($"Request to controller during on-boarding OTP authentication has been rejected. Reason: (HTTP {exception.StatusCode}) {exception.Message}");
                 // Invalid-input status codes produce an OTP-specific message. All other codes
                 // produce the internal error message.
-                bool isGlobalError = HttpResponseCode.IsHttpErrorInvalidInput(exception.StatusCode);
-                string message = ControllerOtp.GetOtpErrorMessage(seed is PushOtp, seed is FIDO2Otp, isGlobalError);
-                throw new ErrorMessageException(message, details, isGlobalError);
+                bool isInputError = HttpResponseCode.IsHttpErrorInvalidInput(exception.StatusCode);
+                string message = ControllerOtp.GetOtpErrorMessage(seed is PushOtp, seed is FIDO2Otp, isInputError);
+                throw new ErrorMessageException(message, details, isInputError);
             }
             catch (ArgumentException exception)
             {

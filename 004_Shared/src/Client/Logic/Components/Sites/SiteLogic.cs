@@ -35,7 +35,7 @@ namespace Shared.Client.Logic.Components.Sites
 
         public SiteStatus SiteStatus { get; set; }
 
-        public string ConnectedGateWay => _gatewayLogic?.GatewayName;
+        public string ConnectedGateway => _gatewayLogic?.GatewayName;
 
         public SiteLogic(string siteId, IGatewayLogicFactory gatewayLogicFactory) {
             SiteId = siteId;

@@ -30,7 +30,7 @@ namespace Shared.Client.Logic.Components.Sites
         public List<VpnService> GetServices(bool tunConnected) {
             return _siteLogics?.Select((pair, i) => new VpnService(pair.Value.SiteId) {
                 Connected = tunConnected && pair.Value?.Status == LogicStatus.Idle,
-                ConnectedGateway = pair.Value.ConnectedGateWay,
+                ConnectedGateway = pair.Value.ConnectedGateway,
             }).ToList();
         }
 

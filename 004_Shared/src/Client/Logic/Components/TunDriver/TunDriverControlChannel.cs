@@ -19,25 +19,25 @@ namespace Shared.Client.Logic.Components.TunDriver
         private readonly ITunDriverControlChannelCommunication _tunDriverCommunication;
         private readonly string _siteId;
         private readonly System.Threading.CancellationTokenSource _cancellationTokenSource = new System.Threading.CancellationTokenSource();
-        private readonly BlockingCollection<string> _incommingMessages = new BlockingCollection<string>();
+        private readonly BlockingCollection<string> _incomingMessages = new BlockingCollection<string>();
         public TunDriverControlChannel(ITunDriverControlChannelCommunication tunDriverCommunication, string siteId) {
             _siteId = siteId;
             _tunDriverCommunication = tunDriverCommunication;
 
             // Both handlers stay subscribed until Dispose detaches them.
-            tunDriverCommunication.OnControlChannelMessageReceived += FilterIncommingMessage;
+            tunDriverCommunication.OnControlChannelMessageReceived += FilterIncomingMessage;
             tunDriverCommunication.OnControlChannelErrorReceived += Disconnect;
         }
 
-        private void FilterIncommingMessage(string siteId, object message) {
+        private void FilterIncomingMessage(string siteId, object message) {
             if (siteId != _siteId) return;
 
             var msg = Serializer.ToJson(message);
             // After Dispose has completed adding, late messages are dropped; the catch covers a
             // Dispose that races in between this check and the add.
-            if (_incommingMessages.IsAddingCompleted)
+            if (_incomingMessages.IsAddingCompleted)
                 return;
-            try { _incommingMessages.TryAdd(msg); }
+            try { _incomingMessages.TryAdd(msg); }
             catch (InvalidOperationException) { }
         }
 
@@ -54,7 +54,7 @@ namespace Shared.Client.Logic.Components.TunDriver
         /// </summary>
         public string ReadMessage() {
             try {
-                return _incommingMessages.Take(_cancellationTokenSource.Token);
+                return _incomingMessages.Take(_cancellationTokenSource.Token);
             } catch (OperationCanceledException) {
                 throw new IOException("Vpnd connection is lost.");
             }
@@ -73,10 +73,10 @@ namespace Shared.Client.Logic.Components.TunDriver
         }
 
         public void Dispose() {
-            _tunDriverCommunication.OnControlChannelMessageReceived -= FilterIncommingMessage;
+            _tunDriverCommunication.OnControlChannelMessageReceived -= FilterIncomingMessage;
             _tunDriverCommunication.OnControlChannelErrorReceived -= Disconnect;
             _cancellationTokenSource.Cancel();
-            _incommingMessages.CompleteAdding();
+            _incomingMessages.CompleteAdding();
         }
     }
 }

@@ -23,7 +23,7 @@ namespace Shared.Client.Logic.Components.ControlChannel.Factory
         private readonly int _apiVersion;
         private readonly ITextMessageCommunicationFactory _communicationFactory;
         private readonly IRemedyConsumer _remedyConsumer;
-        private readonly ISiteStatusProvider _statusProvier;
+        private readonly ISiteStatusProvider _statusProvider;
         private readonly ITokenProvider _tokenProvider;
         private readonly ICertificateProvider _certificateProvider;
         private readonly string _siteName;
@@ -39,7 +39,7 @@ namespace Shared.Client.Logic.Components.ControlChannel.Factory
             string gatewayName,
             ITextMessageCommunicationFactory communicationFactory,
             IRemedyConsumer remedyConsumer,
-            ISiteStatusProvider statusProvier,
+            ISiteStatusProvider statusProvider,
             ITokenProvider tokenProvider,
             ICertificateProvider certificateProvider,
             int connectionTimeout,
@@ -49,7 +49,7 @@ namespace Shared.Client.Logic.Components.ControlChannel.Factory
             _apiVersion = apiVersion;
             _communicationFactory = communicationFactory;
             _remedyConsumer = remedyConsumer;
-            _statusProvier = statusProvier;
+            _statusProvider = statusProvider;
             _tokenProvider = tokenProvider;
             _siteName = siteName;
             _gatewayName = gatewayName;
@@ -79,7 +79,7 @@ namespace Shared.Client.Logic.Components.ControlChannel.Factory
                     new ControlChannelReceiver(_gatewayName, controlChannelClient, _remedyConsumer, _tokenProvider);
                 // Only the latest receiver and status provider are kept. A second call replaces
                 // the fields without disposing the earlier pair.
-                _controlChannelStatusProvider = new ControlChannelStatusProvider(_siteName, _gatewayName, gatewayLogic, controlChannelClient,_statusProvier);
+                _controlChannelStatusProvider = new ControlChannelStatusProvider(_siteName, _gatewayName, gatewayLogic, controlChannelClient,_statusProvider);
                 // Starts the worker only after the client, the receiver and the status provider
                 // exist, so incoming messages and a closed channel reach their handlers.
                 controlChannel.Start();
