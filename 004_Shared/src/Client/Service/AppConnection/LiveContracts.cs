@@ -17,7 +17,7 @@ namespace Shared.Client.Service.AppConnection
         public string SiteName { get; set; }
 
         [DataMember(Name = "connectedGateway")]
-        public string ConnectedGateWay { get; set; }
+        public string ConnectedGateway { get; set; }
 
         [DataMember(Name = "entitlements")]
         public List<LiveEntitlementEntryContract> Entitlements { get; set; }
