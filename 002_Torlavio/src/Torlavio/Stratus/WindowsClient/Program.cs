@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Threading;
 using CommandLine;
@@ -41,6 +43,16 @@ namespace Torlavio.Stratus.WindowsClient
         {
             try
             {
+                // Mono starts its socket I/O selector on the first asynchronous socket call, and two
+                // threads making that call while a garbage collection begins deadlock for good; the
+                // pipe servers and the Controller's HTTP calls are such calls, so make one here first.
+                using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+                {
+                    socket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+                    socket.Listen(1);
+                    socket.BeginAccept(_ => { }, null);
+                }
+
                 application.SetupLog(options, options.GetParsedLogLevel());
                 var upgradeRequired = application.UpgradeRequired();
                 if (upgradeRequired)
