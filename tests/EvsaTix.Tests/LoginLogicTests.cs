@@ -157,6 +157,29 @@ namespace EvsaTix.Tests
         }
 
         [Fact]
+        public void AStepSentBackWhileItHandlesTheAnswerLeavesNoPromptPending()
+        {
+            using (var login = new Harness())
+            {
+                login.Settings.ControllerUrl = null;
+                Assert.False(login.Step());
+                var prompt = (ControllerUrlAction)login.Ui.GetPendingConsumerActions().Single();
+                prompt.ControllerUrlDisplayString = login.Controller.Url.ToString();
+                // While the step asks the Controller, another caller sends it back, and the step
+                // then fails and asks again.
+                login.Controller.On("GET /api/status", _ =>
+                {
+                    prompt.SubmitWithLinks(true);
+                    return (404, null);
+                });
+
+                Assert.False(login.Step());
+
+                Assert.Empty(login.Ui.GetPendingConsumerActions());
+            }
+        }
+
+        [Fact]
         public void ControllerErrorsSendTheLoginBackToTheControllerUrlStep()
         {
             using (var login = new Harness())

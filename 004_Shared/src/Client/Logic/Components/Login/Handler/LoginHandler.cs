@@ -216,11 +216,11 @@ namespace Shared.Client.Logic.Components.Login.Handler
             action = _consumerAction;
             action.OnCancel -= HandleCancelLoginAction;
             CleanUp();
-            ActionCenter.RemoveRequest(_consumerAction, true);
             // TrySetResult makes repeated Finish calls harmless; only the first result is kept.
             lock (_resultLock)
             {
                 _finishedResult = _finishedResult ?? result;
+                ActionCenter.RemoveRequest(_consumerAction, true);
                 _taskSource.TrySetResult(result);
             }
         }
@@ -240,6 +240,12 @@ namespace Shared.Client.Logic.Components.Login.Handler
                 Log.Debug("Request new data for action");
                 action.Authenticating = authenticating;
                 ActionCenter.RequestNewInput(action);
+                // A Finish on another thread while this handler still handled input has taken the
+                // action back already; a finished handler's action must not stay pending.
+                lock (_resultLock)
+                {
+                    if (_finishedResult != null) ActionCenter.RemoveRequest(action, true);
+                }
             }
         }
 
